@@ -1,0 +1,361 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using WindowsClipboard = System.Windows.Clipboard;
+using System.Windows.Media;
+using TelveVo.Shared;
+
+namespace TelveVo.Client;
+
+public partial class MainWindow
+{
+    /// <summary>分组管理（Phase D）——列分组 → 指派会话 → SetPrefs("GroupTag", name) 一次</summary>
+    private async void BtnManageGroups_Click(object sender, RoutedEventArgs e)
+    {
+        var env = await App.Api.GetGroupsAsync();
+        // On failure the dialog still opens, and every dropdown offers only the ungrouped item.
+        var groups = env.Success && env.Data != null ? env.Data : [];
+        var dlg = new Window { Title = "分组管理", Width = 560, Height = 560, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = Brushes.White, ShowInTaskbar = false, FontFamily = new FontFamily("Microsoft YaHei UI, Microsoft YaHei") };
+        var sp = new DockPanel { Margin = new Thickness(18) };
+
+        var head = new StackPanel();
+        head.Children.Add(new TextBlock { Text = "分组是「你自己」的 —— 你怎么分，不影响别人。", FontSize = 12.5, Margin = new Thickness(0, 0, 0, 12), TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#46525F")) });
+        head.Children.Add(new TextBlock { Text = $"你现在有 {groups.Count} 个分组：" + (groups.Count == 0 ? "（还没有）" : string.Join("、", groups)), FontSize = 12.5, Margin = new Thickness(0, 0, 0, 10), TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#8B97A5")) });
+        DockPanel.SetDock(head, Dock.Top);
+        sp.Children.Add(head);
+
+        // 底部按钮：关闭
+        var btns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+        var btnClose = new Button { Content = "关闭", Width = 90, Height = 34, Style = (Style)FindResource("QuickBtn") };
+        btnClose.Click += (_, _) => dlg.Close();
+        btns.Children.Add(btnClose);
+        DockPanel.SetDock(btns, Dock.Bottom);
+        sp.Children.Add(btns);
+
+        // 分组块 + 会话列表
+        var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        var stack = new StackPanel();
+        foreach (var c in _allConvs)
+        {
+            var row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
+
+            var title = new TextBlock
+            {
+                Text = (c.IsPinned ? "📌 " : "") + (c.IsMuted ? "🔕 " : "") + c.Title,
+                FontSize = 13, VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#22303C"))
+            };
+            Grid.SetColumn(title, 0); row.Children.Add(title);
+
+            // 分组下拉（可选可新建）
+            var cb = new ComboBox
+            {
+                IsEditable = true, FontSize = 12.5, Height = 30
+            };
+            cb.Items.Add("（未分组）");
+            foreach (var g in groups) cb.Items.Add(g);
+            cb.Text = string.IsNullOrWhiteSpace(c.GroupTag) ? "（未分组）" : c.GroupTag;   // 初始值 = 当前分组
+            Grid.SetColumn(cb, 1); row.Children.Add(cb);
+
+            var conv = c;
+            cb.LostFocus += async (_, _) =>
+            {
+                var name = (cb.Text ?? "").Trim();
+                // The placeholder text is a display item only and must never be sent as a real
+                // group name.
+                if (name == "（未分组）") name = "";
+                // Both sides are normalised to "" for ungrouped, so leaving a row unchanged never
+                // calls the server. A name typed here that is not in the list is sent as is, with
+                // no separate step to create the group.
+                if (name == (conv.GroupTag ?? "")) return;   // 没变
+                var env2 = await App.Api.SetPrefsAsync(conv.Id, groupTag: name);
+                if (env2.Success) { conv.GroupTag = name.Length == 0 ? null : name; LblStatusBar.Text = $"「{conv.Title}」→ " + (name.Length == 0 ? "未分组" : name); }
+            };
+
+            stack.Children.Add(row);
+        }
+        scroll.Content = stack;
+        // The list is added last so it fills the space left between the header and the close
+        // button.
+        sp.Children.Add(scroll);
+
+        dlg.Content = sp;
+        // Changes are saved per row as each box loses focus. The sidebar is only reloaded once,
+        // when the dialog closes.
+        dlg.Closed += async (_, _) => await LoadConversationsAsync();   // 关掉弹窗 → 侧边栏立刻反映新分组
+        dlg.ShowDialog();
+    }
+
+    private async void ConvDelete_Click(object sender, RoutedEventArgs e)
+    {
+        var sel = Sel();
+        if (sel?.Conv is null) return;
+        var c = sel.Conv.Raw;
+        if (System.Windows.MessageBox.Show(
+            $"要处理「{c.Title}」吗？\n\n· 你自己建的 → 会话会被删掉（消息还留在库里，以后能恢复）\n· 别人建的   → 你从里面退出，会话对其他人还在",
+            "dormero·枢", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
+        var env = await App.Api.DeleteConversationAsync(c.Id);
+        // On failure nothing local is changed.
+        if (!env.Success) { System.Windows.MessageBox.Show(env.Message ?? "没成功", "dormero·枢"); return; }
+        // The chat area is only reset when the removed conversation is the one on screen; any
+        // other selection stays as it is.
+        if (_currentConvId == c.Id)
+        {
+            // 0 means nothing is selected; ConvSettings_Click relies on this and refuses to open.
+            _currentConvId = 0; MsgPanel.Children.Clear(); _rxHosts.Clear();
+            SetRich(LblConvTitle, "（请选择左边一个会话）"); LblConvSub.Text = "";
+            BtnMembers.Visibility = System.Windows.Visibility.Collapsed;
+            ShowAnnouncement(null);
+            // 清空大头像显示区
+            HeadAvatarImg.Visibility = System.Windows.Visibility.Collapsed;
+            HeadAvatarText.Visibility = System.Windows.Visibility.Visible;
+            HeadAvatarText.Text = "";
+        }
+        // Drop the cached messages so they cannot reappear if the same id is shown again.
+        _msgs.Remove(c.Id);
+        await LoadConversationsAsync();
+        LblStatusBar.Text = env.Message ?? "已处理";
+    }
+
+    /// <summary>设置——会话设置面板（群头像 + MemberList + GroupConfig 合一）</summary>
+    private void ConvSettings_Click(object sender, RoutedEventArgs e)
+    {
+        if (_currentConvId == 0) { System.Windows.MessageBox.Show("先选一个会话", "dormero·枢"); return; }
+        var conv = _allConvs.FirstOrDefault(x => x.Id == _currentConvId);
+        // If the current id is no longer in _allConvs, the settings dialog silently does not open.
+        if (conv is null) return;
+        var dlg = new Window { Title = "群设置", Width = 500, Height = 640, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = Brushes.White, ShowInTaskbar = false, FontFamily = new FontFamily("Microsoft YaHei UI, Microsoft YaHei") };
+        var sp = new DockPanel { Margin = new Thickness(22) };
+
+        // ── 第一块：群头像（上传图片 / 纯色＋首字 两选一）
+        var avRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 18) };
+        var avBox = new Border { Width = 64, Height = 64, CornerRadius = new CornerRadius(12), Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#EEF2F6")), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "点一下换群头像（传一张图）" };
+        var avGrid = new Grid();
+        var avText = new TextBlock { FontSize = 30, FontFamily = new FontFamily("Segoe UI Emoji, Microsoft YaHei UI"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+        var avImg = new Image { Stretch = System.Windows.Media.Stretch.UniformToFill };
+        var avEmoji = new Image { Width = 56, Height = 56, Stretch = System.Windows.Media.Stretch.Uniform, Visibility = System.Windows.Visibility.Collapsed };
+        System.Windows.Media.RenderOptions.SetBitmapScalingMode(avEmoji, System.Windows.Media.BitmapScalingMode.HighQuality);
+        avGrid.Children.Add(avText); avGrid.Children.Add(avImg); avGrid.Children.Add(avEmoji);
+        avBox.Child = avGrid;
+        avRow.Children.Add(avBox);
+
+        // An emoji avatar starts out as "" here, so the preview shows the name-initial style.
+        // Saving without uploading sends "" as the avatar.
+        string uploadedAvatar = IsEmojiAvatar(conv.Avatar) ? "" : (conv.Avatar ?? "");
+        void RefreshAvPreview() { TryFillGroupAvatar(avBox, avImg, avText, uploadedAvatar, conv.Title ?? ""); }
+        RefreshAvPreview();
+
+        var avCol = new StackPanel { Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+        avCol.Children.Add(new TextBlock { Text = conv.Kind == ConversationKind.Group ? "群名称" : "会话名称", FontSize = 12, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#8B97A5")) });
+        var tbTitle = new TextBox { Text = conv.Title, FontSize = 15, Width = 330, Margin = new Thickness(0, 5, 0, 0), Padding = new Thickness(8, 6, 8, 6) };
+        avCol.Children.Add(tbTitle);
+        avCol.Children.Add(new TextBlock { Text = "头像：上传一张图；不传就用「群名首字＋自动配色」", FontSize = 11.5, Margin = new Thickness(0, 8, 0, 4), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#8B97A5")) });
+        var btnUpload = new Button { Content = "上传图片", FontSize = 12.5, Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Style = (Style)FindResource("QuickBtn"), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "选一张图当群头像（点保存后才生效）"};
+        System.Windows.Automation.AutomationProperties.SetAutomationId(btnUpload, "BtnGroupAvatarUpload");
+        System.Windows.Automation.AutomationProperties.SetName(btnUpload, "上传群头像图片");
+        btnUpload.Click += (_, _) =>
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Title = "选择群头像图片", Filter = "图片文件|*.png;*.jpg;*.jpeg;*.gif;*.webp|全部文件|*.*" };
+            if (dialog.ShowDialog() != true) return;
+            try
+            {
+                var bytes = System.IO.File.ReadAllBytes(dialog.FileName);
+                // The limit is checked on the raw file, before Base64. 600 * 1024 = 614,400 bytes,
+                // which becomes at most about 819,200 Base64 characters plus the "img:" prefix.
+                if (bytes.Length > 600 * 1024) { System.Windows.MessageBox.Show("图片太大啦（超过 600KB），换一张小点的吧", "dormero·枢"); return; }
+                var b64 = Convert.ToBase64String(bytes);
+                // The "img:" prefix marks an uploaded image. Nothing is sent here; the value only
+                // goes to the server when Save is clicked.
+                uploadedAvatar = "img:" + b64;
+                RefreshAvPreview();
+            }
+            catch { System.Windows.MessageBox.Show("读图片失败，选别的图试一下", "dormero·枢"); }
+        };
+        avCol.Children.Add(btnUpload);
+
+        var btnAutoAvatar = new Button { Content = "用纯色＋首字", FontSize = 12.5, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Style = (Style)FindResource("QuickBtn"), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "不用图片，按群名自动给一个颜色 + 首字" };
+        System.Windows.Automation.AutomationProperties.SetAutomationId(btnAutoAvatar, "BtnGroupAvatarAuto");
+        // Clearing the value switches the preview back to the name-initial style; this also only
+        // takes effect on Save.
+        btnAutoAvatar.Click += (_, _) => { uploadedAvatar = ""; RefreshAvPreview(); };
+        avCol.Children.Add(btnAutoAvatar);
+
+        avRow.Children.Add(avCol);
+        DockPanel.SetDock(avRow, Dock.Top);
+        sp.Children.Add(avRow);
+
+        // 头像放大：点击弹大图
+        avBox.MouseLeftButtonUp += (_, _) =>
+        {
+            var full = uploadedAvatar;
+            // The large view opens only for an uploaded image. It reuses whatever the preview has
+            // already loaded.
+            if (full is { Length: > 0 } && !IsEmojiAvatar(full))
+            {
+                var viewer = new Window { Title = conv.Title + " — 头像", Width = 420, Height = 420, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = dlg, Background = Brushes.Black, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false };
+                var avImg2 = new Image { Source = avImg.Source, Stretch = System.Windows.Media.Stretch.Uniform, Margin = new Thickness(10) };
+                viewer.Content = avImg2;
+                avImg2.MouseLeftButtonUp += (_, _) => viewer.Close();
+                viewer.ShowDialog();
+            }
+        };
+
+        // ── 底部按钮 + 保存结果行
+        var bottom = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
+        var cancelBtn = new Button { Content = "取消", Width = 84, Height = 34, Margin = new Thickness(0, 0, 10, 0), Style = (Style)FindResource("QuickBtn") };
+        var save = new Button { Content = "保存", Width = 100, Height = 34, Style = (Style)FindResource("MainBtn") };
+        bottom.Children.Add(cancelBtn); bottom.Children.Add(save);
+        DockPanel.SetDock(bottom, Dock.Bottom);
+        sp.Children.Add(bottom);
+
+        var saveStatus = new TextBlock { FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 8, 2, 0), Visibility = System.Windows.Visibility.Collapsed, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#5A6675")) };
+        var statusRow = new Border { Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F7F9FB")), BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E3E8EE")), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 8, 0, 0), Visibility = System.Windows.Visibility.Collapsed, Child = saveStatus };
+        DockPanel.SetDock(statusRow, Dock.Bottom);
+        // DockPanel order matters: the buttons are added first so they sit at the very bottom,
+        // with this status row stacked above them.
+        sp.Children.Add(statusRow);
+
+        // ── 中间滚动区：公告 + MemberList
+        var midScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        var midStack = new StackPanel();
+
+        midStack.Children.Add(new TextBlock { Text = "群公告（显示在聊天区顶上，留空 = 不显示）", FontSize = 12.5, Margin = new Thickness(0, 0, 0, 5), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#46525F")) });
+        var tbAnn = new TextBox { Text = conv.Announcement ?? "", FontSize = 13, Height = 110, Padding = new Thickness(8, 6, 8, 6), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
+        midStack.Children.Add(tbAnn);
+
+        // ── 成员列表
+        midStack.Children.Add(new TextBlock { Text = $"群成员（{conv.MemberCount} 人）", FontSize = 12.5, Margin = new Thickness(0, 16, 0, 5), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#46525F")) });
+        var memberBox = new StackPanel();
+        midStack.Children.Add(memberBox);
+
+        var addMemberBtn = new Button { Content = "＋ 加人进群", Style = (Style)FindResource("QuickBtn"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
+        midStack.Children.Add(addMemberBtn);
+
+        midStack.Children.Add(new TextBlock { Text = "提示：群主能改群资料、指派管理员、移除成员（包括机器人）；管理员能改群资料、移除成员。", FontSize = 11, Margin = new Thickness(0, 10, 0, 0), TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#8B97A5")) });
+
+        async void BuildMemberPanel()
+        {
+            // The panel is cleared before the await, so it stays empty while loading and also if
+            // the fetch fails.
+            memberBox.Children.Clear();
+            var envm = await App.Api.GetGroupMembersAsync(conv.Id);
+            if (envm.Success && envm.Data != null)
+            {
+                // One GroupRoleDiamond instance draws the badge for every row.
+                var diamond = new GroupRoleDiamond();
+                foreach (var gm in envm.Data)
+                {
+                    var row = new Grid { Margin = new Thickness(0, 2, 0, 2) };
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });   // 角色菱形徽章容器
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });   // 删除按钮
+                    var nameBlock = new TextBlock { Text = gm.Name, FontSize = 13, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+                    Grid.SetColumn(nameBlock, 0); row.Children.Add(nameBlock);
+                    // 角色菱形徽章
+                    var roleHostM = new Grid { Width = GroupRoleDiamond.Size, Height = GroupRoleDiamond.Size, Margin = new Thickness(4, 0, 4, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+                    diamond.FillInto(roleHostM, gm.Role, conv.Title, gm.AcornId);
+                    Grid.SetColumn(roleHostM, 1); row.Children.Add(roleHostM);
+                    var btnRm = new Button { Content = "移出", Width = 56, Height = 26, FontSize = 11, Margin = new Thickness(4, 0, 0, 0), Style = (Style)FindResource("QuickBtn"), Tag = gm.AcornId };
+                    btnRm.Click += async (s, _) =>
+                    {
+                        // Unboxing with (long) only works if AcornId is stored as a long, because
+                        // Tag holds a boxed value and unboxing needs the exact type. If the id
+                        // type changes, this cast throws when the button is clicked.
+                        var id = (long)((Button)s).Tag;
+                        if (System.Windows.MessageBox.Show("确定把这个人移出群？", "dormero·枢", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+                        var env2 = await App.Api.RemoveGroupMemberAsync(conv.Id, id);
+                        // The panel is rebuilt in place from a fresh server list, so the dialog
+                        // stays open.
+                        if (env2.Success) { LblStatusBar.Text = env2.Message ?? "已移除"; BuildMemberPanel(); }   // 就地重建，不关弹窗
+                        else System.Windows.MessageBox.Show(env2.Message ?? "没成功", "dormero·枢");
+                    };
+                    Grid.SetColumn(btnRm, 2); row.Children.Add(btnRm);
+                    memberBox.Children.Add(row);
+                }
+            }
+        }
+        BuildMemberPanel();
+
+        midScroll.Content = midStack;
+        // This must stay the last child, because DockPanel's LastChildFill gives it the remaining
+        // space between the header and the bottom rows.
+        sp.Children.Add(midScroll);
+
+        cancelBtn.Click += (_, _) => dlg.Close();
+        // 保存 → 走服务端 GroupConfigUpdate（Name / Avatar / Announcement）
+        save.Click += async (_, _) =>
+        {
+            // All three fields are sent on every save, even ones that did not change. The name is
+            // trimmed and the avatar is "" when the auto style is chosen.
+            var envSave = await App.Api.UpdateGroupAsync(conv.Id,
+                name: tbTitle.Text?.Trim() ?? "",
+                avatar: uploadedAvatar,
+                announcement: tbAnn.Text ?? "");
+            var (icon, detail) = TranslateStatus.Describe(envSave.Code);
+            // The server's message takes priority; the text for the status code is only the
+            // fallback.
+            saveStatus.Text = $"{icon} {(envSave.Message ?? detail)}";
+            saveStatus.Visibility = System.Windows.Visibility.Visible;
+            // Both the text and its border start collapsed and must be shown together.
+            statusRow.Visibility = System.Windows.Visibility.Visible;
+            if (envSave.Success)
+            {
+                LblStatusBar.Text = envSave.Message ?? $"群资料已保存：「{tbTitle.Text?.Trim()}」";
+                // Reload first, because newC must come from the refreshed _allConvs.
+                await LoadConversationsAsync();
+                var newC = _allConvs.FirstOrDefault(x => x.Id == conv.Id);
+                if (newC?.Kind == ConversationKind.Group && !string.Equals(newC.Title, LblConvTitle.Text, StringComparison.Ordinal))
+                {
+                    LblConvTitle.Text = "🌱 " + newC.Title;
+                    // The cache entry is dropped before refreshing, so the new avatar is not
+                    // served from the old cached one.
+                    AvatarCache.Invalidate(newC.Id);
+                    RefreshConversationAvatar(conv.Id);
+                }
+                // The flag is true only when the conversation now selected is a group.
+                RenderList(_allConvs.FirstOrDefault(x => x.Id == _currentConvId) is { } cur && cur.Kind == ConversationKind.Group);
+                ShowAnnouncement(newC);
+            }
+        };
+        addMemberBtn.Click += async (_, _) =>
+        {
+            var g = await App.Api.GetRemovableGroupAcornsAsync(conv.Id);
+            // A failed call or an empty list shows a message, and the picker is not opened.
+            if (!g.Success || g.Data == null || g.Data.Count == 0) { System.Windows.MessageBox.Show(g.Message ?? "没有可加入的人", "dormero·枢"); return; }
+            var ext = g.Data;
+            var para = new Window { Title = "加人进群", Width = 380, Height = 520, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = dlg, Background = Brushes.White, ShowInTaskbar = false };
+            var host = new DockPanel { Margin = new Thickness(20) };
+            var scr = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            var st = new StackPanel();
+            var add = new Button { Content = "确认加入", Height = 36, Style = (Style)FindResource("MainBtn"), Margin = new Thickness(0, 10, 0, 0) };
+            foreach (var a in ext)
+            {
+                var cb = new System.Windows.Controls.CheckBox { Content = a.Bio, Margin = new Thickness(0, 3, 0, 3), FontSize = 13 };
+                cb.Tag = a.Id; st.Children.Add(cb);
+            }
+            scr.Content = st; host.Children.Add(scr);
+            host.Children.Add(add); DockPanel.SetDock(add, Dock.Bottom);
+            para.Content = host;
+            add.Click += async (_, _) =>
+            {
+                // Same unboxing rule as the remove button: a.Id must be a long, or this cast
+                // throws. Unchecked boxes and any non-CheckBox children are skipped.
+                var v = st.Children.OfType<System.Windows.Controls.CheckBox>().Where(c => c.IsChecked == true).Select(c => (long)c.Tag).ToList();
+                // If nothing is ticked, no call is made and the picker stays open.
+                if (v.Count == 0) return;
+                var e2 = await App.Api.AddGroupMembersAsync(conv.Id, v);
+                // The picker closes only on success; on failure it stays open so the selection can
+                // be retried.
+                if (e2.Success) { LblStatusBar.Text = e2.Message ?? "已加入"; para.Close(); BuildMemberPanel(); }
+                else System.Windows.MessageBox.Show(e2.Message ?? "没成功", "dormero·枢");
+            };
+            para.ShowDialog();
+        };
+        dlg.Content = sp;
+        dlg.ShowDialog();
+    }
+}
