@@ -1,5 +1,4 @@
 using TelveVo.Client.Services;
-using TelveVo.Client.Windows;
 using TelveVo.Shared;
 using System;
 using System.Collections.Concurrent;
@@ -105,7 +104,7 @@ namespace TelveVo.Client
                 if (m.Kind == MessageKind.FormSubmit)
                 {
                     long localCardId = 0;
-                    if (TryExtractSubmitCardId(m.Text, out var cid))
+                    if (TryExtractSubmitCardId(m.Content, out var cid))
                     {
                         if (!_submitMsgToCardIds.TryGetValue(m.Id, out cid))
                             cid = 0;
@@ -126,7 +125,7 @@ namespace TelveVo.Client
                         var empty = new Dictionary<int, CardResponseDto[]>();
                         var singleMap = new Dictionary<long, int[]>
                         {
-                            [localCardId] = new[] { GetSelectedAnswerIndex(m.Text) }
+                            [localCardId] = new[] { GetSelectedAnswerIndex(m.Content) }
                         };
                         MarkSubmittedCard(ctl, singleMap, empty);
                     }
@@ -184,7 +183,7 @@ namespace TelveVo.Client
                     // Without a row, nothing here changes.
                     if (cur != null)
                     {
-                        if (sel != null) sel.Unread++;
+                        if (sel != null) sel.UnreadCount++;
                         if (sel != null) ApplyPreviewToRow(cur.Conv, m, sel.MemberCount, sel.Kind);
                         RefreshRowUnread(cur);
                         // 置顶格同样即时刷最后一条预览

@@ -15,8 +15,6 @@ using TelveVo.Shared;
 using System.Text.RegularExpressions;
 using System.Windows.Automation;
 using TelveVo.Client.Assets;
-using TelveVo.Client.Rendering;
-using TelveVo.Client.ViewModels;
 using WinRect = System.Windows.Rect;
 
 namespace TelveVo.Client;
@@ -269,7 +267,7 @@ public partial class MainWindow : Window
                 frame.Child = stack;
             }
         }
-        else if (m.Kind == MessageKind.Submit)
+        else if (m.Kind == MessageKind.CardSubmit)
         {
             frame.Child = BuildSubmitReceipt(ParseSubmit(m.Content), m.SenderName, m.CreatedAt, dk);
         }

@@ -428,8 +428,8 @@ namespace TelveVo.Client
 
                 var convs = new List<ConversationDto>
                 {
-                    new ConversationDto { Id = 9501L, Title = "点击测A", Kind = ConversationKind.Private, LastMessageAt = now, LastMessage = Msg(9501L, 1L) },
-                    new ConversationDto { Id = 9502L, Title = "点击测B", Kind = ConversationKind.Private, LastMessageAt = now.AddMinutes(-1d), LastMessage = Msg(9502L, 2L) },
+                    new ConversationDto { Id = 9501L, Title = "点击测A", Kind = ConversationKind.Direct, LastMessageAt = now, LastMessage = Msg(9501L, 1L) },
+                    new ConversationDto { Id = 9502L, Title = "点击测B", Kind = ConversationKind.Direct, LastMessageAt = now.AddMinutes(-1d), LastMessage = Msg(9502L, 2L) },
                 };
                 _currentConvId = 0L;
                 // With the opened set empty, the first click on each test conversation counts as a

@@ -212,13 +212,6 @@ namespace TelveVo.Client
             return panel;
         }
 
-        internal sealed class BubbleMeasureResult
-        {
-            public long BuildMs;
-            public long LayoutMs;
-            public int Nodes;
-        }
-
         internal static BubbleMeasureResult MeasureBubblesForTest(List<MessageDto> msgs, double width = 836, int repeat = 3)
         {
             var host = new MainWindow(true);

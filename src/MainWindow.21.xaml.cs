@@ -31,11 +31,16 @@ public partial class MainWindow
         public string InputType = "text"; // text/date/select/textarea/multiselect
         public Control Ctrl = null!;
         public string Initial = "";
-        public bool Touched =>
-            Ctrl is TextBox tb ? (tb.Text ?? "") != Initial
+        private bool _touched;
+        public bool Touched
+        {
+            set => _touched = value;
+            get => _touched ||
+            (Ctrl is TextBox tb ? (tb.Text ?? "") != Initial
           : Ctrl is ComboBox cb ? ((cb.SelectedItem?.ToString() ?? "")) != Initial
           : Ctrl is ContentControl cc ? ReadFillControl(cc) != Initial
-          : false;
+          : false);
+        }
         public bool IsCombo = false;
         public TextBlock? AutoMark = null;
         /// <summary>字段来源（§D T14 红线）："auto"=系统预填（提交时 source 照原填）/"human"=留空待人填（改后标 human）。</summary>

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
-using TelveVo.Client.Models;
 using TelveVo.Shared;
 using Clipboard = System.Windows.Clipboard;
 

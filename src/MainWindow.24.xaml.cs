@@ -422,21 +422,5 @@ namespace TelveVo.Client
             /// </summary>
             public long TotalMs => BuildMs + LayoutMs;
         }
-
-        // ===== 表单填写：字段槽 =====
-        internal sealed class FillSlot
-        {
-            public Control? Ctrl;
-            public List<CheckBox>? Checks;
-            public int MaxSelected;
-            public bool Touched;
-            public TextBlock? AutoMark;
-            public bool IsCombo;
-            public string Key = "";
-            public string Label = "";
-            public string InputType = "text";
-            public string Source = "auto";
-            public string Initial = "";
-        }
     }
 }

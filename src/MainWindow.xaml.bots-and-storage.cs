@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using TelveVo.Client.Assets;
 using TelveVo.Client.Services;
-using TelveVo.Client.Updates;
 using TelveVo.Shared;
 
 namespace TelveVo.Client;

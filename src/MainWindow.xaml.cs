@@ -235,6 +235,16 @@ public partial class MainWindow : Window
     private const string CardComboSentinel = "（请选择）";
     internal static Func<MainWindow>? CardHostFactory;         // 无头容器注入
 
+    [StructLayout(LayoutKind.Sequential)]
+    private struct FLASHWINFO
+    {
+        public uint cbSize;
+        public nint hwnd;
+        public uint dwFlags;
+        public uint uCount;
+        public uint dwTimeout;
+    }
+
     [DllImport("user32.dll")]
     private static extern bool FlashWindowEx(ref FLASHWINFO pwfi);
     [DllImport("user32.dll")]

@@ -18,28 +18,6 @@ namespace TelveVo.Client;
 public partial class MainWindow
 {
 /// <summary>
-/// Loads the avatar off the UI thread. It is applied only if this exact row object is still
-/// registered under its Id and its signature is unchanged, so results for rows replaced by a later
-/// rebuild are dropped.
-/// </summary>
-void LoadRowAvatarAsync(ConvRow row, string path, string sig)
-    {
-        _ = Task.Run(async () =>
-        {
-            var source = await LoadAvatarImageAsync(path, 32);
-            if (source == null) return;
-            // Invoke blocks this pool thread until the UI thread runs the check. That happens only
-            // after the current RefreshConvRows has filled _rowsById.
-            Dispatcher.Invoke(() =>
-            {
-                if (!_rowsById.TryGetValue(row.Id, out var current) || !ReferenceEquals(current, row) || row.AvatarSig != sig) return;
-                row.AvatarSource = source;
-                RefreshSideList();
-            });
-        });
-    }
-
-/// <summary>
 /// Rebuilds every row: unfolded conversations first in source order, then a "已折叠" header with the
 /// count. Folded rows are listed in full only when FoldedExpanded is set. Otherwise only the
 /// current conversation appears, so it stays visible.

@@ -85,3 +85,12 @@ public sealed class PreviewText : TextBlock
         catch { }
     }
 }
+
+/// <summary>预览文本的一段：普通字、命中关键词、@某人（@我另算）。</summary>
+public sealed class PreviewSeg
+{
+    public string Text { get; set; } = "";
+    public bool IsHit { get; set; }
+    public bool IsMention { get; set; }
+    public bool IsMe { get; set; }
+}

@@ -8,7 +8,9 @@ public enum ChatConnState
     /// <summary>已连接。</summary>
     Connected,
     /// <summary>断开且不可用。</summary>
-    Offline
+    Offline,
+    /// <summary>断线后等待下一次重试。</summary>
+    Reconnecting
 }
 
 /// <summary>

@@ -112,7 +112,7 @@ namespace TelveVo.Client.Services
                     report.AppendLine($"[{(visOk && vp.Item1 == 0 && vp.Item2 == null ? "PASS" : "FAIL")}] 视觉树安全入口喂 Run：子节点={vp.Item1} 第一个子={vp.Item2?.GetType().Name ?? "null"} {visThrow}");
 
                     var host = MainWindow.BuildBubblesForTest(new() { new MessageDto {
-                        Id = 88001, Kind = MessageKind.TextCard, Content = json, SenderName = "自检",
+                        Id = 88001, Kind = MessageKind.Card, Content = json, SenderName = "自检",
                         SenderUserId = 1, CreatedAt = DateTime.Now } }, 836, null);
                     bool hlHost = true; string hlHostThrow = ""; int hlHostN = -1;
                     // Only "no exception" is checked. The marked count is reported but not

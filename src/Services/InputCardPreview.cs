@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using TelveVo.Client.Models;
 
 namespace TelveVo.Client.Services;
 

@@ -416,8 +416,8 @@ public static class ListPreview {
 
         // 自测：按消息类型与文件名判定是否以图片气泡渲染，并验证 SeedImageCache 把源文件种进本地图片缓存。
         if (HasArg(args, "--img-route-test")) {
-            var imgPunct = MessageKind.Photo;
-            var imgChk = MessageKind.Chk;
+            var imgPunct = MessageKind.Image;
+            var imgChk = MessageKind.File;
             var cases = new (MessageKind K, string Name, bool WantImg)[] {
                 (imgPunct, "图片-2026-10-17T09-02-08.png", true),
                 (imgPunct, "截图.PNG", true),

@@ -114,7 +114,7 @@ namespace TelveVo.Client.Services
                 var sb = new StringBuilder();
                 sb.AppendLine("未名云·枢 客户端崩溃记录");
                 sb.AppendLine("时间      : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
-                sb.AppendLine("版本      : " + AppVersion.Current);
+                sb.AppendLine("版本      : " + ClientUpdater.CurrentVersion);
                 sb.AppendLine("进程      : pid=" + Environment.ProcessId);
                 sb.AppendLine("发生位置  : " + where);
                 sb.AppendLine("最后动作  : " + (App.LastAction ?? "(未记录)"));

@@ -66,7 +66,7 @@ namespace TelveVo.Client.Services
         /// 以及能不能真正读出像素（宽高）和读取过程的调试信息。
         /// <para>取剪贴板失败时最多重试 10 次，每次间隔 60ms。</para>
         /// </summary>
-        public static (bool hasImage, bool hasFile, string filePath, int imgW, int imgH, string debug) InspectImageClipboard()
+        public static (bool Bitmap, bool FileDrop, string FirstPath, int imgW, int imgH, string Detail) InspectImageClipboard()
         {
             System.Windows.Forms.IDataObject? d = null;
             System.Exception? lastEx = null;
