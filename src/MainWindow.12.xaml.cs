@@ -275,7 +275,7 @@ namespace TelveVo.Client
         {
             // A separate window with startup skipped and never shown, so probing does not touch
             // the real window's state.
-            var probeWin = new MainWindow(skipStartupDuringProbe: true);
+            var probeWin = new MainWindow(true);
             probeWin.ApplyChatState(snapshot);
             // Empty when the Fill is not a SolidColorBrush.
             var fillStr = (probeWin.DotConn.Fill as SolidColorBrush)?.Color.ToString() ?? string.Empty;
@@ -372,7 +372,7 @@ namespace TelveVo.Client
         // 仅测试用：滚轮压力探针，交替走真实路由事件与直调 WheelCore，返回统计文本
         internal static string WheelStressForTest(List<MessageDto> msgs, int times)
         {
-            var probe = new MainWindow(skipStartupDuringProbe: true);
+            var probe = new MainWindow(true);
             probe.MsgPanel.Children.Clear();
             foreach (var m in msgs) probe.MsgPanel.Children.Add(probe.Bubble(m));
             // 窗口未 Show 则无布局：手动 Measure/Arrange + UpdateLayout

@@ -67,7 +67,7 @@ public static class BubbleColorPreview
                 // palette expected for the same dark value come from the same settings.
                 App.Ui.Theme = dark ? "ink" : "sunny";
                 // 每种配色新建一扇窗口渲染
-                var host = new MainWindow(hidden: true);
+                var host = new MainWindow(true);
                 foreach (var (tag, msg) in msgs)
                 {
                     var bubble = host.BuildBubbleForTest(msg);
@@ -108,7 +108,7 @@ public static class BubbleColorPreview
             // ── 第三段："只换底色和字色、不变布局"
             //    换色前后各建一扇窗、各测一次同一条气泡在 836 宽视口里的尺寸，两者应一致
             App.Ui.Theme = "sunny";
-            var hostNow = new MainWindow(hidden: true);
+            var hostNow = new MainWindow(true);
             // This is the "other" sample, the only kind whose colours are overridden below; sunny
             // makes the light-theme fields apply.
             var sample = msgs[1].msg;
@@ -116,7 +116,7 @@ public static class BubbleColorPreview
             App.Ui.BubbleOtherBg = "#F0F1F3";                               // 换一套完全不同的底色
             App.Ui.BubbleOtherText = "#22303C";
             // A new window is built after the override so the changed colours are actually used.
-            var after = Measure(new MainWindow(hidden: true).BuildBubbleForTest(sample));
+            var after = Measure(new MainWindow(true).BuildBubbleForTest(sample));
             App.Ui.BubbleOtherBg = null; App.Ui.BubbleOtherText = null;     // 别污染下游自检
 
             // Allows half a unit for layout rounding.

@@ -54,7 +54,7 @@ public static class CardFoldPreview
 
             // The default checks above use the static IsCardExpanded and need no window. Building
             // bubbles needs a host.
-            var host = new MainWindow(showUi: true);
+            var host = new MainWindow(true);
 
             // ② 历史卡 → 零输入控件 + 有折叠标题行
             var oldBubble = host.BuildBubbleForTest(oldMsg);
@@ -234,7 +234,7 @@ public static class CardFoldPreview
             var oldBubbleOpened = host.BuildBubbleForTest(oldMsg);
             fails += Chk(sb, "手动展开后重画出现输入控件", CountControls(oldBubbleOpened) > 0);
             // 切会话回来（用新宿主重建，等价重建树）仍保持展开
-            var host2 = new MainWindow(showUi: true);
+            var host2 = new MainWindow(true);
             var oldBubbleAfterReload = host2.BuildBubbleForTest(oldMsg);
             fails += Chk(sb, "切会话回来仍保持展开", CountControls(oldBubbleAfterReload) > 0);
             // 今天的卡手动收起
@@ -287,7 +287,7 @@ public static class CardFoldPreview
             // ⑥ 折叠头对比截图
             App.Ui.CardFoldOverrides.Clear();
             MainWindow.CardFoldAllExpandedForTest = false;
-            var cmpHost = new MainWindow(showUi: true);
+            var cmpHost = new MainWindow(true);
             var cmpPath = Path.Combine(outDir, "fold-header-compare.png");
             RenderComparePng(cmpHost, checkToday, checkOld, cmpPath);
             sb.AppendLine($"[INFO] 对照截图（上=今天展开 / 下=昨天折叠）={cmpPath}");

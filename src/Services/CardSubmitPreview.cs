@@ -31,7 +31,7 @@ namespace TelveVo.Client.Services
             {
                 // Receipts are built through this factory, so it must be set to a test-mode window
                 // before the first BuildSubmitReceipt call.
-                MainWindow.CardHostFactory = () => new MainWindow(testMode: true);
+                MainWindow.CardHostFactory = () => new MainWindow(true);
                 if (string.IsNullOrWhiteSpace(outDir))
                     outDir = @"D:\示例工作区\verify\cardsubmit-0.1.100\out";
                 Directory.CreateDirectory(outDir);

@@ -16,7 +16,7 @@ public static class InputCardPreview
         var outPath = ArgValue(args, "--out");
         try
         {
-            var window = new MainWindow(preview: true);
+            var window = new MainWindow(true);
             window.PrepareInputCardPreview(ArgValue(args, "--preview-state"));
             var root = window.Content as System.Windows.FrameworkElement;
             // Environment.Exit does not return, so root is non-null below.

@@ -19,7 +19,7 @@ public static class ListPreview {
     public static bool HandleCommandLine(string[] args) {
         if (HasArg(args, "--list-live")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var sessPath = ArgValue(args, "--live-session");
                 if (!File.Exists(sessPath)) { Console.Error.WriteLine("live-session 文件不存在"); Environment.Exit(1); }
                 var sess = JsonSerializer.Deserialize<LiveSession>(File.ReadAllText(sessPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
@@ -79,7 +79,7 @@ public static class ListPreview {
 
         if (HasArg(args, "--hit-probe")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 win.PrepareListPreview("conv");
                 Console.WriteLine(win.ProbePinTile(ParseInt(ArgValue(args, "--preview-width"), 1200), ParseInt(ArgValue(args, "--preview-height"), 760)));
                 Environment.Exit(0);
@@ -138,7 +138,7 @@ public static class ListPreview {
 
         if (HasArg(args, "--favorites-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.FavoriteSelfTest();
                 Console.WriteLine(msg);
                 // A self-test passes only if its message contains "=> PASS".
@@ -150,7 +150,7 @@ public static class ListPreview {
         }
         if (HasArg(args, "--account-panel-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.AccountPanelSelfTest(ArgValue(args, "--out"));
                 Console.WriteLine(msg);
                 Environment.Exit(msg.Contains("=> PASS") ? 0 : 1);
@@ -161,7 +161,7 @@ public static class ListPreview {
         }
         if (HasArg(args, "--form-fill-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var dir = ArgValue(args, "--formjson-dir");
                 var outp = ArgValue(args, "--out");
                 var msg = win.FormFillSelfTest(dir, string.IsNullOrWhiteSpace(outp) ? null : outp);
@@ -174,7 +174,7 @@ public static class ListPreview {
         }
         if (HasArg(args, "--person-card-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.PersonCardSelfTest();
                 Console.WriteLine(msg);
                 Environment.Exit(msg.Contains("=> PASS") ? 0 : 1);
@@ -185,7 +185,7 @@ public static class ListPreview {
         }
         if (HasArg(args, "--camera-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.CameraSelfTest();
                 Console.WriteLine(msg);
                 Environment.Exit(msg.Contains("=> PASS") ? 0 : 1);
@@ -197,7 +197,7 @@ public static class ListPreview {
 
         if (HasArg(args, "--voice-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.VoiceSelfTest();
                 Console.WriteLine(msg);
                 Environment.Exit(msg.Contains("=> PASS") ? 0 : 1);
@@ -209,7 +209,7 @@ public static class ListPreview {
 
         if (HasArg(args, "--storebadge-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.StoreBadgeSelfTest();
                 Console.WriteLine(msg);
                 // Here any "PASS" substring counts, not just "=> PASS".
@@ -222,7 +222,7 @@ public static class ListPreview {
 
         if (HasArg(args, "--re-edit-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.ReEditSelfTest();
                 Console.WriteLine(msg);
                 Environment.Exit(msg.Contains("=> PASS") ? 0 : 1);
@@ -234,7 +234,7 @@ public static class ListPreview {
 
         if (HasArg(args, "--recall-preview-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.RecallPreviewSelfTest();
                 Console.WriteLine(msg);
                 Environment.Exit(msg.Contains("=> PASS") ? 0 : 1);
@@ -246,7 +246,7 @@ public static class ListPreview {
 
         if (HasArg(args, "--member-avatar-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.MemberAvatarSelfTest();
                 Console.WriteLine(msg);
                 Environment.Exit(msg.Contains("=> PASS") ? 0 : 1);
@@ -321,7 +321,7 @@ public static class ListPreview {
 
         if (HasArg(args, "--direct-ui-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.DirectUiSelfTest();
                 Console.WriteLine(msg);
                 Environment.Exit(msg.Contains("=> PASS") ? 0 : 1);
@@ -348,7 +348,7 @@ public static class ListPreview {
 
         if (HasArg(args, "--pending-send-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 var msg = win.PendingSendSelfTest();
                 Console.WriteLine(msg);
                 // Like the store-badge test, any "PASS" substring counts here.
@@ -462,7 +462,7 @@ public static class ListPreview {
         // --- 自测：导航项悬停底色，离屏铺上悬停样例后取像素与期望色值对照 ---
         if (HasArg(args, "--nav-color-test")) {
             try {
-                var win = new MainWindow(enableWs: true);
+                var win = new MainWindow(true);
                 win.PrepareListPreview("conv");
                 win.ApplyNavSelection("msg");
                 win.PrepareNavHoverDemo();
@@ -482,7 +482,7 @@ public static class ListPreview {
         var screen = ArgValue(args, "--preview-screen");
         if (string.IsNullOrWhiteSpace(screen)) screen = "conv";
         try {
-            var win = new MainWindow(enableWs: true);
+            var win = new MainWindow(true);
             win.PrepareListPreview(screen);
             // 离屏渲染看不见鼠标悬停态，--preview-nav-demo 把悬停色直接铺到导航项上。
             if (HasArg(args, "--preview-nav-demo")) win.PrepareNavHoverDemo();

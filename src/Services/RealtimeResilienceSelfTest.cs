@@ -140,7 +140,7 @@ namespace TelveVo.Client.Services
                             && !MainWindow.ShouldRunOfflinePull(false, 14, false, true),
                         "D11 没选会话 / 正在切会话 / 正在翻历史 ⇒ 不抢活");
 
-                    var winX = new MainWindow(suppressUi: true);
+                    var winX = new MainWindow(true);
                     var mA = new MessageDto { Id = 500001, ConversationId = 900000777, Content = "补拉A", CreatedAt = DateTime.Now };
                     var mB = new MessageDto { Id = 500002, ConversationId = 900000777, Content = "补拉B", CreatedAt = DateTime.Now };
                     Ctq(winX.ProbeAppendMessageForTest(mA) == 1, "D12 降级补拉补到第 1 条 ⇒ 出现 1 条");

@@ -163,87 +163,87 @@ public static class SidebarProbe
             {
                 // Each probe builds its own MainWindow, so state left by one probe does not reach
                 // the next one.
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeSideCollapse());
             }
             if (convLineTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeConvRowLine());
             }
             if (bubbleCopyTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeBubbleCopy());
             }
             if (windowSizeTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeWindowNarrow());
             }
             if (minSizeTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeMinSizeGuard());
             }
             if (foldedChatTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeFoldedChat());
             }
             if (narrowAvatarTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeNarrowAvatar());
             }
             if (copyLatencyTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeCopyLatency());
             }
             if (screenshotTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeScreenshot());
             }
             if (clickConvTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeClickConvLog());
             }
             if (screenshotOverlayTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeScreenshotOverlay());
             }
             if (screenshotEditorTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeScreenshotEditor());
             }
             if (groupEmojiTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeGroupEmoji());
             }
             if (scrollBarTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeScrollBar());
             }
             if (avatarRingTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeAvatarRing());
             }
             if (themeSwatchTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeThemeSwatches());
             }
             if (scrollbarHiddenTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeScrollHidden());
             }
             // This probe builds no MainWindow of its own.
@@ -253,57 +253,57 @@ public static class SidebarProbe
             }
             if (navIconColorTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeNavIconColors());
             }
             if (groupAvatarSimpleTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeSimpleGroupAvatar());
             }
             if (searchContactsTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeGlobalSearchAndContacts());
             }
             if (hexColorAvatarTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeHexColorAvatar());
             }
             if (searchHighlightTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeSearchHighlight());
             }
             if (notifySoundTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeNotifySound());
             }
             if (bubbleWidthTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeBubbleWidth());
             }
             if (bubbleReflowTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeBubbleReflow());
             }
             if (avatarTextLimitTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeAvatarTextLimit());
             }
             if (avatarColorTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbeAvatarColors());
             }
             if (pinnedTileColorTest)
             {
-                var w = new MainWindow(serverAcquired: true);
+                var w = new MainWindow(true);
                 lines.Add(w.ProbePinnedTileColor());
             }
         }

@@ -28,7 +28,7 @@ public static class TrayMenuProbe
         string report;
         try
         {
-            var w = new MainWindow(serverAcquired: true);
+            var w = new MainWindow(true);
             report = w.ProbeTrayMenu();
         }
         catch (Exception ex)

@@ -7,7 +7,7 @@ using System.Linq;
 namespace TelveVo.Client.Services;
 
 /// <summary>界面偏好：侧边栏收起状态（对齐 Win 端 sidebar_collapsed）</summary>
-public sealed class UiSettings
+public sealed partial class UiSettings
 {
     /// <summary>主题 key（sunny/mint/sky/peach/paper/ink）</summary>
     public string Theme { get; set; } = "sunny";
