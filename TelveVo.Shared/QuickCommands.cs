@@ -9,6 +9,7 @@ public class QuickCommandDto
     public string? Hint { get; set; }
     public string? FormJson { get; set; }
     public int OwnerUserId { get; set; }
+    public bool Builtin { get; set; }
 }
 
 /// <summary>A quick command's form: the fields to fill and the text they are put into.</summary>

@@ -346,7 +346,7 @@ public partial class MainWindow
         TxtInput.CaretIndex = at + row.Token.Length + 1;
         MentionPopup.IsOpen = false;
         // 选中的人登记为待 @ 芯片（按 Id 去重）
-        if (row.Id > 0 && _pendingMentions.All(x => x.Id != row.Id)) { _pendingMentions.Add((row.Token, row.Id)); RenderMentionChips(); }
+        if (row.Id > 0 && _pendingMentions.All(x => x.Item2 != row.Id)) { _pendingMentions.Add((row.Token, row.Id)); RenderMentionChips(); }
         TxtInput.Focus();
     }
 
@@ -375,7 +375,7 @@ public partial class MainWindow
             var tokenCopy = label; var idCopy = id;
             chip.Click += (_, _) =>
             {
-                _pendingMentions.RemoveAll(x => x.Id == idCopy);
+                _pendingMentions.RemoveAll(x => x.Item2 == idCopy);
                 // Removes every "@token" in the input, including ones typed by hand, first the
                 // form with the trailing space and then the bare one.
                 TxtInput.Text = (TxtInput.Text ?? "").Replace("@" + tokenCopy + " ", "").Replace("@" + tokenCopy, "");

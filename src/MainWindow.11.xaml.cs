@@ -199,8 +199,8 @@ public partial class MainWindow : Window
                 _restRendering = false;
                 return;
             }
-            const int batch = ChatLevRender.OlderBatch;
-            // Clamped at 0 so the last batch may be shorter than OlderBatch.
+            const int batch = OlderChunkMessages;
+            // Clamped at 0 so the last batch may be shorter than OlderChunkMessages.
             var end = Math.Max(0, next - batch);
             // Inserting at 0, 1, 2 … puts the batch, with its markers, above what is already shown
             // and in chronological order. For next = 28 and a batch of 10, messages 18..27 land at

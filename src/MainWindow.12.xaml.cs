@@ -131,10 +131,13 @@ namespace TelveVo.Client
                     }
                 }
 
-                // 更新缓存
-                if (!_msgs.ContainsKey(m.ConversationId))
-                    _msgs[m.ConversationId] = new List<MessageDto>();
-                _msgs[m.ConversationId].Add(m);
+                // 更新缓存（当前会话的由下面的 AppendMessage 入缓存并上屏：先放进缓存的话它会当成重复，不画）
+                if (m.ConversationId != _currentConvId)
+                {
+                    if (!_msgs.ContainsKey(m.ConversationId))
+                        _msgs[m.ConversationId] = new List<MessageDto>();
+                    _msgs[m.ConversationId].Add(m);
+                }
 
                 // 更新该会话的左侧最近消息预览
                 var conv = _allConvs.FirstOrDefault(c => c.Id == m.ConversationId);
@@ -191,6 +194,9 @@ namespace TelveVo.Client
                         if (tile != null && sel != null) ApplyPreviewToRow(tile, m, sel.MemberCount, sel.Kind);
                     }
                 }
+
+                // 再走一遍收消息的提醒：别人发到当前会话的标已读、按设置响铃 / 托盘提醒，最后刷新会话列表
+                _ = HandleAtMentionAsync(m);
             });
         }
 

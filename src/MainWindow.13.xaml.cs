@@ -135,9 +135,11 @@ public partial class MainWindow : Window
                 img.MouseLeftButtonUp += (_, _) =>
                 {
                     if (f is null) return;
-                    if (!string.IsNullOrEmpty(f.LocalPath) && System.IO.File.Exists(f.LocalPath))
+                    // The cached copy (see LocalPathOf) opens at once; FileRefPayload itself
+                    // carries no local path.
+                    if (System.IO.File.Exists(LocalPathOf(f)))
                     {
-                        OpenerService.Open(f.LocalPath);
+                        OpenerService.Open(LocalPathOf(f));
                     }
                     else
                     {
@@ -444,10 +446,10 @@ public partial class MainWindow : Window
                 : m.Kind == MessageKind.File ? "复制这个文件（可直接粘贴）"
                 : "复制这段文字",
         };
-        copyItem.Click += (_, _) => CopyMessage(m);
+        copyItem.Click += (_, _) => _ = CopyMsgAsync(m);
         menu.Items.Add(copyItem);
         var replyItem = new MenuItem { Header = "回复", Icon = "↩" };
-        replyItem.Click += (_, _) => StartReply(m);
+        replyItem.Click += (_, _) => ReplyToMsg(m);
         menu.Items.Add(replyItem);
         var rxItem = new MenuItem { Header = "贴表情", Icon = "😊" };
         var myRxs = m.Reactions ?? new List<MessageReactionDto>();
@@ -468,14 +470,10 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    MessageDto? result;
-                    if (add2)
-                        result = await App.Api.AddReactionAsync(msgId, em2);
-                    else
-                        result = await App.Api.RemoveReactionAsync(msgId, em2);
-                    // If the call returns null, the key ends in a bare colon.
-                    AddToSafeBasket(result, $"{App.Api.Me?.Id}:{result?.ConversationId}");
-                    PillToast.Show(add2 ? "已贴" : "已取回");
+                    var result = await App.Api.ReactAsync(msgId, em2, add: add2);
+                    // The returned list replaces the message's reactions and redraws its strip.
+                    if (result.Success) ApplyReactions(msgId, result.Data);
+                    PillToast.Show(result.Success ? (add2 ? "已贴" : "已取回") : result.Message ?? "贴表情没成功");
                 }
                 catch { PillToast.Show("贴表情没成功"); }
             };
@@ -485,11 +483,7 @@ public partial class MainWindow : Window
         if (!mine)
         {
             var atItem = new MenuItem { Header = $"@ {m.SenderName}", Icon = "＠" };
-            atItem.Click += (_, _) =>
-            {
-                InsertText($"@{m.SenderName} ");
-                FocusInput();
-            };
+            atItem.Click += (_, _) => MentionSender(m);
             menu.Items.Add(atItem);
         }
         if (m.Kind is MessageKind.File or MessageKind.Image)
@@ -533,12 +527,12 @@ public partial class MainWindow : Window
             if (!m.IsRecalled && DateTime.Now - m.CreatedAt <= TimeSpan.FromMinutes(2))
             {
                 var recallItem = new MenuItem { Header = "撤回（2 分钟内，所有人都看不见了）", Icon = "↩" };
-                recallItem.Click += (_, _) => _ = RecallMessageAsync(m.Id);
+                recallItem.Click += (_, _) => _ = RecallMsgAsync(m);
                 menu.Items.Add(recallItem);
             }
             menu.Items.Add(new Separator { Style = (Style)FindResource("ChatMenuSep") });
             var delItem = new MenuItem { Header = "删除（只删我这边看到的）", Icon = "🗑" };
-            delItem.Click += (_, _) => _ = DeleteMessageAsync(m.Id);
+            delItem.Click += (_, _) => _ = DeleteMsgAsync(m);
             menu.Items.Add(delItem);
         }
         var alreadyFav = IsFavorite(m.ConversationId, m.Id);
@@ -562,7 +556,7 @@ public partial class MainWindow : Window
             var pinItem = new MenuItem { Header = "置顶这条消息", Icon = "📌" };
             pinItem.Click += (_, _) =>
             {
-                _ = PinMessageAsync(m.Id);
+                _ = PinMsgAsync(m);
             };
             menu.Items.Add(pinItem);
         }
@@ -571,13 +565,9 @@ public partial class MainWindow : Window
         grid.ContextMenu = menu;
 
         var multiItem = new MenuItem { Header = "多选消息（复制/转发）", Icon = "☑" };
-        multiItem.Click += (_, _) =>
-        {
-            StartMultiSelect();
-            // Multi-select mode is entered first, then this message is toggled in it, so the
-            // right-clicked message is where the selection starts.
-            ToggleMultiSelectByMessage(m.Id);
-        };
+        // Multi-select mode starts with the right-clicked message already ticked; the menu is
+        // closed first, since entering the mode re-renders every bubble.
+        multiItem.Click += (_, _) => MultiSelectFrom(menu, m);
         menu.Items.Add(multiItem);
         AttachMenuDeep(grid, menu);
         // In multi-select mode the row is wrapped; the context menu stays on the inner grid.

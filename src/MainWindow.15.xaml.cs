@@ -45,7 +45,7 @@ public partial class MainWindow : Window
             var cell = new Grid();
             cell.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             cell.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            var ava = MemberAvatarCell(u.Id, u.Avatar, u.DisplayName);
+            var ava = MemberAvatarCell(u.Id, u.Avatar, u.DisplayName, u.IsBot);
             Grid.SetColumn(ava, 0); cell.Children.Add(ava);
             var info = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             info.Children.Add(new TextBlock { Text = u.DisplayName, FontSize = 13.5 });
@@ -150,6 +150,9 @@ public partial class MainWindow : Window
         return ext is ".png" or ".jpg" or ".jpeg" or ".gif" or ".bmp" or ".webp";
     }
 
+    // 最近一次拉到的全部快捷指令（含藏起来的）：「✏ 改模板」按 id 从这里找。
+    private List<QuickCommandDto>? _lastQuickCommands;
+
     private async Task LoadQuickCommandsAsync()
     {
         var resp = await App.Api.GetQuickCommandsAsync();
@@ -160,6 +163,7 @@ public partial class MainWindow : Window
         // 本机偏好：挑掉自己不用的快捷指令。
         var hidden = App.Ui.HiddenQuickIds;
         var all = resp.Data;
+        _lastQuickCommands = all;
         foreach (var cmd in all)
         {
             if (hidden.Contains(cmd.Id)) continue;

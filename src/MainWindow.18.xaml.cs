@@ -17,6 +17,19 @@ public partial class MainWindow : Window
     /// 窄栏下的头像是否也有同样的环，以及当前主题与深色主题下的环色。</summary>
     internal string ProbeAvatarRing()
     {
+        // Lays out one LstConv row for the item with the list's own template (a ContentPresenter,
+        // so the template's triggers apply) and returns the row's first Border, the avatar frame.
+        Border? acj(SidebarItem item, out double width)
+        {
+            var cp = new ContentPresenter { Content = item, ContentTemplate = LstConv.ItemTemplate };
+            cp.Measure(new Size(256, 90));
+            cp.Arrange(new Rect(0, 0, 256, Math.Max(68, cp.DesiredSize.Height)));
+            cp.UpdateLayout();
+            var ring = FindBorder(cp);
+            width = ring?.ActualWidth ?? -1;
+            return ring;
+        }
+
         try
         {
             var now = DateTime.Now;
@@ -352,7 +365,7 @@ public partial class MainWindow : Window
         ((UIElement)BtnSend).IsEnabled = false;
         var token = Guid.NewGuid().ToString("N"); // 幂等键
         var convId = _currentConvId;              // 发送时的会话（await 之后 _currentConvId 可能已变）
-        var mentions = _pendingMentions.Select(x => x.at).ToList(); // @ 了谁
+        var mentions = _pendingMentions.Select(x => x.Item2).ToList(); // @ 了谁
         var replyId = _replyTo?.Id;               // 引用回复
         try
         {

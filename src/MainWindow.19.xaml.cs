@@ -72,7 +72,7 @@ public partial class MainWindow
                 // calls the server. A name typed here that is not in the list is sent as is, with
                 // no separate step to create the group.
                 if (name == (conv.GroupTag ?? "")) return;   // 没变
-                var env2 = await App.Api.SetPrefsAsync(conv.Id, groupTag: name);
+                var env2 = await App.Api.SetPrefsAsync(conv.Id, null, name, null);
                 if (env2.Success) { conv.GroupTag = name.Length == 0 ? null : name; LblStatusBar.Text = $"「{conv.Title}」→ " + (name.Length == 0 ? "未分组" : name); }
             };
 
@@ -129,6 +129,9 @@ public partial class MainWindow
         // If the current id is no longer in _allConvs, the settings dialog silently does not open.
         if (conv is null) return;
         var dlg = new Window { Title = "群设置", Width = 500, Height = 640, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = Brushes.White, ShowInTaskbar = false, FontFamily = new FontFamily("Microsoft YaHei UI, Microsoft YaHei") };
+        // The dialog's state lives in a GroupSettingsScope, whose handlers (MainWindow.29) save the
+        // group, add members and list them with the admin, owner and remove buttons.
+        var s = new GroupSettingsScope { window = this, c = conv, dlg = dlg };
         var sp = new DockPanel { Margin = new Thickness(22) };
 
         // ── 第一块：群头像（上传图片 / 纯色＋首字 两选一）
@@ -145,8 +148,8 @@ public partial class MainWindow
 
         // An emoji avatar starts out as "" here, so the preview shows the name-initial style.
         // Saving without uploading sends "" as the avatar.
-        string uploadedAvatar = IsEmojiAvatar(conv.Avatar) ? "" : (conv.Avatar ?? "");
-        void RefreshAvPreview() { TryFillGroupAvatar(avBox, avImg, avText, uploadedAvatar, conv.Title ?? ""); }
+        s.uploadedAvatar = IsEmojiAvatar(conv.Avatar) ? "" : (conv.Avatar ?? "");
+        void RefreshAvPreview() { TryFillGroupAvatar(avBox, avImg, avText, s.uploadedAvatar, conv.Title ?? ""); }
         RefreshAvPreview();
 
         var avCol = new StackPanel { Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
@@ -157,20 +160,20 @@ public partial class MainWindow
         var btnUpload = new Button { Content = "上传图片", FontSize = 12.5, Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Style = (Style)FindResource("QuickBtn"), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "选一张图当群头像（点保存后才生效）"};
         System.Windows.Automation.AutomationProperties.SetAutomationId(btnUpload, "BtnGroupAvatarUpload");
         System.Windows.Automation.AutomationProperties.SetName(btnUpload, "上传群头像图片");
-        btnUpload.Click += (_, _) =>
+        btnUpload.Click += async (_, _) =>
         {
             var dialog = new Microsoft.Win32.OpenFileDialog { Title = "选择群头像图片", Filter = "图片文件|*.png;*.jpg;*.jpeg;*.gif;*.webp|全部文件|*.*" };
             if (dialog.ShowDialog() != true) return;
             try
             {
                 var bytes = System.IO.File.ReadAllBytes(dialog.FileName);
-                // The limit is checked on the raw file, before Base64. 600 * 1024 = 614,400 bytes,
-                // which becomes at most about 819,200 Base64 characters plus the "img:" prefix.
+                // The limit is checked on the raw file: 600 * 1024 = 614,400 bytes.
                 if (bytes.Length > 600 * 1024) { System.Windows.MessageBox.Show("图片太大啦（超过 600KB），换一张小点的吧", "dormero·枢"); return; }
-                var b64 = Convert.ToBase64String(bytes);
-                // The "img:" prefix marks an uploaded image. Nothing is sent here; the value only
-                // goes to the server when Save is clicked.
-                uploadedAvatar = "img:" + b64;
+                // The picture is uploaded now and its file URL becomes the avatar; the avatar
+                // itself only goes to the server when Save is clicked.
+                var up = await App.Api.UploadAsync(dialog.FileName);
+                if (!up.Success || up.Data == null) { System.Windows.MessageBox.Show(up.Message ?? "上传失败", "dormero·枢"); return; }
+                s.uploadedAvatar = up.Data.Url;
                 RefreshAvPreview();
             }
             catch { System.Windows.MessageBox.Show("读图片失败，选别的图试一下", "dormero·枢"); }
@@ -181,7 +184,7 @@ public partial class MainWindow
         System.Windows.Automation.AutomationProperties.SetAutomationId(btnAutoAvatar, "BtnGroupAvatarAuto");
         // Clearing the value switches the preview back to the name-initial style; this also only
         // takes effect on Save.
-        btnAutoAvatar.Click += (_, _) => { uploadedAvatar = ""; RefreshAvPreview(); };
+        btnAutoAvatar.Click += (_, _) => { s.uploadedAvatar = ""; RefreshAvPreview(); };
         avCol.Children.Add(btnAutoAvatar);
 
         avRow.Children.Add(avCol);
@@ -191,7 +194,7 @@ public partial class MainWindow
         // 头像放大：点击弹大图
         avBox.MouseLeftButtonUp += (_, _) =>
         {
-            var full = uploadedAvatar;
+            var full = s.uploadedAvatar;
             // The large view opens only for an uploaded image. It reuses whatever the preview has
             // already loaded.
             if (full is { Length: > 0 } && !IsEmojiAvatar(full))
@@ -237,124 +240,19 @@ public partial class MainWindow
 
         midStack.Children.Add(new TextBlock { Text = "提示：群主能改群资料、指派管理员、移除成员（包括机器人）；管理员能改群资料、移除成员。", FontSize = 11, Margin = new Thickness(0, 10, 0, 0), TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#8B97A5")) });
 
-        async void BuildMemberPanel()
-        {
-            // The panel is cleared before the await, so it stays empty while loading and also if
-            // the fetch fails.
-            memberBox.Children.Clear();
-            var envm = await App.Api.GetGroupMembersAsync(conv.Id);
-            if (envm.Success && envm.Data != null)
-            {
-                // One GroupRoleDiamond instance draws the badge for every row.
-                var diamond = new GroupRoleDiamond();
-                foreach (var gm in envm.Data)
-                {
-                    var row = new Grid { Margin = new Thickness(0, 2, 0, 2) };
-                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });   // 角色菱形徽章容器
-                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });   // 删除按钮
-                    var nameBlock = new TextBlock { Text = gm.Name, FontSize = 13, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-                    Grid.SetColumn(nameBlock, 0); row.Children.Add(nameBlock);
-                    // 角色菱形徽章
-                    var roleHostM = new Grid { Width = GroupRoleDiamond.Size, Height = GroupRoleDiamond.Size, Margin = new Thickness(4, 0, 4, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
-                    diamond.FillInto(roleHostM, gm.Role, conv.Title, gm.AcornId);
-                    Grid.SetColumn(roleHostM, 1); row.Children.Add(roleHostM);
-                    var btnRm = new Button { Content = "移出", Width = 56, Height = 26, FontSize = 11, Margin = new Thickness(4, 0, 0, 0), Style = (Style)FindResource("QuickBtn"), Tag = gm.AcornId };
-                    btnRm.Click += async (s, _) =>
-                    {
-                        // Unboxing with (long) only works if AcornId is stored as a long, because
-                        // Tag holds a boxed value and unboxing needs the exact type. If the id
-                        // type changes, this cast throws when the button is clicked.
-                        var id = (long)((Button)s).Tag;
-                        if (System.Windows.MessageBox.Show("确定把这个人移出群？", "dormero·枢", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-                        var env2 = await App.Api.RemoveGroupMemberAsync(conv.Id, id);
-                        // The panel is rebuilt in place from a fresh server list, so the dialog
-                        // stays open.
-                        if (env2.Success) { LblStatusBar.Text = env2.Message ?? "已移除"; BuildMemberPanel(); }   // 就地重建，不关弹窗
-                        else System.Windows.MessageBox.Show(env2.Message ?? "没成功", "dormero·枢");
-                    };
-                    Grid.SetColumn(btnRm, 2); row.Children.Add(btnRm);
-                    memberBox.Children.Add(row);
-                }
-            }
-        }
-        BuildMemberPanel();
-
         midScroll.Content = midStack;
         // This must stay the last child, because DockPanel's LastChildFill gives it the remaining
         // space between the header and the bottom rows.
         sp.Children.Add(midScroll);
 
+        s.save = save; s.saveStatus = saveStatus; s.statusRow = statusRow;
+        s.tbTitle = tbTitle; s.tbAnn = tbAnn; s.memberBox = memberBox;
         cancelBtn.Click += (_, _) => dlg.Close();
         // 保存 → 走服务端 GroupConfigUpdate（Name / Avatar / Announcement）
-        save.Click += async (_, _) =>
-        {
-            // All three fields are sent on every save, even ones that did not change. The name is
-            // trimmed and the avatar is "" when the auto style is chosen.
-            var envSave = await App.Api.UpdateGroupAsync(conv.Id,
-                name: tbTitle.Text?.Trim() ?? "",
-                avatar: uploadedAvatar,
-                announcement: tbAnn.Text ?? "");
-            var (icon, detail) = TranslateStatus.Describe(envSave.Code);
-            // The server's message takes priority; the text for the status code is only the
-            // fallback.
-            saveStatus.Text = $"{icon} {(envSave.Message ?? detail)}";
-            saveStatus.Visibility = System.Windows.Visibility.Visible;
-            // Both the text and its border start collapsed and must be shown together.
-            statusRow.Visibility = System.Windows.Visibility.Visible;
-            if (envSave.Success)
-            {
-                LblStatusBar.Text = envSave.Message ?? $"群资料已保存：「{tbTitle.Text?.Trim()}」";
-                // Reload first, because newC must come from the refreshed _allConvs.
-                await LoadConversationsAsync();
-                var newC = _allConvs.FirstOrDefault(x => x.Id == conv.Id);
-                if (newC?.Kind == ConversationKind.Group && !string.Equals(newC.Title, LblConvTitle.Text, StringComparison.Ordinal))
-                {
-                    LblConvTitle.Text = "🌱 " + newC.Title;
-                    // The cache entry is dropped before refreshing, so the new avatar is not
-                    // served from the old cached one.
-                    AvatarCache.Invalidate(newC.Id);
-                    RefreshConversationAvatar(conv.Id);
-                }
-                // The flag is true only when the conversation now selected is a group.
-                RenderList(_allConvs.FirstOrDefault(x => x.Id == _currentConvId) is { } cur && cur.Kind == ConversationKind.Group);
-                ShowAnnouncement(newC);
-            }
-        };
-        addMemberBtn.Click += async (_, _) =>
-        {
-            var g = await App.Api.GetRemovableGroupAcornsAsync(conv.Id);
-            // A failed call or an empty list shows a message, and the picker is not opened.
-            if (!g.Success || g.Data == null || g.Data.Count == 0) { System.Windows.MessageBox.Show(g.Message ?? "没有可加入的人", "dormero·枢"); return; }
-            var ext = g.Data;
-            var para = new Window { Title = "加人进群", Width = 380, Height = 520, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = dlg, Background = Brushes.White, ShowInTaskbar = false };
-            var host = new DockPanel { Margin = new Thickness(20) };
-            var scr = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-            var st = new StackPanel();
-            var add = new Button { Content = "确认加入", Height = 36, Style = (Style)FindResource("MainBtn"), Margin = new Thickness(0, 10, 0, 0) };
-            foreach (var a in ext)
-            {
-                var cb = new System.Windows.Controls.CheckBox { Content = a.Bio, Margin = new Thickness(0, 3, 0, 3), FontSize = 13 };
-                cb.Tag = a.Id; st.Children.Add(cb);
-            }
-            scr.Content = st; host.Children.Add(scr);
-            host.Children.Add(add); DockPanel.SetDock(add, Dock.Bottom);
-            para.Content = host;
-            add.Click += async (_, _) =>
-            {
-                // Same unboxing rule as the remove button: a.Id must be a long, or this cast
-                // throws. Unchecked boxes and any non-CheckBox children are skipped.
-                var v = st.Children.OfType<System.Windows.Controls.CheckBox>().Where(c => c.IsChecked == true).Select(c => (long)c.Tag).ToList();
-                // If nothing is ticked, no call is made and the picker stays open.
-                if (v.Count == 0) return;
-                var e2 = await App.Api.AddGroupMembersAsync(conv.Id, v);
-                // The picker closes only on success; on failure it stays open so the selection can
-                // be retried.
-                if (e2.Success) { LblStatusBar.Text = e2.Message ?? "已加入"; para.Close(); BuildMemberPanel(); }
-                else System.Windows.MessageBox.Show(e2.Message ?? "没成功", "dormero·枢");
-            };
-            para.ShowDialog();
-        };
+        save.Click += s.OnSaveClick;
+        addMemberBtn.Click += s.OnAddMembersClick;
+        // The member rows fill in once the list arrives; the dialog opens at once.
+        _ = s.ReloadMembersAsync();
         dlg.Content = sp;
         dlg.ShowDialog();
     }

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
+using TelveVo.Client.Services;
 using TelveVo.Shared;
 
 namespace TelveVo.Client;
@@ -201,8 +202,8 @@ public partial class MainWindow
                     // On success the dialog closes and the buttons are rebuilt. The trimmed hidden
                     // set is then flushed, and a flush failure here is swallowed silently.
                     dlg.Close();
-                    await RefreshQuickButtonsAsync();
-                    try { await FlushQuickPrefsAsync(); } catch { }
+                    await LoadQuickCommandsAsync();
+                    try { App.Ui.Save(); } catch { }
                 }
                 catch (ApiException ex) { App.Ui.Toast(ex.Message); }
             };
@@ -232,10 +233,10 @@ public partial class MainWindow
             dlg.Close();
             try
             {
-                await FlushQuickPrefsAsync();
+                App.Ui.Save();
             }
             catch (ApiException ex) { App.Ui.Toast(ex.Message); }
-            await RefreshQuickButtonsAsync();   // 立刻按新设置换一轮
+            await LoadQuickCommandsAsync();   // 立刻按新设置换一轮
         };
 
         dlg.Content = root;
@@ -390,7 +391,7 @@ public partial class MainWindow
             // In form mode the phrase is sent as null even if something was typed. In plain mode
             // an empty phrase is not rejected here.
             string? phrase = create ? null : tbPhrase.Text.Trim();   // 表单模板的话术留空 → 服务端代填
-            var (cmd, err) = await App.Api.CreateMyQuickCommandAsync(label, phrase, botName, create);
+            var (cmd, err) = await App.Api.CreateQuickCommandAsync(label, phrase, botName, form: create ? new FormDef { Title = label, Bot = botName } : null);
             // On failure the dialog stays open with the inputs kept, so the user can correct them
             // and retry.
             if (err != null) { MessageBox.Show(dlg, err, "没加上", MessageBoxButton.OK, MessageBoxImage.Warning); return; }

@@ -37,8 +37,7 @@ public partial class MainWindow
             set => _touched = value;
             get => _touched ||
             (Ctrl is TextBox tb ? (tb.Text ?? "") != Initial
-          : Ctrl is ComboBox cb ? ((cb.SelectedItem?.ToString() ?? "")) != Initial
-          : Ctrl is ContentControl cc ? ReadFillControl(cc) != Initial
+          : Ctrl is ComboBox cb ? ReadFillControl(cb) != Initial
           : false);
         }
         public bool IsCombo = false;
@@ -369,6 +368,14 @@ public partial class MainWindow
             // checks.
             OnMultiChkVisual(null, null!);
             ctrl = cc;
+
+            // 勾/去勾：第一次动过就算人工改过（去掉「自动」标记），并按上限把未勾的置灰/恢复。
+            void OnMultiChkVisual(object? sender, RoutedEventArgs e)
+            {
+                if (sender != null) MarkSlotTouched(slot);
+                EnforceMaxSelected(slot, checks);
+            }
+            void OnUnchkVisual(object sender, RoutedEventArgs e) => OnMultiChkVisual(sender, e);
         }
         else if (slot.InputType == "select" && input.Options.Count > 0)
         {   // config 元数据驱动的单选框：首项为占位「（请选择）」，其后为选项。

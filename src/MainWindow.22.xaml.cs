@@ -60,6 +60,7 @@ public partial class MainWindow
         }
         // Calculated once now so that prefilled values show before any edit.
         RecalcTotal();
+        void RecalcTotal() => UpdateSlotTotal(parts, tbTotal);
 
         // 插入位置：卡余那行之后，没有卡余就插在最后一个求和字段那行之后。
         var cardBalancePart = parts.FirstOrDefault(s => s.Key.Equals("cardBalance", StringComparison.OrdinalIgnoreCase))

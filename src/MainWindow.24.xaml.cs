@@ -338,6 +338,16 @@ namespace TelveVo.Client
             /// </summary>
             public string ExpandMark { get; set; } = "";  // "▾" 或 "▸"
             public bool IsHeader => Kind == "header";
+            // 通讯录页的叫法：名字、首字、组头、组名、折叠箭头就是上面那几个字段
+            public string DisplayName { get => Title; set => Title = value; }
+            public string ContactInitial { get => AvatarText; set => AvatarText = value; }
+            public bool IsGroupHeader { get => IsHeader; set => Kind = value ? "header" : "person"; }
+            public string GroupTitle { get => HeaderText; set => HeaderText = value; }
+            public string GroupArrow { get => ExpandMark; set => ExpandMark = value; }
+            public string PinyinIndex { get; set; } = "";   // 拼音首字母，如 "zs"
+            public string JobNo { get; set; } = "";   // "工号 00000012"
+            public string PillText { get; set; } = "";   // "● 在线" / "● 离线"
+            public string PillColorKey { get; set; } = "";   // 药丸字色的资源名
             public event PropertyChangedEventHandler? PropertyChanged;
         }
 

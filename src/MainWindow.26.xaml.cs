@@ -152,8 +152,10 @@ public partial class MainWindow : Window
                 return;
             }
 
-            // The self avatar is applied before the contact and conversation lists reload.
+            // The self avatar is applied before the contact and conversation lists reload. The
+            // dialog stays open, so its own avatar slot is redrawn too.
             await owner.ApplySelfAvatarAsync();
+            OnRefreshAvatar(avatarSlot, null);
             await owner.LoadContactsAsync();
             await owner.LoadConversationsAsync();
         }
@@ -219,7 +221,7 @@ public partial class MainWindow : Window
         internal async void OnBotDmGrantsClick(object sender, RoutedEventArgs e)
         {
             dlg.Close();
-            await owner.OpenBotDmGrantsDialogAsync();
+            owner.OpenBotDmRequests();
         }
     }
 

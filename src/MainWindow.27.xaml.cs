@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         // A size of 0 means unknown, so only existence is checked.
         if(!File.Exists(local)||(f.Size>0&&new FileInfo(local).Length!=f.Size))
         {var err=await DownloadIfNeeded(f);if(err!=null){MessageBox.Show(err,"未名云·枢",MessageBoxButton.OK,MessageBoxImage.Warning);return;}}
-        if(!RevealInExplorer(local))MessageBox.Show($"打不开那个文件夹。\n\n文件已经下到：\n{local}","未名云·枢");
+        if(!Services.OpenerService.RevealInFolder(local))MessageBox.Show($"打不开那个文件夹。\n\n文件已经下到：\n{local}","未名云·枢");
     }
 
     /// <summary>正文里的 @名字 单独着色：@我 加粗，其他人半粗。</summary>

@@ -378,7 +378,7 @@ public partial class MainWindow : Window
     /// <summary>通讯录：一次拿全名单，同事一组、机器人一组；折叠的组只画组头</summary>
     private async Task LoadContactsAsync()
     {
-        var users = await LoadViewRosterAsync();
+        var users = await EnsureRosterAsync(true);
         // The old rows are cleared only after the roster arrives. An empty roster returns with
         // _contacts empty.
         _contacts.Clear();
@@ -434,7 +434,7 @@ public partial class MainWindow : Window
             // The user's own row and users with a blank Avatar get no load. The load targets the
             // row just added, which is the last one.
             if (u.Id != me?.Id && !string.IsNullOrWhiteSpace(u.Avatar))
-                avatarLoads.Add(LoadContactAvatarAsync(_contacts[_contacts.Count - 1], u));
+                avatarLoads.Add(LoadContactRowAvatarAsync(_contacts[_contacts.Count - 1], u.Avatar, AvatarSignature(u.Id, u.Avatar)));
         }
     }
 

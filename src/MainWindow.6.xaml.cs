@@ -120,7 +120,7 @@ public partial class MainWindow : Window
             "设置", "关窗口行为 / 回车发送 / 提醒", current: false, onClick: () =>
             {
                 CloseAccountOverlay();
-                OpenAppSettings(this, new RoutedEventArgs());
+                OpenSettings();
             }));
         AccountPanel.Children.Add(AccountRow(
             new TextBlock { Text = "🚪", FontSize = 14, FontFamily = new System.Windows.Media.FontFamily("Segoe UI Emoji, Microsoft YaHei UI"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
@@ -442,7 +442,7 @@ public partial class MainWindow : Window
             try { await App.Chat.StopAsync(); } catch { }
             // The session is replaced before the token check, so both return-to-login paths below
             // run with the new account's session, not the old one.
-            App.Api.AdoptSession(acc.Server, acc.Token);
+            App.Api.AdoptSession(acc.Server, acc.Token, null);
             if (string.IsNullOrWhiteSpace(acc.Token))
             {
                 BackToLoginBecauseExpired(who, "这台电脑上没有存它的令牌");

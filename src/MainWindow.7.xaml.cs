@@ -120,7 +120,7 @@ public partial class MainWindow : Window
         int hash = 0;
         foreach (var ch in title ?? "")
             hash = (hash * 31 + ch) & int.MaxValue;
-        return new SolidColorBrush((Color)ColorConverter.ConvertFromString(GroupAvatarColors[hash % GroupAvatarColors.Length]));
+        return new SolidColorBrush((Color)ColorConverter.ConvertFromString(GroupAvatarPalette[hash % GroupAvatarPalette.Length]));
     }
 
     /// 重排左栏：置顶图标区（收起时最多 8 个，多出的用「…」图标）、按分组标签分段、未分组、折叠的聊天。

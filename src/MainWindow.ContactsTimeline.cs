@@ -333,7 +333,7 @@ namespace TelveVo.Client
                     // before any request is sent.
                     if (pwd == null) return;
                     if (pwd.Length < 4) { UiDialogs.Info(this, "重置失败", "新密码至少 4 位"); return; }
-                    var r = await App.Api.AdminResetPasswordAsync(u.Id, pwd);
+                    var r = await App.Api.ResetMemberPasswordAsync(u.Id, pwd);
                     if (r.Success)
                         UiDialogs.Info(this, "重置好了", $"「{u.DisplayName}」的密码已换成新的，\n请把新密码告诉他 —— 他要重新登录一次才生效。");
                     else
@@ -360,7 +360,7 @@ namespace TelveVo.Client
                 {
                     var url = await PickAdjustAndUploadAsync(this, "选图片当机器人头像");
                     if (url == null) return;
-                    var r = await App.Api.SetBotAvatarAsync(u.Id, url);
+                    var r = await App.Api.SetAvatarAsync(u.Id, url);
                     if (!r.Success || r.Data == null) { UiDialogs.Info(this, "保存失败", r.Message ?? ""); return; }
                     // The stored avatar comes from the server's response, not from the uploaded
                     // URL.
@@ -381,7 +381,7 @@ namespace TelveVo.Client
                     if (file == null) return;
                     var url = await PickAdjustAndUploadAsync(this, "拖进来的图当机器人头像", file);
                     if (url == null) return;
-                    var r = await App.Api.SetBotAvatarAsync(u.Id, url);
+                    var r = await App.Api.SetAvatarAsync(u.Id, url);
                     if (!r.Success || r.Data == null) { UiDialogs.Info(this, "保存失败", r.Message ?? ""); return; }
                     u.Avatar = r.Data.Avatar;
                     LblStatusBar.Text = "头像已换成图片";
@@ -403,7 +403,7 @@ namespace TelveVo.Client
                 {
                     var url = await PickAdjustAndUploadAsync(this, "选图片当机器人头像");
                     if (url == null) return;
-                    var r = await App.Api.SetBotAvatarAsync(u.Id, url);
+                    var r = await App.Api.SetAvatarAsync(u.Id, url);
                     if (!r.Success || r.Data == null) { UiDialogs.Info(this, "保存失败", r.Message ?? ""); return; }
                     u.Avatar = r.Data.Avatar; LblStatusBar.Text = "头像已换成图片";
                     ShowContactCard(u);
@@ -431,7 +431,7 @@ namespace TelveVo.Client
                     // image URL. Without this check, leaving the box untouched would clear the
                     // picture.
                     if (text.Length == 0 && IsImageAvatar(savedText)) return;   // 图片头像在框里显示为空 —— 没动它就别清掉
-                    var r = await App.Api.SetBotAvatarAsync(u.Id, text);
+                    var r = await App.Api.SetAvatarAsync(u.Id, text);
                     if (!r.Success || r.Data == null) { UiDialogs.Info(this, "保存失败", r.Message ?? ""); return; }
                     savedText = text;
                     u.Avatar = r.Data.Avatar; LblStatusBar.Text = "头像已保存";
@@ -453,9 +453,9 @@ namespace TelveVo.Client
                 AutomationProperties.SetName(btnClear, "清掉机器人头像");
                 btnClear.Click += async (_, _) =>
                 {
-                    // Called with no value, this clears the avatar, and the card then falls back
+                    // Called with a null value, this clears the avatar, and the card then falls back
                     // to 🤖. A failed clear is silent and leaves the card as it is.
-                    var r = await App.Api.SetBotAvatarAsync(u.Id);
+                    var r = await App.Api.SetAvatarAsync(u.Id, null);
                     if (!r.Success || r.Data == null) return;
                     u.Avatar = r.Data.Avatar; LblStatusBar.Text = "头像已重置";
                     ShowContactCard(u);
@@ -482,6 +482,10 @@ namespace TelveVo.Client
                 AutomationProperties.SetAutomationId(tbName, "TxtBotDisplayName");
                 AutomationProperties.SetName(tbName, "机器人名字输入框");
                 nameRow.Children.Add(tbName);
+                // Ctrl+V with a picture on the clipboard, in the avatar box: the card's avatar
+                // editing (UserCardState, cu and AvatarNameEditor) adjusts, uploads and saves it.
+                var card = new UserCardState { Owner = this, User = u, AvatarBox = avBox, NameTitle = nameTitle };
+                tb.PreviewKeyDown += new AvatarNameEditor { tb = tb, savedText = savedText, tbName = tbName, Profile = card.Profile }.OnAvatarPreviewKeyDown;
                 var btnName = new Button
                 {
                     Content = "保存", Width = 64, Height = 30, Margin = new Thickness(8, 0, 0, 0),
@@ -497,9 +501,8 @@ namespace TelveVo.Client
                     if (name == (u.DisplayName ?? "").Trim()) return;
                     if (name.Length == 0) { UiDialogs.Info(this, "保存失败", "名字不能是空的"); tbName.SelectAll(); return; }
 
-                    // Only the display name is sent, with null in the middle argument. The login
-                    // name is not part of this call.
-                    var r = await App.Api.RenameMemberAsync(u.Id, null, name);
+                    // Only the display name is sent. The login name is not part of this call.
+                    var r = await App.Api.SetDisplayNameAsync(u.Id, name);
                     if (!r.Success || r.Data == null) { UiDialogs.Info(this, "改不了名字", r.Message ?? ""); return; }
                     u.DisplayName = r.Data.DisplayName;                       // ← same 引用：列表里的名字、头部、消息里的名字都跟着换
                     // Me is kept in step when the renamed member is the current user.
@@ -541,6 +544,57 @@ namespace TelveVo.Client
                 // button stay.
                 _ = RefreshBotDmTipAsync(u, tip, ask);   // 拉一次状态
             }
+        }
+
+        /// <summary>
+        /// 卡片上的「发消息」/「申请跟它说话」：机器人还没批准（我也不是批准人）→ 提交私聊申请；
+        /// 否则打开（没有就新建）和他的私聊。
+        /// </summary>
+        private async Task Api_OnDmDoraemonContactClickedAsync(UserDto u)
+        {
+            if (u.IsBot)
+            {
+                var st = await App.Api.GetBotDmStatusAsync(u.Id);
+                if (st.Success && st.Data is { CanCommand: false, IsApprover: false })
+                {
+                    var r = await App.Api.RequestBotDmAsync(u.Id, null);
+                    MessageBox.Show(this, r.Message ?? (r.Success ? "申请已提交" : "没提交成"), "未名云·枢");
+                    ShowContactCard(u);   // ← 重画卡片：状态行跟着变
+                    return;
+                }
+            }
+            await OpenDirectChatAsync(u);
+        }
+
+        /// <summary>和某人的私聊：列表里已有就选中它，没有就新建一个，然后切到消息页。</summary>
+        private async Task OpenDirectChatAsync(UserDto u)
+        {
+            // Direct conversations carry the display names of both people in MemberNames.
+            var conv = _allConvs.FirstOrDefault(c => c.Kind == ConversationKind.Direct && c.MemberNames.Contains(u.DisplayName));
+            if (conv == null)
+            {
+                LblStatusBar.Text = $"正在打开和「{u.DisplayName}」的私聊…";
+                var r = await App.Api.CreateConversationAsync(u.DisplayName, new List<string> { u.Username }, ConversationKind.Direct);
+                if (!r.Success || r.Data == null) { MessageBox.Show(this, r.Message ?? "没打开私聊", "未名云·枢"); return; }
+                conv = r.Data;
+                await LoadConversationsAsync();
+            }
+            Nav_Click(NavMsg, new RoutedEventArgs());
+            var row = _rows.FirstOrDefault(x => x.Conv?.Id == conv.Id);
+            if (row != null)
+            {
+                LstConv.SelectedItem = row;
+                LstConv.ScrollIntoView(row);
+            }
+        }
+
+        /// <summary>把 root 下面整棵逻辑树走一遍（含 root），每个节点交给 visit。</summary>
+        private static void Walk(object? root, Action<object> visit)
+        {
+            if (root == null) return;
+            visit(root);
+            if (root is DependencyObject d)
+                foreach (var child in LogicalTreeHelper.GetChildren(d)) Walk(child, visit);
         }
 
         private async Task RefreshBotDmTipAsync(UserDto u, TextBlock tip, Button ask)

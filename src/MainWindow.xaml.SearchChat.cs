@@ -185,6 +185,26 @@ public partial class MainWindow
         ApplyChatSearchPanelSize(e.NewSize.Width, e.NewSize.Height);
     }
 
+    /// <summary>消息区宽度变了：几次变化并成一次，等这一轮布局忙完再就地重排已建的气泡（不重建）。</summary>
+    private void ScheduleMsgRelayout()
+    {
+        if (_reflowPending) return;
+        _reflowPending = true;
+        _reflowLatencyWatch = System.Diagnostics.Stopwatch.StartNew();
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
+        {
+            _reflowPending = false;
+            // Nothing is redone while the content width stays the same.
+            var width = MsgContentWidth;
+            if (Math.Abs(width - _lastRelayoutWidth) < 1) return;
+            _lastRelayoutWidth = width;
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            ReflowBubblesInPlace(MsgPanel);
+            _lastReflowMs = sw.Elapsed.TotalMilliseconds;
+            _lastReflowLatencyMs = _reflowLatencyWatch?.Elapsed.TotalMilliseconds ?? -1;
+        }));
+    }
+
     /// <summary>
     /// 供预览使用：套用群内搜索面板的尺寸计算。
     /// windowWidth 可指定窗口宽度，不传则用主窗口实际宽度。

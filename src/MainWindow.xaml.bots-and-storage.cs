@@ -19,9 +19,10 @@ public partial class MainWindow
 /// </summary>
 void OpenBotDmRequests()
     {
-        // This check runs only on the client. A null CurrentUser fails the pattern too, so
-        // signed-out sessions are turned away here.
-        if (App.Api.CurrentUser is not { Role: "Admin" }) { MessageBox.Show("只有管理员能看。", "权限不够"); return; }
+        // This check runs only on the client: the requests are for the main account, the one that
+        // approves bot private chats. A null Me fails the pattern too, so signed-out sessions are
+        // turned away here.
+        if (App.Api.Me is not { IsBotApprover: true }) { MessageBox.Show("只有管理员能看。", "权限不够"); return; }
         var dlg = new Window { Title = "智能体私聊申请", Width = 620, Height = 640, MinWidth = 520, MinHeight = 460, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = (Brush)FindResource("WindowBackgroundBrush"), Icon = Icon, ResizeMode = ResizeMode.CanResize };
         var root = new StackPanel();
         root.Children.Add(new TextBlock { Text = "有人想私聊智能体 ⇒ 先进这里等你批准", FontSize = 15.5, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("PrimaryBrush") });

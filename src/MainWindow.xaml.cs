@@ -69,6 +69,7 @@ public partial class MainWindow : Window
                         // already shown and the fresh object is not that one.
                         var cur = _allConvs.FirstOrDefault(x => x.Id == _currentConvId);
                         if (cur != null) { SetRich(LblConvTitle, cur.Title); SetHeadAvatar(cur); UpdateMembersEntry(cur); if (_currentConv != null && cur != _currentConv) ShowAnnouncement(cur.Announcement); }
+                        RefreshTrayUnread();   // 未读总数跟着新列表走（托盘红点）
                     }
                 }
                 // The roster and avatar checks run on every tick, whether or not the conversation

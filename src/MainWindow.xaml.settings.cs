@@ -184,13 +184,13 @@ void OpenSettings()
                 Grid.SetColumn(nameBox, 0);
                 line.Children.Add(nameBox);
 
-                var size = new TextBlock { Text = SizeText2(b.Bytes) + (b.Files > 0 ? $"\n{b.Files} 个文件" : ""), FontSize = 12.5, TextAlignment = TextAlignment.Right, TextWrapping = TextWrapping.Wrap, MinWidth = 110, VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(b.Clearable ? "#1A6B47" : "#9AA5B1")) };
+                var size = new TextBlock { Text = SizeText(b.Bytes) + (b.Files > 0 ? $"\n{b.Files} 个文件" : ""), FontSize = 12.5, TextAlignment = TextAlignment.Right, TextWrapping = TextWrapping.Wrap, MinWidth = 110, VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(b.Clearable ? "#1A6B47" : "#9AA5B1")) };
                 Grid.SetColumn(size, 1);
                 line.Children.Add(size);
 
                 rowsBox.Children.Add(line);
             }
-            cacheTotal.Text = $"本机缓存一共占用：★ {SizeText2(cacheBytes)}（清理后会自动重新下载）\n" + $"别人发给你、已下载的文件：{SizeText2(downBytes)}";
+            cacheTotal.Text = $"本机缓存一共占用：★ {SizeText(cacheBytes)}（清理后会自动重新下载）\n" + $"别人发给你、已下载的文件：{SizeText(downBytes)}";
             AutomationProperties.SetName(cacheTotal, cacheTotal.Text);
             // The clear-cache button is enabled only while the clearable cache is above zero.
             btnClearCache.IsEnabled = cacheBytes > 0;
@@ -219,8 +219,8 @@ void OpenSettings()
 
             var sb = new System.Text.StringBuilder();
             sb.AppendLine(downloads ? "将从这台电脑上删掉这些已下载的文件：" : "将清理这些缓存：");
-            foreach (var b2 in hit) sb.AppendLine($"　· {b2.Name}　{SizeText2(b2.Bytes)}（{b2.Files} 个文件）");
-            sb.AppendLine($"共约 {SizeText2(total)}。");
+            foreach (var b2 in hit) sb.AppendLine($"　· {b2.Name}　{SizeText(b2.Bytes)}（{b2.Files} 个文件）");
+            sb.AppendLine($"共约 {SizeText(total)}。");
             sb.AppendLine();
             sb.AppendLine(downloads ? "★ 删掉之后：文件不在本机了，但服务器上还留着 —— 在聊天里再点一次那个文件就能重新下。" : "★ 删掉之后：图片/头像下次看时会自动重新下载；旧版残留和更新包不会再回来。");
             sb.AppendLine();
@@ -241,7 +241,7 @@ void OpenSettings()
             // The sizes are re-measured without awaiting. The freed amount in the message comes
             // from ClearDirFiles, not from the new measurement.
             Load();
-            var msg = $"★ 已清理 {SizeText2(freed)}。";
+            var msg = $"★ 已清理 {SizeText(freed)}。";
             if (updaterBusy) msg += "\n（正在自动更新 ⇒ 更新包暂存这次没动，等更新完再清。）";
             if (skipped > 0) msg += $"\n（有 {skipped} 个文件正被别的程序占用，这次跳过了 —— 关掉那个程序再清一次就行。）";
             if (failed > 0) msg += $"\n（有 {failed} 个没删掉。）";

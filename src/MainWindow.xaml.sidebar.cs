@@ -29,18 +29,14 @@ void RefreshConvRows()
         var foldedIds = new HashSet<long>(App.Ui.FoldedConvIds ?? []);
         long keepId = _currentConvId;
 
-        // A count of 0 gives an empty count label, but the header is only added when folded is
-        // non-empty.
-        void AddHeader(string t, int n) => _rows.Add(new SidebarItem { Kind = "header", HeaderText = t, HeaderCount = n > 0 ? $"({n})" : "" });
+        foreach (var item in _allConvs.Where(c => !foldedIds.Contains(c.Id)).Select(MakeConvItem)) _rows.Add(item);
 
-        _rows.AddRange(_conversations.Where(c => !foldedIds.Contains(c.Id)).Select(c => new SidebarItem { Kind = "conv", Conv = ToRow(c) }));
-
-        var folded = _conversations.Where(c => foldedIds.Contains(c.Id)).ToList();
+        var folded = _allConvs.Where(c => foldedIds.Contains(c.Id)).ToList();
         if (folded.Count > 0)
         {
-            AddHeader("已折叠", folded.Count);
-            var foldedRows = folded.Select(c => new SidebarItem { Kind = "conv", Conv = ToRow(c) }).ToList();
-            _rows.AddRange(App.Ui.FoldedExpanded ? foldedRows : foldedRows.Where(r => r.Conv?.Id == keepId));
+            AddGroupHeader("已折叠", folded.Count);
+            var foldedRows = folded.Select(MakeConvItem).ToList();
+            foreach (var item in App.Ui.FoldedExpanded ? foldedRows : foldedRows.Where(r => r.Conv?.Id == keepId)) _rows.Add(item);
         }
 
         // Only rows actually listed get an entry. Hidden folded rows have none, so their late
@@ -48,7 +44,19 @@ void RefreshConvRows()
         foreach (var item in _rows)
             if (item.Conv != null) _rowsById[item.Conv.Id] = item.Conv;
         RefreshSideList();
+    }
 
+// A count of 0 gives an empty count label, but the header is only added when folded is
+// non-empty.
+void AddGroupHeader(string t, int n) => _rows.Add(new SidebarItem { Kind = "header", HeaderText = t, HeaderCount = n > 0 ? $"({n})" : "" });
+
+/// <summary>左栏的一条会话行。</summary>
+SidebarItem MakeConvItem(ConversationDto c) => new SidebarItem { Kind = "conv", Conv = ToRow(c) };
+
+/// <summary>置顶区的一个磁贴：和会话行同一套头像、预览、未读。</summary>
+ConvRow MakePinTile(ConversationDto c) => ToRow(c);
+
+/// <summary>一条会话 → 一行的数据（头像、预览、未读、时间、标题里的搜索命中）。</summary>
         ConvRow ToRow(ConversationDto c)
         {
             var row = new ConvRow { Id = c.Id, Title = c.Title };
@@ -114,7 +122,6 @@ void RefreshConvRows()
                 WriteGroupAvatarLog($"conv={c.Id} title={c.Title} members=0 usable=0 composed=skip => 首字'{row.AvatarText}'", "group-avatar.log");
             return row;
         }
-    }
 
-SidebarItem? FindConvItem(long convId) => _rows.FirstOrDefault(r => r.Conv?.Id == convId);
+SidebarItem? FindRowByConvId(long convId) => _rows.FirstOrDefault(r => r.Conv?.Id == convId);
 }

@@ -919,7 +919,7 @@ public partial class TablesPage : UserControl
     {
         var newName = InputDialog.Show(Window.GetWindow(this), "改列名", "新的列名（最多 24 个字）", field.name);
         if (newName == null) return;
-        var r = await Api.PatchCollectFieldAsync(_current!.id, field.key, name: newName.Trim());
+        var r = await Api.PatchCollectFieldAsync(_current!.id, field.key, name: newName.Trim(), hidden: null);
         if (!r.Success) { MessageBox.Show(Window.GetWindow(this), r.Message, "改列名失败"); return; }
         SetStatus("列名已改： " + r.Data!.name);
         await OpenTableAsync(_current.id);
@@ -928,14 +928,14 @@ public partial class TablesPage : UserControl
     {
         // At least one field must stay visible.
         if (_visibleFields.Count <= 1) { MessageBox.Show(Window.GetWindow(this), "最后一列不能隐藏（不然表就空了）"); return; }
-        var r = await Api.PatchCollectFieldAsync(_current!.id, field.key, hidden: true);
+        var r = await Api.PatchCollectFieldAsync(_current!.id, field.key, name: null, hidden: true);
         if (!r.Success) { MessageBox.Show(Window.GetWindow(this), r.Message, "隐藏失败"); return; }
         SetStatus("已隐藏列： " + field.name);
         await OpenTableAsync(_current.id);
     }
     async Task ShowFieldAsync(CollectFieldDto field)
     {
-        var r = await Api.PatchCollectFieldAsync(_current!.id, field.key, hidden: false);
+        var r = await Api.PatchCollectFieldAsync(_current!.id, field.key, name: null, hidden: false);
         if (!r.Success) { MessageBox.Show(Window.GetWindow(this), r.Message, "显示失败"); return; }
         SetStatus("已恢复列： " + field.name);
         await OpenTableAsync(_current.id);

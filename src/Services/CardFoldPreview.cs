@@ -171,7 +171,7 @@ public static class CardFoldPreview
 
             // ⑤f 点开后 → 当场展开
             App.Ui.CardFoldOverrides.Clear();
-            host.ToggleCardFold(subCardMsg, to: true);
+            host.ToggleCardFold(subCardMsg, expand: true);
             var subBubbleOpened = host.BuildBubbleForTest(subCardMsg);
             var subHeaderOpened = FindFoldHeader(subBubbleOpened, subCardMsg.Id);
             var subHeaderOpenedText = subHeaderOpened == null ? "" : HeaderText(subHeaderOpened);
@@ -330,7 +330,7 @@ public static class CardFoldPreview
                 new List<MessageDto> { subKeep2, subKeep2Dup, sub7, sub8 });
             // Only 930202 is opened. 930201 stays at the submitted default, folded, for the upper
             // half.
-            host.ToggleCardFold(subKeep2Dup, to: true);   // 把 #930202 手动点开，作下半截对比
+            host.ToggleCardFold(subKeep2Dup, expand: true);   // 把 #930202 手动点开，作下半截对比
             var subCmpPath2 = Path.Combine(outDir, "fold-submitted106-compare.png");
             RenderTwoPng(host, subKeep2, subKeep2Dup,
                 "已提交（默认折）：头部「✓ 已提交 · 展开」",

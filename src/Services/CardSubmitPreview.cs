@@ -122,13 +122,13 @@ namespace TelveVo.Client.Services
         private static CardPayload NoSubmitter()
             => FormCard(null);
 
-        private static CardPayload ById(long userId)
+        private static CardPayload ById(int userId)
             => FormCard(new CardPayload { SubmitterUserId = userId });
 
         private static CardPayload ByName(string username)
             => FormCard(new CardPayload { SubmitterUsername = username });
 
-        private static CardPayload Both(long userId, string username)
+        private static CardPayload Both(int userId, string username)
             => FormCard(new CardPayload { SubmitterUserId = userId, SubmitterUsername = username });
 
         /// <summary>

@@ -26,6 +26,9 @@ namespace TelveVo.Client.Services
             new ToneDef("dingdong", "叮咚（两声）"),
         };
 
+        /// <summary>设置页列出的提示音（同 Tones）。</summary>
+        public static IReadOnlyList<ToneDef> All => Tones;
+
         // 合成采样率。
         const int SampleRate = 44100;
         /// <summary>

@@ -7,6 +7,19 @@ namespace TelveVo.Client.Services;
 /// <summary>主题换肤：把各套主题色 Apply 到全局 ResourceDictionary，所有引用 SideBg/ChatBg/TopBg 的组件一起变色。</summary>
 public static class Theme
 {
+    /// <summary>设置页里一套背景的样子：名字、色样渐变的两端、角上小玻璃片的样式。</summary>
+    public sealed record ThemeDef(string Key, string Name, string FromA, string FromB, string GlassStyle);
+
+    /// <summary>设置页列背景的顺序：同 UiSettings.Themes。</summary>
+    public static IReadOnlyList<string> Ordered => UiSettings.Themes.Select(t => t.Key).ToList();
+
+    /// <summary>
+    /// Every key in Ordered is here. The sample runs from the sidebar colour to the chat
+    /// background; "ink" gets the dark glass style.
+    /// </summary>
+    public static IReadOnlyDictionary<string, ThemeDef> All => UiSettings.Themes.ToDictionary(
+        t => t.Key, t => new ThemeDef(t.Key, t.Name, t.SideBg, t.ChatBg, t.Key == "ink" ? "GlassChipDark" : "GlassChip"));
+
     /// <summary>
     /// An unknown or null key falls back to the first theme, matching UiSettings.Current. Only the
     /// "ink" key is treated as dark for the extra keys set below.
@@ -62,5 +75,17 @@ public static class Theme
         set("NavFavStrong", dark ? "#E8C04A" : "#D9A400");    // 收藏 选中
         set("NavSetSoft", dark ? "#8C97A3" : "#A9B0B8");      // 设置 未选中
         set("NavSetStrong", dark ? "#AEB9C6" : "#5A6470");    // 设置 选中
+        // 设置页背景色样右下角的小玻璃片（ThemeDef.GlassStyle）：浅色主题一种、深色主题一种，两种都要在。
+        r["GlassChip"] = Glass("#B3FFFFFF", "#66FFFFFF");
+        r["GlassChipDark"] = Glass("#4D1B222B", "#663E4A57");
+    }
+
+    static Style Glass(string bg, string line)
+    {
+        var s = new Style(typeof(System.Windows.Controls.Border));
+        s.Setters.Add(new Setter(System.Windows.Controls.Border.BackgroundProperty, new SolidColorBrush((Color)ColorConverter.ConvertFromString(bg))));
+        s.Setters.Add(new Setter(System.Windows.Controls.Border.BorderBrushProperty, new SolidColorBrush((Color)ColorConverter.ConvertFromString(line))));
+        s.Setters.Add(new Setter(System.Windows.Controls.Border.BorderThicknessProperty, new Thickness(1)));
+        return s;
     }
 }
