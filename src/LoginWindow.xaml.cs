@@ -76,8 +76,7 @@ public partial class LoginWindow : Window
                 Token = r.Data.Token,
                 TokenExpiresAt = DateTime.Now.AddHours(8),
             });
-            // 连不上实时通道也照样进主窗口，主窗口的连接条会显示状态、能点重连。
-            try { await App.Chat.StartAsync(App.Api.BaseUrl, r.Data.Token); } catch { }
+            // 实时通道由主窗口（InitAfterUi）连上；连不上也照样进，连接条会显示状态、能点重连。
             var main = new MainWindow();
             Application.Current.MainWindow = main;
             main.Show();

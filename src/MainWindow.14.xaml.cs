@@ -442,6 +442,7 @@ public partial class MainWindow : Window
         root.Children.Add(btn);
         root.Children.Add(bar);
         root.Children.Add(info);
+        btn.Click += async (_, _) => await ToggleVoiceAsync(f, btn, fill, bar.Width);
         return root;
     }
     // ---------- 相机钩子：本程序没有内置相机，走 Windows 相机 + 胶片库 ----------

@@ -128,7 +128,8 @@ namespace TelveVo.Client
             LstContacts.ItemsSource = kw.Length == 0
                 ? _contacts
                 : new ObservableCollection<ContactRow>(
-                    _contacts.Where(c => c.IsHeader || c.Title.Contains(kw, StringComparison.OrdinalIgnoreCase)));
+                    _contacts.Where(c => c.IsHeader || c.Title.Contains(kw, StringComparison.OrdinalIgnoreCase)
+                                      || c.PinyinIndex.Contains(kw, StringComparison.OrdinalIgnoreCase)));
         }
 
         private void LstContacts_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

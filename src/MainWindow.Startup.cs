@@ -30,6 +30,11 @@ public partial class MainWindow
         App.Chat.StateChanged += OnChatStateChanged;
         ApplyChatState(App.Chat.Snapshot);
 
+        // 上次的窗口大小、输入框高度、快捷栏开合（都在 ui.json 里记着）
+        Width = App.Ui.WindowW;
+        Height = App.Ui.WindowH;
+        TxtInput.Height = App.Ui.InputBoxHeight;
+        ApplyQuickCollapsed();
         InitSidebarWidth();
         StartConversationAutoRefresh();
         StartOfflinePullTimer();

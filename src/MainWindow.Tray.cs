@@ -73,6 +73,13 @@ public partial class MainWindow
     /// <summary>点「×」：设置里开着「最小化到托盘」就只藏起来（第一次弹个气泡说一声）；退出 / 换登录页才真关。</summary>
     protected override void OnClosing(CancelEventArgs e)
     {
+        // 记下窗口大小，下次启动还原（最大化 / 最小化时不记）
+        if (WindowState == WindowState.Normal)
+        {
+            App.Ui.WindowW = ActualWidth;
+            App.Ui.WindowH = ActualHeight;
+            App.Ui.Save();
+        }
         if (!_reallyExit && _tray != null && App.Ui.CloseToTray)
         {
             e.Cancel = true;

@@ -271,6 +271,9 @@ void OpenSettings()
         footerAccount.Children.Add(footerAvatar);
         footerAccount.Children.Add(new TextBlock { Text = MyName, FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)FindResource("MutedBrush"), TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 180 });
         bar.Children.Add(footerAccount);
+        // 点底部的账号（头像 + 名字）⇒ 我的资料：换头像、切换账号、退出登录。
+        footerAccount.Cursor = System.Windows.Input.Cursors.Hand;
+        footerAccount.MouseLeftButtonUp += (_, _) => { dlg.Close(); OpenSelfProfileDialog(); };
 
         var box = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         var btnSave = new Button { Content = "保存并退出", Width = 110, Height = 32, Margin = new Thickness(4, 0, 0, 0), Style = (Style)FindResource("MainBtn") };

@@ -17,7 +17,7 @@ public static class SelectMemberPreview
         {
             var window = new MainWindow(true);
             window.PrepareSelectMemberPreview();
-            SearchPanelPreview.RenderAndExit(window, args);
+            InputCardPreview.RenderAndExit(window, args);
         }
         catch (Exception ex)
         {
