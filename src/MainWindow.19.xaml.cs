@@ -182,9 +182,9 @@ public partial class MainWindow
 
         var btnAutoAvatar = new Button { Content = "用纯色＋首字", FontSize = 12.5, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Style = (Style)FindResource("QuickBtn"), Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "不用图片，按群名自动给一个颜色 + 首字" };
         System.Windows.Automation.AutomationProperties.SetAutomationId(btnAutoAvatar, "BtnGroupAvatarAuto");
-        // Clearing the value switches the preview back to the name-initial style; this also only
-        // takes effect on Save.
-        btnAutoAvatar.Click += (_, _) => { s.uploadedAvatar = ""; RefreshAvPreview(); };
+        // Opens the colour + text editor (its 「自动判断」 gives back the name-initial style). The
+        // editor saves the avatar itself and hands the value back in s.uploadedAvatar.
+        btnAutoAvatar.Click += (_, _) => { OpenGroupAvatarEditor(s); RefreshAvPreview(); };
         avCol.Children.Add(btnAutoAvatar);
 
         avRow.Children.Add(avCol);
