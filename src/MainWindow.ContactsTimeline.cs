@@ -483,10 +483,12 @@ namespace TelveVo.Client
                 AutomationProperties.SetAutomationId(tbName, "TxtBotDisplayName");
                 AutomationProperties.SetName(tbName, "机器人名字输入框");
                 nameRow.Children.Add(tbName);
-                // Ctrl+V with a picture on the clipboard, in the avatar box: the card's avatar
-                // editing (UserCardState, cu and AvatarNameEditor) adjusts, uploads and saves it.
-                var card = new UserCardState { Owner = this, User = u, AvatarBox = avBox, NameTitle = nameTitle };
-                tb.PreviewKeyDown += new AvatarNameEditor { tb = tb, savedText = savedText, tbName = tbName, Profile = card.Profile }.OnAvatarPreviewKeyDown;
+                // Ctrl+V with a picture on the clipboard, in the avatar box: AvatarNameEditor adjusts,
+                // uploads and saves it (cu.aux), then empties the box. savedText follows the new
+                // picture first, so leaving the emptied box does not clear it, and the card is
+                // redrawn as after the other picture paths.
+                var profile = new cu { aut = this, u = u, nameTitle = nameTitle, auw = () => { savedText = (u.Avatar ?? "").Trim(); ShowContactCard(u); return Task.CompletedTask; } };
+                tb.PreviewKeyDown += new AvatarNameEditor { tb = tb, savedText = savedText, tbName = tbName, Profile = profile }.OnAvatarPreviewKeyDown;
                 var btnName = new Button
                 {
                     Content = "保存", Width = 64, Height = 30, Margin = new Thickness(8, 0, 0, 0),

@@ -31,12 +31,8 @@ public partial class MainWindow : Window
             tile.IsActive = !tile.IsMoreTile && tile.Id == convId;
     }
 
-    /// <summary>切到一个会话后刷新置顶区：有磁贴才露出来，并亮起这个会话的磁贴。</summary>
-    private void RefreshPinBar(ConversationDto c)
-    {
-        try { PinAreaBox.Visibility = _pinnedAreaHasTiles ? Visibility.Visible : Visibility.Collapsed; } catch { }
-        SyncPinTileActive(c.Id);
-    }
+    /// <summary>切到一个会话后刷新置顶区：亮起这个会话的磁贴（置顶区露不露由 RenderConvRows / 窄栏决定）。</summary>
+    private void RefreshPinBar(ConversationDto c) => SyncPinTileActive(c.Id);
 
     /// <summary>左栏重画：行对象换过以后让列表重新取一遍。</summary>
     private void RefreshSideList()

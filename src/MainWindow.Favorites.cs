@@ -158,7 +158,7 @@ public partial class MainWindow
             _favorites = null;
             var removed = !IsFavorite(9902, 9901);
             var ok = added && kept && removed;
-            return $"收藏后={added} 重读后还在={kept} 取消后没了={removed} {(ok ? "PASS" : "FAIL")} => {(ok ? "PASS" : "FAIL")}";
+            return $"收藏后={added} 重读后还在={kept} 取消后没了={removed} => {(ok ? "PASS" : "FAIL")}";
         }
         finally
         {

@@ -184,9 +184,6 @@ public partial class MainWindow
         /// <summary>刷新预览、各下拉字段的选项提示，以及「保存前还要改」的清单。</summary>
         internal void UpdateEditorLinePreview()
         {
-            // Fields and lines added while the window is still being built arrive before the
-            // preview box exists.
-            if (previewBox == null || resultLine == null) return;
             foreach (var f in editorFields)
                 if (f.OptionHint != null)
                     f.OptionHint.Text = f.Type.SelectedItem as string == "select" && SplitOptions(f.Options.Text).Count == 0

@@ -70,15 +70,10 @@ public partial class MainWindow : Window
         return _rosterById.Values.ToList();
     }
 
-    /// <summary>正在看的门店名：换看别的店时取名册里那家店的店名，否则是自己的店名。</summary>
+    /// <summary>正在看的门店名：自己的店名（_viewStoreId 没有地方换成别的店）。</summary>
     private string ViewStoreName()
     {
         var me = App.Api.Me;
-        if (_viewStoreId > 0 && _viewStoreId != me?.StoreId)
-        {
-            var other = _rosterById.Values.FirstOrDefault(u => u.StoreId == _viewStoreId && !string.IsNullOrWhiteSpace(u.StoreName));
-            if (other != null) return other.StoreName;
-        }
         return string.IsNullOrWhiteSpace(me?.StoreName) ? "本店" : me!.StoreName;
     }
 

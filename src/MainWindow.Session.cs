@@ -62,16 +62,19 @@ public partial class MainWindow
         _submitMsgToCardIds.Clear();
         _submittedManualExpanded.Clear();
         _pendingMentions.Clear();
-        _replyTo = null;
+        BtnCancelReply_Click(this, new RoutedEventArgs());   // _replyTo 清掉，回复条收起
         _unreadDividerAfterId = 0;
         _unreadTotal = 0;
         _convSignature = "";
         _avatarSigAll = "";
         _favorites = null;
-        // 全局账号（StoreId ≤ 0）先看全部；门店账号只看自己的店
-        _viewStoreId = me.StoreId > 0 ? me.StoreId : 0;
-        MsgPanel.Children.Clear();
-        LblConvTitle.Text = "";
+        _viewStoreId = 0;
+        MsgPanel.Children.Clear(); _rxHosts.Clear();
+        SetRich(LblConvTitle, "（请选择左边一个会话）"); LblConvSub.Text = "";
+        BtnMembers.Visibility = Visibility.Collapsed;
+        HeadAvatarImg.Visibility = Visibility.Collapsed;
+        HeadAvatarText.Visibility = Visibility.Visible;
+        HeadAvatarText.Text = "";
         ShowAnnouncement(null);
         RefreshTrayUnread();
         _ = ApplySelfAvatarAsync();

@@ -73,8 +73,8 @@ public partial class MainWindow
     /// <summary>点「×」：设置里开着「最小化到托盘」就只藏起来（第一次弹个气泡说一声）；退出 / 换登录页才真关。</summary>
     protected override void OnClosing(CancelEventArgs e)
     {
-        // 记下窗口大小，下次启动还原（最大化 / 最小化时不记）
-        if (WindowState == WindowState.Normal)
+        // 记下窗口大小，下次启动还原（最大化 / 最小化时不记；工具用的无头窗口不记）
+        if (!_headless && WindowState == WindowState.Normal)
         {
             App.Ui.WindowW = ActualWidth;
             App.Ui.WindowH = ActualHeight;

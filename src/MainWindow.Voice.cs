@@ -14,7 +14,6 @@ public partial class MainWindow : Window
     /// <summary>松手：停录、存成 .wav，然后走发文件的同一条路发出去（不到 1 秒的算手滑，不发）。</summary>
     private async void BtnVoice_MouseUp(object sender, MouseButtonEventArgs e)
     {
-        e.Handled = true;
         if (!_voiceRecording) return;
         // Cleared first, so the 60 s tick and MouseLeave cannot end the same clip twice.
         _voiceRecording = false;
