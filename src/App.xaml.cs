@@ -300,6 +300,7 @@ public partial class App : System.Windows.Application
         "--searchpanel-preview", "--inputcard-preview", "--selmember-preview", "--list-preview",
         "--preview-screen", "--preview-side-nav", "--preview-side-narrow", "--preview-folded",
         "--preview-real-avatars", "--preview-window-width", "--preview-nav-demo",
+        "--preview-state", "--preview-width", "--preview-height",
         "--update-version-test", "--instance-lock-test",
         "--nav-icon-color-test", "--group-avatar-simple-test", "--search-contacts-test",
         "--hex-avatar-test", "--search-highlight-test", "--notify-sound-test", "--bubble-width-test", "--bubble-reflow-test",
