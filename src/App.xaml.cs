@@ -90,8 +90,9 @@ public partial class App : System.Windows.Application
     /// <summary>无头工具跑完后记一笔；若竟然建了窗口，以退出码 3 直接退出。</summary>
     private static bool DoneHeadless(string name)
     {
-        // With no Application (Current null), the count is 0 and the run counts as clean.
-        var windowCount = Current?.Windows.Count ?? 0;
+        // Counts only visible windows (a probe's never-shown MainWindow is no violation). With no
+        // Application (Current null), the count is 0 and the run counts as clean.
+        var windowCount = Current?.Windows.OfType<Window>().Count(w => w.IsVisible) ?? 0;
         LogInstance("headless 完成 " + name + " pid=" + Environment.ProcessId + " 窗口数=" + windowCount);
         if (windowCount > 0)
         {
@@ -298,7 +299,7 @@ public partial class App : System.Windows.Application
         "--click-conv-test", "--group-emoji-test", "--scrollbar-test", "--scrollbar-hidden-test",
         "--avatar-ring-test", "--theme-swatch-test", "--cardform-selftest", "--clipboard-selftest",
         "--searchpanel-preview", "--inputcard-preview", "--selmember-preview", "--list-preview",
-        "--preview-screen", "--preview-side-nav", "--preview-side-narrow", "--preview-folded",
+        "--preview-screen", "--preview-side-collapsed", "--preview-side-narrow", "--preview-folded",
         "--preview-real-avatars", "--preview-window-width", "--preview-nav-demo",
         "--preview-state", "--preview-width", "--preview-height",
         "--update-version-test", "--instance-lock-test",
@@ -309,5 +310,10 @@ public partial class App : System.Windows.Application
         "--bubblecolor-preview", "--cardperf-preview", "--cardmultiselect-preview", "--wheel-scroll-test",
         "--crash-guard-test", "--crash-log-test", "--crash-hook-live-test", "--wheel-stress-test",
         "--realtime-selftest", "--attag-preview", "--phase", "--payload", "--legacy",
+        "--state", "--keep-clipboard", "--list-live", "--hit-probe", "--group-avatar-test", "--favorites-test",
+        "--account-panel-test", "--form-fill-test", "--formjson-dir", "--person-card-test", "--camera-test",
+        "--voice-test", "--storebadge-test", "--re-edit-test", "--recall-preview-test", "--member-avatar-test",
+        "--thumb-test", "--direct-ui-test", "--conv-signature-test", "--pending-send-test", "--sidebar-notify-test",
+        "--title-initial-test", "--img-route-test", "--nav-color-test",
     };
 }
