@@ -112,14 +112,14 @@ public static class AutoLogin
         dispatcher.Invoke(act);
     }
 
-    /// <summary>自动进入没成功：关掉小窗，带着原因回登录窗；登录窗开不了就退成普通登录窗，再不行才弹框指路。</summary>
+    /// <summary>自动进入没成功：带着原因回登录窗，再关掉小窗；登录窗开不了就退成普通登录窗，再不行才弹框指路。</summary>
     private static void Fail(Window splash, string who, string baseUrl, string notice)
     {
         // Falls back in three steps: a prefilled login window, then a plain one, then a message
-        // box. Each step runs only if the previous one threw.
+        // box. Each step runs only if the previous one threw. The splash closes last, once a login
+        // window is up, because closing the only window shuts the application down.
         OnUi(() =>
         {
-            try { splash.Close(); } catch { }
             try
             {
                 var lw = new LoginWindow(true, baseUrl, who, notice);
@@ -146,6 +146,7 @@ public static class AutoLogin
                     catch { }
                 }
             }
+            try { splash.Close(); } catch { }
         });
     }
 
