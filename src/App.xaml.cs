@@ -246,9 +246,10 @@ public partial class App : System.Windows.Application
         ClientUpdater.WriteAliveBeacon();
         // 建桌面快捷方式（只建一次）
         DesktopShortcut.EnsureOnce();
-        // 自动登录成功就直接进主窗口，否则开登录页
+        // 自动登录成功就直接进主窗口，否则开登录页（带上进不去的原因，比如登录过期）
         if (AutoLogin.TryResume(Ui)) { return; }
-        new LoginWindow().Show();
+        var acc = AccountStore.Shared.CurrentAccount;
+        new LoginWindow(false, "", "", AutoLogin.NoticeFor(AutoLogin.Decide(acc, Ui.AutoLogin), acc) ?? "").Show();
     }
 
     public static ObderelApi Api { get; } = new();
