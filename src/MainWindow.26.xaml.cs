@@ -194,6 +194,8 @@ public partial class MainWindow : Window
             // The dialog closes first, and logout and hub stop failures are swallowed, so signing
             // out always reaches the login window.
             dlg.Close();
+            // As in LogoutAsync: found before Api.LogoutAsync sets Me to null; only its token is cleared.
+            var account = Services.AccountStore.Shared.Accounts.FirstOrDefault(a => a.Key == MeKey(App.Api.BaseUrl, App.Api.Me?.Username ?? ""));
             try
             {
                 await App.Api.LogoutAsync();
@@ -209,6 +211,12 @@ public partial class MainWindow : Window
             {
             }
 
+            if (account != null)
+            {
+                account.Token = "";
+                account.TokenExpiresAt = default;
+                Services.AccountStore.Shared.Save();
+            }
             owner._reallyExit = true;
             // The login window becomes MainWindow and is shown before this window closes, so the
             // application always has an open window.

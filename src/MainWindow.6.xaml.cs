@@ -234,9 +234,9 @@ public partial class MainWindow : Window
                 Cursor = System.Windows.Input.Cursors.Hand,
                 ToolTip = "把这个账号从这台电脑上移除（令牌一起删掉）"
             };
-            rm.MouseLeftButtonUp += (_, e) =>
+            rm.PreviewMouseLeftButtonDown += (_, e) =>
             {
-                e.Handled = true;   // 不冒泡给外层 Button 触发切换
+                e.Handled = true;   // 按下时就接住：外层 Button 抓不到鼠标，不会触发切换
                 onRemove();
             };
             Grid.SetColumn(rm, 3);
@@ -297,11 +297,11 @@ public partial class MainWindow : Window
         if (System.Windows.MessageBox.Show("退出登录？（消息不会丢，下次登进来还在）", "未名云·枢",
             MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
             return;
+        var key = MeKey(App.Api.BaseUrl, App.Api.Me?.Username ?? "");   // Api.LogoutAsync sets Me to null
         // The server logout and the chat stop are both best-effort; the local sign-out continues
         // whatever they throw.
         try { await App.Api.LogoutAsync(); } catch { /* best-effort */ }
         try { await App.Chat.StopAsync(); } catch { }
-        var key = MeKey(App.Api.BaseUrl, App.Api.Me?.Username ?? "");
         var account = AccountStore.Shared.Accounts.FirstOrDefault(a => a.Key == key);
         if (account != null)
         {
