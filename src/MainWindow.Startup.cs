@@ -40,6 +40,7 @@ public partial class MainWindow
         StartOfflinePullTimer();
         InitTray();
         _ = FirstLoadsAsync();
+        _ = ApplySelfAvatarAsync();   // 我的图片头像（设置页底栏、我的资料用）
         // 到点（启动 60 秒后）查一次新版，下好了托盘弹提示
         _ = AutoUpdater.StartAsync(App.Api.BaseUrl, OnUpdateReady);
     }
