@@ -110,6 +110,8 @@ public static class AutoUpdater
                 outcome.Version = st.ReadyVersion;
                 outcome.ZipPath = st.ReadyZipPath;
                 outcome.Why = "昨天/今天已经下好了，等用户点安装";
+                PendingDownload = new DownloadResult { Ok = true, Version = st.ReadyVersion, ZipPath = st.ReadyZipPath };
+                PendingVersion = st.ReadyVersion;
             }
             return outcome;
         }

@@ -238,7 +238,7 @@ namespace TelveVo.Client.Services
                 outFile);
         }
 
-        /// <summary>服务端地址：--server 参数 ▸ 环境变量 TELVEVO_UPDATE_SERVER ▸ login.json 的 Server ▸ 默认服务端</summary>
+        /// <summary>服务端地址：--server 参数 ▸ 环境变量 TELVEVO_UPDATE_SERVER ▸ 当前账号的服务器 ▸ 默认服务端</summary>
         public static string ResolveServer(string serverArg)
         {
             if (!string.IsNullOrWhiteSpace(serverArg)) return serverArg.Trim();
@@ -250,17 +250,8 @@ namespace TelveVo.Client.Services
             catch { }
             try
             {
-                string loginPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TelveVo", "login.json");
-                if (File.Exists(loginPath))
-                {
-                    using var doc = JsonDocument.Parse(File.ReadAllText(loginPath));
-                    if (doc.RootElement.TryGetProperty("Server", out var s) && s.ValueKind == JsonValueKind.String)
-                    {
-                        string sv = (s.GetString() ?? "").Trim();
-                        if (sv.Length > 0) return sv;
-                    }
-                }
+                string sv = (AccountStore.Shared.CurrentAccount?.Server ?? "").Trim();
+                if (sv.Length > 0) return sv;
             }
             catch { }
             return DefaultServer;

@@ -72,4 +72,26 @@ public class LocalStateTests
         Assert.False(IncrementCursor.ShouldContinuePulling(true, IncrementCursor.MaxPages));
         Assert.False(IncrementCursor.ShouldContinuePulling(false, 1));
     }
+
+    [Fact]
+    public void The_update_check_asks_the_current_account_s_server()
+    {
+        AccountStore.Shared.Remember(new AccountEntry { Server = "http://my-server:5081", Username = "me" });
+        Assert.Equal("http://my-server:5081", ClientUpdater.ResolveServer(""));
+    }
+
+    [Fact]
+    public async Task A_zip_downloaded_earlier_today_can_be_installed_after_a_restart()
+    {
+        Directory.CreateDirectory(TestHome.Dir);
+        var zip = Path.Combine(TestHome.Dir, "client-9.9.9.zip");
+        File.WriteAllText(zip, "");
+        var state = Path.Combine(TestHome.Dir, "autoupdate.json");
+        File.WriteAllText(state, System.Text.Json.JsonSerializer.Serialize(new
+            { LastCheckDate = DateTime.Now.ToString("yyyy-MM-dd"), ReadyVersion = "9.9.9", ReadyZipPath = zip }));
+
+        await AutoUpdater.RunOnceAsync("", state);
+        Assert.Equal(zip, AutoUpdater.PendingDownload?.ZipPath);
+        Assert.Equal("9.9.9", AutoUpdater.PendingVersion);
+    }
 }
