@@ -86,7 +86,7 @@ public partial class MainWindow
         dlg.Content = sp;
         // Changes are saved per row as each box loses focus. The sidebar is only reloaded once,
         // when the dialog closes.
-        dlg.Closed += async (_, _) => await LoadConversationsAsync();   // 关掉弹窗 → 侧边栏立刻反映新分组
+        dlg.Closed += async (_, _) => { await LoadConversationsAsync(); await LoadGroupsPageAsync(); };   // 关掉弹窗 → 侧边栏和分组页的数目立刻反映新分组
         dlg.ShowDialog();
     }
 

@@ -99,7 +99,8 @@ public partial class MainWindow : Window
         _allConvs.AddRange(res.Data);
         // Muted conversations do not add to the unread total.
         _unreadTotal = res.Data.Where(c => !c.IsMuted).Sum(c => c.UnreadCount);
-        RenderConvRows(_allConvs);
+        // While a search query stands, the hits are drawn again from the fresh list.
+        if (_convListQuery.Length > 0) await RunGlobalSearchAsync(); else RenderConvRows(_allConvs);
         var first = _rows.FirstOrDefault(r => r.Conv != null);
         // The first conversation is auto-selected only when nothing is current. Otherwise the
         // current one is re-selected if it is still listed.
@@ -218,6 +219,8 @@ public partial class MainWindow : Window
         }
         // Keeps the pinned-tile highlight in step with the restored selection.
         SyncPinTileActive(keepId != 0 ? keepId : _currentConvId);
+        // The rebuilt rows start wide and the pin area shows again, so narrow mode is applied anew.
+        if (_sideNarrow) ApplySideNarrow(true);
     }
 
     private void ApplyPreviewToRow(ConvRow row, MessageDto last, int memberCount, ConversationKind kind = default)

@@ -49,7 +49,9 @@ public partial class MainWindow : Window
     {
         var q = (TxtSearch.Text ?? "").Trim();
         if (q.Length == 0) return;
-        var seq = _searchSeq;
+        // Each run supersedes the one before it, so a list reload that searches again does not
+        // add its hits twice.
+        var seq = ++_searchSeq;
         _convListQuery = q;
         var terms = SplitSearchTerms(q);
         // 会话名里有任何一个词的先列出来（标题里的词由 ToRow 标绿）

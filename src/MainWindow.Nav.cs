@@ -13,7 +13,7 @@ namespace TelveVo.Client;
 public partial class MainWindow : Window
 {
     /// <summary>会话标题前面常带的门店简称（「永州-客情接龙群」）：取首字时先去掉。</summary>
-    internal static readonly string[] StoreShortNames = { "永州", "祁阳", "郴州" };
+    internal static readonly string[] StoreShortNames = { "永州", "祁阳", "郴州", "岳阳", "东湖" };
 
     /// <summary>表格页：其它窗格都收起，只亮 PaneTables，每次进来刷新一遍。</summary>
     private void ShowTablesPage()
@@ -45,12 +45,25 @@ public partial class MainWindow : Window
         entries.Add(("📌 置顶", _allConvs.Count(c => c.IsPinned)));
         entries.Add(("\u3000未分组", _allConvs.Count(c => string.IsNullOrWhiteSpace(c.GroupTag))));
 
+        _groupEntries = entries;
         LstGroups.Items.Clear();
         foreach (var (title, count) in entries)
             LstGroups.Items.Add($"{title}\u3000({count})");
         LstGroups.SelectedIndex = 0;
         GroupDetailTitle.Text = entries[0].Title.Trim();
         GroupDetailSub.Text = $"{entries[0].Count} 个会话";
+    }
+
+    private List<(string Title, int Count)> _groupEntries = new();
+
+    /// <summary>群分组页：右边写选中的那一组。</summary>
+    private void LstGroups_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // The preview fills LstGroups by hand, so an index beyond the loaded entries is skipped.
+        var i = LstGroups.SelectedIndex;
+        if (i < 0 || i >= _groupEntries.Count) return;
+        GroupDetailTitle.Text = _groupEntries[i].Title.Trim();
+        GroupDetailSub.Text = $"{_groupEntries[i].Count} 个会话";
     }
 
     /// <summary>

@@ -62,7 +62,7 @@ public partial class MainWindow : Window
                         // conversation, so both see the fresh server data.
                         _allConvs.Clear();
                         _allConvs.AddRange(r.Data);
-                        RenderConvRows(_allConvs);
+                        if (_convListQuery.Length > 0) await RunGlobalSearchAsync(); else RenderConvRows(_allConvs);
 
                         // If the open conversation is gone from the new list, the header is left
                         // untouched. The announcement is only re-shown when a conversation is
