@@ -79,6 +79,31 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>通讯录「新建账号」（门店管理员）：登录名 + 姓名，再像重置密码那样问第一个密码，建在正在看的门店。</summary>
+    private async void BtnNewAccount_Click(object sender, RoutedEventArgs e)
+    {
+        var f = new NewAccountForm { Owner = this, Panel = new StackPanel { Margin = new Thickness(18) } };
+        f.Dialog = new Window { Title = "新建账号", Width = 400, SizeToContent = SizeToContent.Height, Owner = this, Content = f.Panel,
+                                WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
+                                Background = (System.Windows.Media.Brush)FindResource("CardBg") };
+        f.TbUser = f.AddField("登录名", "TxtNewAccountUser");
+        f.TbName = f.AddField("姓名", "TxtNewAccountName");
+        f.Panel.Children.Add(f.Error = new TextBlock { Margin = new Thickness(0, 10, 0, 0), FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromRgb(0xC0, 0x39, 0x2B)) });
+        var ok = new Button { Content = "下一步", MinWidth = 76, Height = 30, Margin = new Thickness(0, 14, 8, 0), IsDefault = true };
+        var cancel = new Button { Content = "取消", Width = 76, Height = 30, Margin = new Thickness(0, 14, 0, 0) };
+        ok.Click += f.Ok_Click;
+        cancel.Click += f.Cancel_Click;
+        f.Panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Children = { ok, cancel } });
+        if (f.Dialog.ShowDialog() != true) return;
+        string user = f.TbUser.Text.Trim(), name = f.TbName.Text.Trim();
+        var pwd = UiDialogs.InputText(this, $"给「{name}」设第一个登录密码", "密码（至少 4 位）：", isPassword: true, okText: "建账号");
+        if (pwd == null) return;
+        if (pwd.Length < 4) { UiDialogs.Info(this, "新建失败", "密码至少 4 位"); return; }
+        var r = await App.Api.CreateStoreMemberAsync(user, name, pwd, [], _viewStoreId);
+        UiDialogs.Info(this, r.Success ? "建好了" : "新建失败", r.Message ?? (r.Success ? $"「{name}」的账号建好了，请把登录名和密码告诉他。" : ""));
+        if (r.Success) await LoadContactsAsync();
+    }
+
     // —— 成员/机器人资料卡：私聊、重置密码、换头像、申请私聊机器人 ——
     private sealed partial class UserCardState
     {

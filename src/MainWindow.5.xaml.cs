@@ -378,6 +378,7 @@ public partial class MainWindow : Window
     /// <summary>通讯录：一次拿全名单，同事一组、机器人一组；折叠的组只画组头</summary>
     private async Task LoadContactsAsync()
     {
+        BtnNewAccount.Visibility = App.Api.Me?.IsStoreAdmin == true ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         var users = await EnsureRosterAsync(true);
         // The old rows are cleared only after the roster arrives. An empty roster returns with
         // _contacts empty.
