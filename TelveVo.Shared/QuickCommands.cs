@@ -21,9 +21,11 @@ public class FormDef
     public List<string> Body { get; set; } = new();
     public List<FormField> Fields { get; set; } = new();
 
-    /// <summary>The header and body lines, one a line, with each {key} replaced by its value.</summary>
+    /// <summary>The header and body lines, one a line, with each {key} replaced by its value;
+    /// "" while a required field's value is blank.</summary>
     public string Build(IReadOnlyDictionary<string, string> values)
     {
+        if (Fields.Any(f => f.Required && string.IsNullOrWhiteSpace(values.GetValueOrDefault(f.Key)))) return "";
         var lines = new List<string>();
         if (!string.IsNullOrEmpty(Header)) lines.Add(Header);
         lines.AddRange(Body);

@@ -63,6 +63,13 @@ public class ContractTests
     }
 
     [Fact]
+    public void A_quick_form_builds_nothing_while_a_required_field_is_blank()
+    {
+        var def = new FormDef { Body = { "客户：{name}" }, Fields = { new FormField { Key = "name", Required = true } } };
+        Assert.Equal("", def.Build(new Dictionary<string, string> { ["name"] = " " }));
+    }
+
+    [Fact]
     public void Auto_login_resumes_only_a_remembered_unexpired_session()
     {
         var ok = new AccountEntry { Server = "http://s", Username = "ann", DisplayName = "安安", Token = "t" };
