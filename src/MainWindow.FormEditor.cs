@@ -225,7 +225,7 @@ public partial class MainWindow
             return problems.Distinct().ToList();
         }
 
-        /// <summary>编辑器里现在的样子 → FormDef（字段名去首尾空白；「显示成」空着就用字段名；只有下拉留选项）。</summary>
+        /// <summary>编辑器里现在的样子 → FormDef（字段名去首尾空白；「显示成」空着就用字段名；只有下拉留选项，第0项是空的占位）。</summary>
         internal static FormDef CollectFormDef(string title, string header, List<FormEditorLine> lines, List<FormEditorField> fields, string bot)
         {
             var fd = new FormDef { Title = title.Trim(), Header = header.Trim(), Bot = bot ?? "" };
@@ -240,7 +240,7 @@ public partial class MainWindow
                     Key = key,
                     Label = label.Length > 0 ? label : key,
                     Type = type,
-                    Options = type == "select" ? SplitOptions(f.Options.Text) : new List<string>(),
+                    Options = type == "select" ? SplitOptions(f.Options.Text).Prepend("").ToList() : new List<string>(),
                     Required = f.Required.IsChecked == true,
                 });
             }
