@@ -4,10 +4,9 @@ public enum MessageKind
 {
     Text = 0,
     File = 1,
-    Card = 2,
+    Card = 4,
     Image = 3,
-    CardSubmit = 4,
-    FormSubmit = 5,
+    CardSubmit = 5,
 }
 
 public class MessageDto

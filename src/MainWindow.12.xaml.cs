@@ -42,9 +42,9 @@ namespace TelveVo.Client
                 if (m.ConversationId == _currentConvId)
                 {
                     long cId = 0;
-                    // When Kind is FormSubmit the || short-circuits, so TryGetValue never runs and
+                    // When Kind is CardSubmit the || short-circuits, so TryGetValue never runs and
                     // cId is still 0. The lookup below covers that case.
-                    var isSubmit = m.Kind == MessageKind.FormSubmit || _submitMsgToCardIds.TryGetValue(m.Id, out cId);
+                    var isSubmit = m.Kind == MessageKind.CardSubmit || _submitMsgToCardIds.TryGetValue(m.Id, out cId);
                     if (isSubmit)
                     {
                         if (cId <= 0)
@@ -101,7 +101,7 @@ namespace TelveVo.Client
             Dispatcher.Invoke(async () =>
             {
                 // 表单提交消息：标记对应表单卡为已提交
-                if (m.Kind == MessageKind.FormSubmit)
+                if (m.Kind == MessageKind.CardSubmit)
                 {
                     long localCardId = 0;
                     if (TryExtractSubmitCardId(m.Content, out var cid))

@@ -33,7 +33,6 @@ public partial class MainWindow : Window
             case MessageKind.File: return ("[文件] " + (ParseFile(m.Content)?.Name ?? "")).TrimEnd();
             case MessageKind.Card: return ("[卡片] " + Flatten(ParseCard(m.Content)?.Title)).TrimEnd();
             case MessageKind.CardSubmit: return "[已提交]";
-            case MessageKind.FormSubmit: return "[表单]";
             default: return Flatten(m.Content);
         }
     }
