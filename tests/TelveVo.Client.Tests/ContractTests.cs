@@ -10,8 +10,8 @@ public class ContractTests
     public async Task Messages_are_read_from_a_page_and_sent_with_their_mentions()
     {
         const string page = "{\"success\":true,\"data\":{\"hasMore\":true,\"items\":[" +
-            "{\"id\":11,\"conversationId\":5,\"senderUserId\":7,\"senderName\":\"Ann\",\"kind\":3," +
-            "\"content\":\"{\\\"fileId\\\":9}\",\"createdAt\":\"2026-12-01T10:00:00\",\"mentions\":[8]," +
+            "{\"id\":11,\"conversationId\":5,\"senderUserId\":7,\"senderName\":\"Ann\",\"kind\":4," +
+            "\"content\":\"{\\\"title\\\":\\\"T\\\"}\",\"createdAt\":\"2026-12-01T10:00:00\",\"mentions\":[8]," +
             "\"reactions\":[{\"emoji\":\"👍\",\"count\":2,\"userIds\":[7,8]}]}]}}";
         using var server = new TestServer(r => r.Method == "GET" ? (200, page) : (200, "{\"success\":true,\"data\":{\"id\":12}}"));
         var api = new ObderelApi();
@@ -21,7 +21,7 @@ public class ContractTests
         Assert.Equal("/api/conversations/5/messages?limit=50&beforeId=20", server.Requests.Last().PathAndQuery);
         Assert.True(res.Data!.HasMore);
         var m = Assert.Single(res.Data.Items);
-        Assert.Equal(MessageKind.Image, m.Kind);
+        Assert.Equal(MessageKind.Card, m.Kind);   // the server sends kind 4 for a card
         Assert.Equal(new List<int> { 8 }, m.Mentions);
         Assert.Equal(new List<int> { 7, 8 }, Assert.Single(m.Reactions).UserIds);
 
