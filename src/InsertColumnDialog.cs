@@ -94,10 +94,10 @@ internal static class InputDialog {
             WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = owner,
             ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
             FontFamily = new System.Windows.Media.FontFamily("Microsoft YaHei UI, Microsoft YaHei"),
-            Background = (Brush)(owner?.FindResource("CardBg") ?? Brushes.White),
+            Background = (Brush)(owner?.TryFindResource("CardBg") ?? Brushes.White),
         };
         var panel = new StackPanel { Margin = new Thickness(18) };
-        panel.Children.Add(new TextBlock { Text = hint, FontSize = 12, Foreground = (Brush)(owner?.FindResource("TextDim") ?? Brushes.Gray), Margin = new Thickness(0, 0, 0, 8) });
+        panel.Children.Add(new TextBlock { Text = hint, FontSize = 12, Foreground = (Brush)(owner?.TryFindResource("TextDim") ?? Brushes.Gray), Margin = new Thickness(0, 0, 0, 8) });
         var tb = new TextBox { Text = initial, FontSize = 13, Padding = new Thickness(8, 6, 8, 6) };
         panel.Children.Add(tb);
         var bar = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
