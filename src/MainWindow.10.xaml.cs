@@ -506,6 +506,7 @@ public partial class MainWindow
         var res = await App.Api.GetMessagesAsync(convId, null, null, 50);
         reqSw.Stop();
         ClickConvLog($"  ③响应回来 conv={convId} 请求耗时={reqSw.ElapsedMilliseconds}ms 距点击={clickSw?.ElapsedMilliseconds ?? 0}ms success={res.Success} 条数={res.Data?.Items?.Count ?? 0}");
+        if (_currentConvId != convId) return;
         if (!res.Success || res.Data is null)
         {
             MsgPanel.Children.Add(SysNote(res.Message ?? "拉消息失败"));
