@@ -97,6 +97,8 @@ public partial class MainWindow : Window
 
     private void RenderAll(long convId)
     {
+        _renderGeneration++;
+        _restRendering = false;
         _rxHosts.Clear();
         MsgPanel.Children.Clear();
         DateTime? lastDay = null;
