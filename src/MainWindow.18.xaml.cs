@@ -379,11 +379,14 @@ public partial class MainWindow : Window
                 return;
             }
             // Clearing happens only after the server accepted the message.
-            TxtInput.Text = "";
             _drafts[convId] = "";
-            _pendingMentions.Clear(); RenderMentionChips();
-            BtnCancelReply_Click(this, new RoutedEventArgs());
-            UpdateInputHint();
+            if (convId == _currentConvId)
+            {
+                TxtInput.Text = "";
+                _pendingMentions.Clear(); RenderMentionChips();
+                BtnCancelReply_Click(this, new RoutedEventArgs());
+                UpdateInputHint();
+            }
             // Compared with the conversation open now, not convId: if the user switched during the
             // await, the message is not drawn into the other chat, but its own sidebar preview
             // still updates below.
