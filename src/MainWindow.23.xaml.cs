@@ -13,8 +13,8 @@ public partial class MainWindow : Window, IRemoteChatView
 {
     private void LstChatSearchResults_ScrollChanged(object sender, ScrollChangedEventArgs e)
     {
-        // Fires only when content height grew and the view sits within 2 units of the bottom.
-        if (e.ExtentHeightChange > 0 && e.VerticalOffset >= e.ExtentHeight - e.ViewportHeight - 2)
+        // Fires only when the view scrolled down and sits within 2 units of the bottom.
+        if (e.VerticalChange > 0 && e.VerticalOffset >= e.ExtentHeight - e.ViewportHeight - 2)
         {
             // Loads start without being awaited; any other search kind loads no further page.
             if (_chatSearchKind == ChatSearchKind.Message)
