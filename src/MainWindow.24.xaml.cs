@@ -305,7 +305,7 @@ namespace TelveVo.Client
         }
 
         // ===== ContactRow：联系人/部门卡片 =====
-        public sealed class ContactRow
+        public sealed class ContactRow : INotifyPropertyChanged
         {
             public UserDto? User { get; set; }  // 有 User 字段说明是成员行
             public string Kind { get; set; } = "person";  // "header": 部门分组头
