@@ -100,7 +100,13 @@ namespace TelveVo.Client
         // 设 / 撤管理员
         private async Task ToggleAdminAsync(Window dlg, ConversationMemberDto mu, Func<Task> reloadMembers)
         {
-            var members = (await App.Api.GetMembersAsync(_currentConvId)).Data ?? new List<ConversationMemberDto>();
+            var mr = await App.Api.GetMembersAsync(_currentConvId);
+            if (!mr.Success || mr.Data == null)
+            {
+                MessageBox.Show(dlg, mr.Message ?? "没成功");
+                return;
+            }
+            var members = mr.Data;
             // SetAdminsAsync takes the whole admin list, so it is rebuilt from a fresh member
             // fetch. Only the toggle direction comes from the dialog's copy of the role.
             List<int> admins = members.Where(x => x.Role == "admin").Select(x => x.UserId).ToList();
