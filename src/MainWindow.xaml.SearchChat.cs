@@ -45,6 +45,8 @@ public partial class MainWindow
             LstChatSearchResults.Items.Clear();
             _chatSearchHits.Clear();
             LblChatSearchInfo.Text = "";
+            _chatSearchOldestId = 0;
+            _chatSearchHasMore = false;
             _chatSearchConvId = _currentConvId;
         }
 
@@ -502,12 +504,12 @@ public partial class MainWindow
             AppendSearchRows(resp.Data);
             // The smallest message id is the paging cursor. Scrolling then asks for messages older
             // than it.
-            _chatSearchOldestId = _chatSearchHits.Count > 0 ? _chatSearchHits.Min(x => x.Id) : 0;
+            _chatSearchOldestId = resp.Data.Count > 0 ? resp.Data.Min(x => x.Id) : 0;
             // 50 is the page size and must match the request above. A full page only means there
             // may be more. If the total is exactly 50, the next scroll gets an empty page and
             // stops there.
             _chatSearchHasMore = resp.Data.Count >= 50;
-            if (_chatSearchHits.Count == 0) { ShowSearchEmptyState(); return; }
+            if (_chatSearchHits.Count == 0 && !_chatSearchHasMore) { ShowSearchEmptyState(); return; }
             LblChatSearchInfo.Text = $"找到 {_chatSearchHits.Count} 条" + (_chatSearchHasMore ? "（继续往下滑看更早的）" : "");
         }
         finally { _chatSearchLoading = false; }
