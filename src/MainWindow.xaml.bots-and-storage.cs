@@ -24,7 +24,7 @@ void OpenBotDmRequests()
         // turned away here.
         if (App.Api.Me is not { IsBotApprover: true }) { MessageBox.Show("只有管理员能看。", "权限不够"); return; }
         var dlg = new Window { Title = "智能体私聊申请", Width = 620, Height = 640, MinWidth = 520, MinHeight = 460, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = (Brush)FindResource("WindowBackgroundBrush"), Icon = Icon, ResizeMode = ResizeMode.CanResize };
-        var root = new StackPanel();
+        var root = new Grid();
         root.Children.Add(new TextBlock { Text = "有人想私聊智能体 ⇒ 先进这里等你批准", FontSize = 15.5, FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("PrimaryBrush") });
         root.Children.Add(new TextBlock { Text = "批准之后，这个人就能和这个智能体单独说话了；不批准就一直说不上。\n撤销会把那次私聊一起收掉。", FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 10), Foreground = (Brush)FindResource("MutedBrush") });
 
@@ -39,6 +39,7 @@ void OpenBotDmRequests()
         var closeBtn = new Button { Content = "关闭", Width = 78, Height = 30, FontSize = 12.5, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0), Style = (Style)FindResource("QuickBtn") };
         closeBtn.Click += (_, _) => dlg.Close();
         root.Children.Add(closeBtn);
+        for (int i = 0; i < root.Children.Count; i++) { root.RowDefinitions.Add(new RowDefinition { Height = root.Children[i] == scroll ? new GridLength(1, GridUnitType.Star) : GridLength.Auto }); Grid.SetRow(root.Children[i], i); }
         dlg.Content = root;
 
         // The list is cleared first, so a failed fetch leaves only the error line and an empty
