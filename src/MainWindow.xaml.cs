@@ -368,7 +368,7 @@ public partial class MainWindow : Window
             return ok;
         }
 
-        var dir = Path.Combine(Path.GetTempPath(), "TelveVo", "clipboard");
+        var dir = Path.Combine(Path.GetTempPath(), "TelveVo", "clipboard", m.Id.ToString());
         Directory.CreateDirectory(dir);
         // Path.GetFileName drops any folder part of the sent name, so the copy stays inside the
         // temp folder. An empty name becomes clip-{id}.png.
