@@ -54,6 +54,8 @@ public static class AutoLogin
     {
         var who = string.IsNullOrWhiteSpace(acc.DisplayName) ? acc.Username : acc.DisplayName!;
         var baseUrl = acc.Server!.Trim().TrimEnd('/');
+        var closed = false;
+        splash.Closed += (_, __) => closed = true;
         try
         {
             // The token is adopted before the probe so GetMeAsync can authenticate. It is adopted
@@ -63,6 +65,7 @@ public static class AutoLogin
             var probe = App.Api.GetMeAsync();
             // A timeout does not cancel the probe. It keeps running, and its result is ignored.
             var done  = await Task.WhenAny(probe, Task.Delay(AutoLogin.ProbeTimeoutMs));
+            if (closed) return;
             if (!ReferenceEquals(done, probe))
             {
                 Fail(splash, who, baseUrl, "连不上服务器（等了 8 秒没回应）—— 请手动登录");
@@ -96,7 +99,7 @@ public static class AutoLogin
                 splash.Close();
             });
         }
-        catch (Exception e) { Fail(splash, who, baseUrl, "自动登录没成功（" + e.Message + "）—— 请手动登录"); }
+        catch (Exception e) { if (!closed) Fail(splash, who, baseUrl, "自动登录没成功（" + e.Message + "）—— 请手动登录"); }
     }
 
     private static void OnUi(Action act)
