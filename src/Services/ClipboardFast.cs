@@ -58,6 +58,7 @@ namespace TelveVo.Client.Services
             if (hMem == IntPtr.Zero) { err = "内存分配失败"; return false; }
             // 交给系统之后这块内存归剪贴板所有，不能再释放
             bool handedOver = false;
+            nint owner = IntPtr.Zero;
             try
             {
                 nint ptr = GlobalLock(hMem);
@@ -73,9 +74,12 @@ namespace TelveVo.Client.Services
                 }
                 finally { GlobalUnlock(hMem); }
 
+                // 隐藏的消息窗口当剪贴板所有者，EmptyClipboard 之后 SetClipboardData 才能成功
+                owner = CreateWindowExW(0, "STATIC", "", 0, 0, 0, 0, 0,
+                    new nint(-3), IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 for (int attempt = 0; attempt < Retries; attempt++)
                 {
-                    if (OpenClipboard(IntPtr.Zero))
+                    if (OpenClipboard(owner))
                     {
                         // Once OpenClipboard succeeds, the finally closes it on every path,
                         // including the successful return.
@@ -102,6 +106,7 @@ namespace TelveVo.Client.Services
             finally
             {
                 if (!handedOver && hMem != IntPtr.Zero) GlobalFree(hMem);
+                if (owner != IntPtr.Zero) DestroyWindow(owner);
             }
         }
 
