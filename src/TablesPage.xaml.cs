@@ -596,7 +596,14 @@ public partial class TablesPage : UserControl
                 // Parsed with the current culture. The value saved is always yyyy-MM-dd, and ""
                 // when no date is picked.
                 if (DateTime.TryParse(current, out var d)) dp.SelectedDate = d;
-                _editorValueGetter = () => (dp.SelectedDate is DateTime dd ? dd.ToString("yyyy-MM-dd") : "");
+                _editorValueGetter = () =>
+                {
+                    // Text typed into the picker's box is read directly, since Enter may arrive before the picker parses it.
+                    var dtb = FindChild<DatePickerTextBox>(dp);
+                    if (dtb != null && string.IsNullOrWhiteSpace(dtb.Text)) return "";
+                    if (dtb != null && DateTime.TryParse(dtb.Text, out var td)) return td.ToString("yyyy-MM-dd");
+                    return dp.SelectedDate is DateTime dd ? dd.ToString("yyyy-MM-dd") : "";
+                };
                 border.Child = dp;
                 dp.Loaded += (_, _) => dp.Focus();
                 dp.PreviewKeyDown += (s, args) =>
@@ -718,7 +725,8 @@ public partial class TablesPage : UserControl
         {
             var added = await AddRowInternalAsync(selectFirstCell: false);
             if (added == null) return;
-            nextRow = _view.Count - 1;
+            nextRow = _view.IndexOf(added);
+            if (nextRow < 0) nextRow = _view.Count - 1;
         }
         SelectCell(nextRow, nextCol);
         // ContextIdle runs after the grid has regenerated its rows, so GetCell can find the target
