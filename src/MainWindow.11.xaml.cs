@@ -426,10 +426,11 @@ public partial class MainWindow : Window
         BtnLoadMore.Content = "正在加载…";
         try
         {
-            // The conversation is captured before the await so the page is stored under the
-            // conversation it was requested for.
+            // The conversation is captured before the await; a page that returns after a switch
+            // to another conversation is dropped.
             var convId = _currentConvId;
             var r = await App.Api.GetMessagesAsync(convId, beforeId: _oldestMsgId, limit: 50);
+            if (_currentConvId != convId) return;
             // A failed call is treated the same as an empty page, as the end of history, and hides
             // the button.
             if (!r.Success || r.Data is null || r.Data.Items.Count == 0)

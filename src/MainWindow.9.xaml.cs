@@ -351,6 +351,7 @@ public partial class MainWindow : Window
             // empty result leaves the cached list and the view untouched and only reports in the
             // status bar.
             var res = await App.Api.GetMessagesAsync(target.ConversationId, target.Id + 1, null, 50);
+            if (target.ConversationId != _currentConvId) return;
             if (!res.Success || res.Data == null || res.Data.Items.Count == 0)
             {
                 LblStatusBar.Text = "没拉到那条消息（可能已经被删了）";
