@@ -7,7 +7,7 @@ namespace TelveVo.Client;
 
 public partial class MainWindow
 {
-    /// <summary>群设置弹窗的状态（ConvSettings_Click 建它）；保存、加人、成员列表的处理都在 MainWindow.29。</summary>
+    /// <summary>群设置弹窗的状态（ConvSettings_Click 建它）；保存、加人、成员列表的处理都在 MainWindow.GroupSettingsScopes.cs。</summary>
     private sealed partial class GroupSettingsScope
     {
         public MainWindow window = null!;

@@ -129,8 +129,9 @@ public partial class MainWindow
         // If the current id is no longer in _allConvs, the settings dialog silently does not open.
         if (conv is null) return;
         var dlg = new Window { Title = "群设置", Width = 500, Height = 640, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = Brushes.White, ShowInTaskbar = false, FontFamily = new FontFamily("Microsoft YaHei UI, Microsoft YaHei") };
-        // The dialog's state lives in a GroupSettingsScope, whose handlers (MainWindow.29) save the
-        // group, add members and list them with the admin, owner and remove buttons.
+        // The dialog's state lives in a GroupSettingsScope, whose handlers
+        // (MainWindow.GroupSettingsScopes.cs) save the group, add members and list them with the
+        // admin, owner and remove buttons.
         var s = new GroupSettingsScope { window = this, c = conv, dlg = dlg };
         var sp = new DockPanel { Margin = new Thickness(22) };
 
