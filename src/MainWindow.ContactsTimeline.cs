@@ -484,10 +484,10 @@ namespace TelveVo.Client
                 AutomationProperties.SetName(tbName, "机器人名字输入框");
                 nameRow.Children.Add(tbName);
                 // Ctrl+V with a picture on the clipboard, in the avatar box: AvatarNameEditor adjusts,
-                // uploads and saves it (cu.aux), then empties the box. savedText follows the new
-                // picture first, so leaving the emptied box does not clear it, and the card is
-                // redrawn as after the other picture paths.
-                var profile = new cu { aut = this, u = u, nameTitle = nameTitle, auw = () => { savedText = (u.Avatar ?? "").Trim(); ShowContactCard(u); return Task.CompletedTask; } };
+                // uploads and saves it (ProfileEditState.SaveAvatarAsync), then empties the box.
+                // savedText follows the new picture first, so leaving the emptied box does not
+                // clear it, and the card is redrawn as after the other picture paths.
+                var profile = new ProfileEditState { owner = this, u = u, nameTitle = nameTitle, onAvatarSaved = () => { savedText = (u.Avatar ?? "").Trim(); ShowContactCard(u); return Task.CompletedTask; } };
                 tb.PreviewKeyDown += new AvatarNameEditor { tb = tb, savedText = savedText, tbName = tbName, Profile = profile }.OnAvatarPreviewKeyDown;
                 var btnName = new Button
                 {

@@ -37,7 +37,7 @@ public partial class MainWindow
     {
         var ed = new QuickFormEditor
         {
-            bdp = this,
+            owner = this,
             existing = existing,
             def = ObderelApi.TryParseForm(formJson) ?? new FormDef { Title = label },
             onSave = onSave ?? (async fd =>
@@ -162,7 +162,7 @@ public partial class MainWindow
 
     private sealed partial class QuickFormEditor
     {
-        internal MainWindow bdp = null!;
+        internal MainWindow owner = null!;
         internal Window dlg = null!;
         internal QuickCommandDto? existing;
         internal FormDef def = null!;

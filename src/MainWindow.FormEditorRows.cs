@@ -132,7 +132,7 @@ public partial class MainWindow : Window
             {
                 Content = "删掉这个字段", Height = 24, FontSize = 11.5,
                 Margin = new Thickness(12, 0, 0, 0),
-                Style = (Style)bdp.FindResource("QuickBtn"),
+                Style = (Style)owner.FindResource("QuickBtn"),
             };
             AutomationProperties.SetAutomationId(delBtn, "BtnDelField_" + ef.Seq);
             row5.Children.Add(reqChk); row5.Children.Add(delBtn);
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
             {
                 Content = "✕", Width = 26, Height = 24, FontSize = 11,
                 Margin = new Thickness(6, 0, 0, 0),
-                Style = (Style)bdp.FindResource("QuickBtn"),
+                Style = (Style)owner.FindResource("QuickBtn"),
                 ToolTip = "删掉这一行",
             };
             AutomationProperties.SetAutomationId(del, "BtnDelLine_" + el.Seq);
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
             {
                 Content = "＋", Width = 26, Height = 24, FontSize = 11,
                 Margin = new Thickness(4, 0, 0, 0),
-                Style = (Style)bdp.FindResource("QuickBtn"),
+                Style = (Style)owner.FindResource("QuickBtn"),
                 ToolTip = "在这一行里插入一个字段（点一下，选一个就自动插进去）",
             };
             AutomationProperties.SetAutomationId(insBtn, "BtnInsField_" + el.Seq);
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
             // The connection prefix is kept so each status update below can be rebuilt on top of
             // it.
             var connBase = $"已连接 {App.Api.BaseUrl}　·　客户端 {App.Api.Version}";
-            bdp.LblStatusBar.Text = connBase + "　·　正在撤销…";
+            owner.LblStatusBar.Text = connBase + "　·　正在撤销…";
             resultLine.Text = "正在撤销…（如果你看到这行字，说明按钮那一下已经传到了）";
             AutomationProperties.SetName(resultLine, resultLine.Text);
             ApiEnvelope<QuickCommandDto> res;
@@ -287,13 +287,13 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                bdp.LblStatusBar.Text = connBase + "　·　没能撤销（请求就没发出去）";
+                owner.LblStatusBar.Text = connBase + "　·　没能撤销（请求就没发出去）";
                 resultLine.Text = "★ 没能撤销：请求没发出去。\n" + ex.Message;
                 AutomationProperties.SetName(resultLine, resultLine.Text);
                 undoBtn.IsEnabled = true;
                 return;
             }
-            bdp.LblStatusBar.Text = connBase + "　·　" + (res.Message ?? (res.Success ? "已撤销" : "没能撤销"));
+            owner.LblStatusBar.Text = connBase + "　·　" + (res.Message ?? (res.Success ? "已撤销" : "没能撤销"));
             // A reply that reports success but carries no data is treated as a failure.
             if (!res.Success || res.Data is null)
             {
@@ -348,15 +348,15 @@ public partial class MainWindow : Window
             // Save stays off while onSave runs. It is turned back on only when the server refuses,
             // because on success the dialog closes.
             ok.IsEnabled = false;
-            bdp.LblStatusBar.Text = "正在保存…";
+            owner.LblStatusBar.Text = "正在保存…";
 
             var (success, msg) = await onSave(fd);
-            bdp.LblStatusBar.Text = $"已连接 {App.Api.BaseUrl}　·　客户端 {App.Api.Version}　·　{msg}";
+            owner.LblStatusBar.Text = $"已连接 {App.Api.BaseUrl}　·　客户端 {App.Api.Version}　·　{msg}";
             if (!success) { resultLine.Text = "★ 服务端没让保存：\n" + msg;
                 AutomationProperties.SetName(resultLine, resultLine.Text);
                 ok.IsEnabled = true; return; }
             // The list reload is not awaited, so the dialog closes without waiting for it.
-            bdp.LoadQuickCommandsAsync();
+            owner.LoadQuickCommandsAsync();
             dlg.Close();
             // savedForm is set only when the server accepted the save.
             savedForm = fd;

@@ -13,12 +13,12 @@ namespace TelveVo.Client;
 /// </summary>
 public partial class MainWindow : Window
 {
-    private sealed partial class cu
+    private sealed partial class ProfileEditState
     {
-        internal async Task aux(string v)
+        internal async Task SaveAvatarAsync(string v)
         {
             var r = await App.Api.SetAvatarAsync(u.Id, v);
-            aut.LblStatusBar.Text = r.Message ?? (r.Success ? "头像已保存" : "没保存成");
+            owner.LblStatusBar.Text = r.Message ?? (r.Success ? "头像已保存" : "没保存成");
             if (!r.Success)
             {
                 MessageBox.Show(r.Message ?? "没保存成", "未名云·枢");
@@ -32,8 +32,8 @@ public partial class MainWindow : Window
             if (r.Data != null && !string.IsNullOrWhiteSpace(r.Data.Avatar))
                 u.Avatar = r.Data.Avatar;
 
-            await aut.LoadContactsAsync();
-            await auw();
+            await owner.LoadContactsAsync();
+            await onAvatarSaved();
         }
     }
 
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         public TextBox tb;
         public string savedText;
         public TextBox tbName;
-        public cu Profile;
+        public ProfileEditState Profile;
 
         internal async Task SaveAvatarTextAsync()
         {
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
             // don't save it again.
             if (v == savedText)
                 return;
-            await Profile.aux(v);
+            await Profile.SaveAvatarAsync(v);
             // Recorded after the save call returns.
             savedText = v;
         }
@@ -86,11 +86,11 @@ public partial class MainWindow : Window
             if (path == null)
                 return;
 
-            string url = await Profile.aut.PickAdjustAndUploadAsync(Window.GetWindow(Profile.aut), "调整粘贴进来的图", path);
+            string url = await Profile.owner.PickAdjustAndUploadAsync(Window.GetWindow(Profile.owner), "调整粘贴进来的图", path);
             if (url == null)
                 return;
 
-            await Profile.aux(url);
+            await Profile.SaveAvatarAsync(url);
             // The pasted image was saved as a URL directly, so the box and the last saved value
             // are both reset.
             tb.Text = "";
@@ -101,13 +101,13 @@ public partial class MainWindow : Window
         {
             tb.Text = "";
             savedText = "";
-            await Profile.aux("");
+            await Profile.SaveAvatarAsync("");
         }
 
         internal async void OnSaveNameClick(object sender, RoutedEventArgs e)
         {
             var r = await App.Api.SetDisplayNameAsync(Profile.u.Id, tbName.Text);
-            Profile.aut.LblStatusBar.Text = r.Message ?? (r.Success ? "名字已保存" : "没保存成");
+            Profile.owner.LblStatusBar.Text = r.Message ?? (r.Success ? "名字已保存" : "没保存成");
             // A success without returned data changes nothing locally.
             if (!r.Success || r.Data == null)
                 return;
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             Profile.u.DisplayName = r.Data.DisplayName;
             tbName.Text = r.Data.DisplayName;
             Profile.nameTitle.Text = r.Data.DisplayName;
-            await Profile.aut.LoadContactsAsync();
+            await Profile.owner.LoadContactsAsync();
         }
     }
 
@@ -244,10 +244,10 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class df
+    private sealed partial class ListDialogState
     {
         public StackPanel list;
-        public MainWindow awf;
+        public MainWindow owner;
         public Window dlg;
     }
 }
