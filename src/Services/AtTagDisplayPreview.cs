@@ -33,7 +33,7 @@ public static class AtTagDisplayPreview
 
         // Records one check. A false condition adds to the failure count, which sets the exit
         // code, and writes a FAIL line with an optional snippet.
-        void Adg(bool cond, string label, string? extra = null)
+        void Check(bool cond, string label, string? extra = null)
         {
             if (!cond) fails++;
             report.AppendLine("[" + (cond ? "PASS" : "FAIL") + "] " + label + (extra == null ? "" : "　→ " + extra));
@@ -54,19 +54,19 @@ public static class AtTagDisplayPreview
             string oldReply = MainWindow.ReplyPreviewTextForTest(sample, false);
             // S1 and R1 pass only while the old expression still leaks the raw tag. If they fail,
             // the before/after image no longer shows a contrast.
-            Adg(oldSearch.Contains("<at "), "S1 改前（0.1.108 表达式）：搜索结果行会露出 <at …> 原文", Snip(oldSearch));
-            Adg(oldReply.Contains("<at "), "R1 改前（0.1.108 表达式）：回复引用条会露出 <at …> 原文", Snip(oldReply));
+            Check(oldSearch.Contains("<at "), "S1 改前（0.1.108 表达式）：搜索结果行会露出 <at …> 原文", Snip(oldSearch));
+            Check(oldReply.Contains("<at "), "R1 改前（0.1.108 表达式）：回复引用条会露出 <at …> 原文", Snip(oldReply));
 
             string newSearch = MainWindow.SearchRowTextForTest(sample, true);
             string newReply = MainWindow.ReplyPreviewTextForTest(sample, true);
-            Adg(!newSearch.Contains("<at ") && newSearch.Contains("@阿禾"), "S2 改后：搜索结果行显示 @阿禾、无标签原文", Snip(newSearch));
-            Adg(!newReply.Contains("<at ") && newReply.Contains("@阿禾"), "R2 改后：回复引用条显示 @阿禾、无标签原文", Snip(newReply));
+            Check(!newSearch.Contains("<at ") && newSearch.Contains("@阿禾"), "S2 改后：搜索结果行显示 @阿禾、无标签原文", Snip(newSearch));
+            Check(!newReply.Contains("<at ") && newReply.Contains("@阿禾"), "R2 改后：回复引用条显示 @阿禾、无标签原文", Snip(newReply));
 
             // R3/R4：产品路径——真 MainWindow 设 ReplyTo(at 消息) 后真 ReplyStrip
             var win = new MainWindow(true);
             win.SetReplyToForTest(sample);
-            Adg(win.ReplyStripVisible, "R3 产品路径：ReplyStrip 已显示", null);
-            Adg(!win.ReplyPreviewTextActual.Contains("<at ") && win.ReplyPreviewTextActual.Contains("@阿禾"),
+            Check(win.ReplyStripVisible, "R3 产品路径：ReplyStrip 已显示", null);
+            Check(!win.ReplyPreviewTextActual.Contains("<at ") && win.ReplyPreviewTextActual.Contains("@阿禾"),
                 "R4 产品路径：引用条正文=@阿禾", Snip(win.ReplyPreviewTextActual));
 
             // S3：建**同款**真布局（搜索结果行 Item）→放进 ListBoxItem 测文字
@@ -78,12 +78,12 @@ public static class AtTagDisplayPreview
             item.Arrange(new Rect(0, 0, 700, Math.Max(40, item.DesiredSize.Height)));
             item.UpdateLayout();
             string itemText = CollectText(item);
-            Adg(!itemText.Contains("<at ") && itemText.Contains("阿禾"), "S3 产品路径：搜索结果行控件树里没有 <at 原文、显示阿禾", Snip(itemText));
+            Check(!itemText.Contains("<at ") && itemText.Contains("阿禾"), "S3 产品路径：搜索结果行控件树里没有 <at 原文、显示阿禾", Snip(itemText));
 
             string png = System.IO.Path.Combine(outDir, "attag-before-after.png");
             RenderComparison(png, oldSearch, newSearch, item, oldReply, newReply);
             // A PNG of 2000 bytes or less counts as not rendered.
-            Adg(System.IO.File.Exists(png) && new System.IO.FileInfo(png).Length > 2000, "P1 对照 PNG 已生成", png);
+            Check(System.IO.File.Exists(png) && new System.IO.FileInfo(png).Length > 2000, "P1 对照 PNG 已生成", png);
             string reportPath = System.IO.Path.Combine(outDir, "attag-preview-0.1.109.txt");
             // The report is written with a UTF-8 byte-order mark. The verdict line is appended
             // after the console output, so the file always ends with the verdict.

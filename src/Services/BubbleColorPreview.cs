@@ -38,14 +38,13 @@ public static class BubbleColorPreview
     {
         if (!HasArg(args, "--bubblecolor-preview")) return false;       // 没带参数 → 继续正常启动程序
         var outDir = ArgValue(args, "--out");
-        // Counts failures, not checks run.
-        int checks = 0;
+        int failures = 0;
         try
         {
             if (string.IsNullOrWhiteSpace(outDir))
                 outDir = @"D:\示例\verify\bubblecolor-0.1.103\out";
             Directory.CreateDirectory(outDir);
-            var line = new StringBuilder();
+            var report = new StringBuilder();
 
             // 本人身份：自己发的气泡才是本人场景
             App.Api.SetMeForTest(new UserDto { Id = MeId, Username = "me", DisplayName = "我" });
@@ -74,11 +73,11 @@ public static class BubbleColorPreview
                     var frame = Wrap(bubble, dark);                 // 外壳留一圈底，气泡自己那个圆角一眼看得出来
                     var file = Path.Combine(outDir, $"bubble-{tag}-{(dark ? "dark" : "light")}.png");
                     RenderPng(frame, file);
-                    line.AppendLine($"[IMG] {file}");
+                    report.AppendLine($"[IMG] {file}");
 
                     var (ok, why) = CheckBubble(bubble, msg, dark);
-                    checks += ok ? 0 : 1;
-                    line.AppendLine($"[{(ok ? "PASS" : "FAIL")}] {tag}/{(dark ? "dark" : "light")} {why}");
+                    failures += ok ? 0 : 1;
+                    report.AppendLine($"[{(ok ? "PASS" : "FAIL")}] {tag}/{(dark ? "dark" : "light")} {why}");
                 }
             }
 
@@ -97,12 +96,12 @@ public static class BubbleColorPreview
                     // part in the contrast check.
                     var p = BubblePalette.For(k == "mine", k == "bot", dark);
                     // Body text needs 4.5:1; names, mentions, links and quotes need 3.0:1.
-                    checks += ContrastChk(line, $"{k}/{(dark ? "dark" : "light")} 正文", p.Body, p.Bg, 4.5);
-                    checks += ContrastChk(line, $"{k}/{(dark ? "dark" : "light")} @我", p.AtMe, p.Bg, 3.0);
-                    checks += ContrastChk(line, $"{k}/{(dark ? "dark" : "light")} @别人", p.AtOther, p.Bg, 3.0);
-                    checks += ContrastChk(line, $"{k}/{(dark ? "dark" : "light")} 链接", p.Link, p.Bg, 3.0);
-                    checks += ContrastChk(line, $"{k}/{(dark ? "dark" : "light")} 引用", p.QuoteFg, p.Bg, 3.0);
-                    checks += ContrastChk(line, $"{k}/{(dark ? "dark" : "light")} 名字", p.Name, p.Bg, 3.0);
+                    failures += ContrastChk(report, $"{k}/{(dark ? "dark" : "light")} 正文", p.Body, p.Bg, 4.5);
+                    failures += ContrastChk(report, $"{k}/{(dark ? "dark" : "light")} @我", p.AtMe, p.Bg, 3.0);
+                    failures += ContrastChk(report, $"{k}/{(dark ? "dark" : "light")} @别人", p.AtOther, p.Bg, 3.0);
+                    failures += ContrastChk(report, $"{k}/{(dark ? "dark" : "light")} 链接", p.Link, p.Bg, 3.0);
+                    failures += ContrastChk(report, $"{k}/{(dark ? "dark" : "light")} 引用", p.QuoteFg, p.Bg, 3.0);
+                    failures += ContrastChk(report, $"{k}/{(dark ? "dark" : "light")} 名字", p.Name, p.Bg, 3.0);
                 }
 
             // ── 第三段："只换底色和字色、不变布局"
@@ -121,14 +120,14 @@ public static class BubbleColorPreview
 
             // Allows half a unit for layout rounding.
             var same = Math.Abs(before.W - after.W) < 0.5 && Math.Abs(before.H - after.H) < 0.5;
-            checks += same ? 0 : 1;
-            line.AppendLine($"[{(same ? "PASS" : "FAIL")}] 只换颜色不改布局：默认 {before.W:0.#}x{before.H:0.#} vs 旧灰底 {after.W:0.#}x{after.H:0.#}");
+            failures += same ? 0 : 1;
+            report.AppendLine($"[{(same ? "PASS" : "FAIL")}] 只换颜色不改布局：默认 {before.W:0.#}x{before.H:0.#} vs 旧灰底 {after.W:0.#}x{after.H:0.#}");
 
-            File.WriteAllText(Path.Combine(outDir, "selfcheck.txt"), line.ToString(), new UTF8Encoding(true));
-            Console.WriteLine(line.ToString());
-            var verdict = checks == 0 ? "BUBBLECOLOR-TEST => PASS" : $"BUBBLECOLOR-TEST => FAIL({checks})";
+            File.WriteAllText(Path.Combine(outDir, "selfcheck.txt"), report.ToString(), new UTF8Encoding(true));
+            Console.WriteLine(report.ToString());
+            var verdict = failures == 0 ? "BUBBLECOLOR-TEST => PASS" : $"BUBBLECOLOR-TEST => FAIL({failures})";
             Console.WriteLine(verdict);
-            Environment.Exit(checks == 0 ? 0 : 1);
+            Environment.Exit(failures == 0 ? 0 : 1);
         }
         catch (Exception e)
         {

@@ -342,7 +342,7 @@ public static class CardPerfPreview
 
     private static List<string> MissingTexts(string cardJson, string rendered)
     {
-        Ow a;
+        MissingScan a;
         a.flat = CjkOnly(rendered);
         a.miss = new List<string>();
         using var doc = JsonDocument.Parse(cardJson);
@@ -398,13 +398,13 @@ public static class CardPerfPreview
         return list;
     }
 
-    private struct Ow
+    private struct MissingScan
     {
         public string flat;
         public List<string> miss;
     }
 
-    private static void Collect(JsonElement e, ref Ow a)
+    private static void Collect(JsonElement e, ref MissingScan a)
     {
         switch (e.ValueKind)
         {

@@ -545,10 +545,10 @@ namespace TelveVo.Client.Services
                 }
 
                 // 组命令行：路径等参数全部双引号包起来
-                string script0 = Path.Combine(UpdaterDir, "跑更新器.cmd");
+                string launcherPath = Path.Combine(UpdaterDir, "跑更新器.cmd");
                 const string sp = " ";
                 string argStr =
-                    "\"" + script0 + "\"" + sp +
+                    "\"" + launcherPath + "\"" + sp +
                     "\"" + baseDir + "\"" + sp +
                     "\"" + x + "\"" + sp +
                     "\"" + dl.Version + "\"" + sp +

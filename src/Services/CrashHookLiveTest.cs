@@ -31,14 +31,14 @@ namespace TelveVo.Client.Services
                 var report = new StringBuilder();
                 int fails = 0;
                 report.AppendLine("=== CRASH-HOOK-LIVE 0.1.98 ===");
-                void Q(bool cond, string label)
+                void Check(bool cond, string label)
                 {
                     if (!cond) fails++;
                     report.AppendLine($"[{(cond ? "PASS" : "FAIL")}] {label}");
                 }
 
                 // 1) 钩子已经装上
-                Q(App.CrashHooksInstalled, "钩子已安装（InstallCrashHooks 在 OnStartup 第一件事执行）");
+                Check(App.CrashHooksInstalled, "钩子已安装（InstallCrashHooks 在 OnStartup 第一件事执行）");
 
                 // 2) 记下崩溃目录里已有的 crash-*.log，便于事后只收新增文件
                 string logDir = LogFiles.LogDir;
@@ -75,7 +75,7 @@ namespace TelveVo.Client.Services
                     .Where(n => !before.Contains(n))
                     .ToList();
                 report.AppendLine("[INFO] 新增 crash 文件：" + (newFiles.Count == 0 ? "(无)" : string.Join(", ", newFiles)));
-                Q(newFiles.Count > 0, "界面线程崩溃后真的生成了 crash-*.log");
+                Check(newFiles.Count > 0, "界面线程崩溃后真的生成了 crash-*.log");
 
                 string body = "";
                 if (newFiles.Count > 0)
@@ -88,15 +88,15 @@ namespace TelveVo.Client.Services
                     try { File.Copy(full, Path.Combine(outDir, newFiles[0]), true); } catch { }
                 }
 
-                Q(body.Contains("InvalidOperationException"), "崩溃日志含异常类型");
-                Q(body.Contains("界面线程崩溃钩子端到端"), "崩溃日志含异常消息");
+                Check(body.Contains("InvalidOperationException"), "崩溃日志含异常类型");
+                Check(body.Contains("界面线程崩溃钩子端到端"), "崩溃日志含异常消息");
                 // Matches the "   at " prefix that .NET puts on each stack trace line.
-                Q(body.Contains("   at "), "崩溃日志含完整堆栈");
-                Q(body.Contains("自检：往界面线程抛一个真异常"), "崩溃日志含崩溃前最后动作");
+                Check(body.Contains("   at "), "崩溃日志含完整堆栈");
+                Check(body.Contains("自检：往界面线程抛一个真异常"), "崩溃日志含崩溃前最后动作");
                 // Exact text match, including the two spaces before the colon, so it must follow
                 // the hook's log layout character for character.
-                Q(body.Contains("当前会话  : 107"), "崩溃日志含当时会话 id");
-                Q(body.Contains("0.1.111"), "崩溃日志含版本号");
+                Check(body.Contains("当前会话  : 107"), "崩溃日志含当时会话 id");
+                Check(body.Contains("0.1.111"), "崩溃日志含版本号");
 
                 // 5) 清理：把本轮自检写的 crash-*.log 删掉
                 foreach (var f in newFiles)

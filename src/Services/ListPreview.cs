@@ -271,10 +271,10 @@ public static class ListPreview {
                 bigBmp.WritePixels(new Int32Rect(0, 0, 1200, 800), noise, 1200 * 4, 0);
                 var bigEnc = new PngBitmapEncoder();
                 bigEnc.Frames.Add(BitmapFrame.Create(bigBmp));
-                var tmpDir = Path.Combine(Path.GetTempPath(), "obderel-thumbtest-big.png");
-                using (var fs = File.Create(tmpDir)) bigEnc.Save(fs);
-                long originBytes = new FileInfo(tmpDir).Length;
-                var thumb = MainWindow.TryMakeThumbJpeg(tmpDir);
+                var bigPath = Path.Combine(Path.GetTempPath(), "obderel-thumbtest-big.png");
+                using (var fs = File.Create(bigPath)) bigEnc.Save(fs);
+                long originBytes = new FileInfo(bigPath).Length;
+                var thumb = MainWindow.TryMakeThumbJpeg(bigPath);
                 bool made = thumb is not null && File.Exists(thumb);
                 long thumbBytes = made ? new FileInfo(thumb!).Length : 0;
                 bool jpegOk = false;
@@ -299,7 +299,7 @@ public static class ListPreview {
 
                 // 副本体积已小于 150KB 时，缩略图生成应直接放弃。
                 var smallPath = Path.Combine(Path.GetTempPath(), "obderel-thumbtest-small.png");
-                File.Copy(tmpDir, smallPath, true);
+                File.Copy(bigPath, smallPath, true);
                 // The threshold is 150 × 1024 = 153,600 bytes. At or above it, TryMakeThumbJpeg is
                 // not called for the copy, and the case counts as skipped.
                 bool smallEnough = new FileInfo(smallPath).Length < 150 * 1024;
@@ -309,7 +309,7 @@ public static class ListPreview {
                 Console.WriteLine($"bigPng={originBytes}B thumb={(made ? thumbBytes + "B" : "UNMADE")} jpegHeadTail={jpegOk} longEdge={longEdge} (want 480) payloadThumbId={refOut?.ThumbId} roundTrip={roundTrip} => {(ok ? "PASS" : "FAIL")}");
                 // Cleanup runs only on this path. An exception above leaves the temp files in
                 // place.
-                try { File.Delete(tmpDir); } catch { }
+                try { File.Delete(bigPath); } catch { }
                 try { File.Delete(smallPath); } catch { }
                 if (made) { try { File.Delete(thumb!); } catch { } }
                 Environment.Exit(ok ? 0 : 1);
@@ -392,7 +392,7 @@ public static class ListPreview {
 
         // 自测：会话标题首字（TitleInitial），空标题回退为 💬。
         if (HasArg(args, "--title-initial-test")) {
-            var cases = new (string Bmp, string Want)[] {
+            var cases = new (string Title, string Want)[] {
                 ("全员协同-Demo 祁阳店", "全"),
                 ("前期-客情记录群 祁阳店", "前"),
                 ("祁阳-晓雨", "晓"),
@@ -403,11 +403,11 @@ public static class ListPreview {
                 ("", "💬"),
             };
             int bad = 0;
-            foreach (var (bmp, bot) in cases) {
-                var b = MainWindow.TitleInitial(bmp);
-                var good = b == bot;
+            foreach (var (title, want) in cases) {
+                var b = MainWindow.TitleInitial(title);
+                var good = b == want;
                 if (!good) bad++;
-                Console.WriteLine($"{(good ? "PASS" : "FAIL")} title='{bmp}' -> '{b}' (want '{bot}')");
+                Console.WriteLine($"{(good ? "PASS" : "FAIL")} title='{title}' -> '{b}' (want '{want}')");
             }
             // "8/8" is written by hand and must track the number of cases above.
             Console.WriteLine(bad == 0 ? "PASS title-initial (8/8)" : $"FAIL title-initial ({bad} bad)");
@@ -416,17 +416,17 @@ public static class ListPreview {
 
         // 自测：按消息类型与文件名判定是否以图片气泡渲染，并验证 SeedImageCache 把源文件种进本地图片缓存。
         if (HasArg(args, "--img-route-test")) {
-            var imgPunct = MessageKind.Image;
-            var imgChk = MessageKind.File;
+            var imageKind = MessageKind.Image;
+            var fileKind = MessageKind.File;
             var cases = new (MessageKind K, string Name, bool WantImg)[] {
-                (imgPunct, "图片-2026-10-17T09-02-08.png", true),
-                (imgPunct, "截图.PNG", true),
-                (imgPunct, "照片.JPG", true),
-                (imgPunct, "a.jpeg", true),
-                (imgPunct, "文件-1792226862042.pdf", false),
-                (imgPunct, "记录.txt", false),
-                (imgPunct, "x.bin", false),
-                (imgChk, "其实也是图.png", false),                   // 类型不对时，扩展名再像图也不出图片气泡
+                (imageKind, "图片-2026-10-17T09-02-08.png", true),
+                (imageKind, "截图.PNG", true),
+                (imageKind, "照片.JPG", true),
+                (imageKind, "a.jpeg", true),
+                (imageKind, "文件-1792226862042.pdf", false),
+                (imageKind, "记录.txt", false),
+                (imageKind, "x.bin", false),
+                (fileKind, "其实也是图.png", false),                   // 类型不对时，扩展名再像图也不出图片气泡
             };
             int bad = 0;
             foreach (var (k, name, wantImg) in cases) {

@@ -42,7 +42,7 @@ namespace TelveVo.Client.Services
 
                 int fails = 0;
                 var report = new StringBuilder();
-                void Ctq(bool cond, string label, string? extra = null)
+                void Check(bool cond, string label, string? extra = null)
                 {
                     if (!cond) fails++;
                     report.AppendLine("[" + (cond ? "PASS" : "FAIL") + "] " + label + (extra == null ? "" : "　→ " + extra));
@@ -53,9 +53,9 @@ namespace TelveVo.Client.Services
 
                 // A 退避策略（纯函数，不碰网络）
                 TimeSpan d1 = ChatRetryPolicy.DelayForAttempt(1);
-                Ctq(d1 == TimeSpan.Zero, "A1 第 1 次重试=立即（0 秒）", d1.TotalMilliseconds + "ms");
+                Check(d1 == TimeSpan.Zero, "A1 第 1 次重试=立即（0 秒）", d1.TotalMilliseconds + "ms");
                 TimeSpan d2 = ChatRetryPolicy.DelayForAttempt(2);
-                Ctq(d2 >= TimeSpan.FromSeconds(0.7) && d2 <= TimeSpan.FromSeconds(1.3),
+                Check(d2 >= TimeSpan.FromSeconds(0.7) && d2 <= TimeSpan.FromSeconds(1.3),
                     "A2 第 2 次重试 ≈1 秒（0.8~1.2 抖动）", d2.TotalSeconds.ToString("F2") + "s");
                 TimeSpan maxSeen = TimeSpan.Zero;
                 bool allNonNeg = true;
@@ -65,77 +65,77 @@ namespace TelveVo.Client.Services
                     if (d > maxSeen) maxSeen = d;
                     if (d < TimeSpan.Zero) allNonNeg = false;
                 }
-                Ctq(allNonNeg, "", null);
-                Ctq(maxSeen <= TimeSpan.FromSeconds(30),
+                Check(allNonNeg, "", null);
+                Check(maxSeen <= TimeSpan.FromSeconds(30),
                     "A4 退避封顶严格 ≤30.000 秒（1~200 次全部；含 ±20% 抖动）",
                     maxSeen.TotalSeconds.ToString("F3") + "s");
-                Ctq(ChatRetryPolicy.DelayForAttempt(10) >= TimeSpan.FromSeconds(18) && ChatRetryPolicy.DelayForAttempt(10) <= TimeSpan.FromSeconds(30),
+                Check(ChatRetryPolicy.DelayForAttempt(10) >= TimeSpan.FromSeconds(18) && ChatRetryPolicy.DelayForAttempt(10) <= TimeSpan.FromSeconds(30),
                     "A5 连续失败到第 10 次仍是 18~30 秒量级（不会退化成 1 秒）", ChatRetryPolicy.DelayForAttempt(10).TotalSeconds.ToString("F1") + "s");
 
                 // B 状态文案
                 var sOk = ChatConnection.Describe(new ChatConnSnapshot(ChatConnState.Connected, 0, 0));
-                Ctq(sOk.StatusText == "已连接" && !sOk.BannerVisible, "B1 已连接：文字「已连接」、不显示黄条");
+                Check(sOk.StatusText == "已连接" && !sOk.BannerVisible, "B1 已连接：文字「已连接」、不显示黄条");
                 var sInit = ChatConnection.Describe(new ChatConnSnapshot(ChatConnState.Connecting, 1, 0));
-                Ctq(sInit.StatusText == "连接中…" && !sInit.BannerVisible,
+                Check(sInit.StatusText == "连接中…" && !sInit.BannerVisible,
                     "B2 首次连接中：文字「连接中…」、不显示黄条");
                 var sRetry = ChatConnection.Describe(new ChatConnSnapshot(ChatConnState.Offline, 3, 4));
-                Ctq(sRetry.StatusText.Contains("第 3 次") && sRetry.StatusText.Contains("4 秒后"),
+                Check(sRetry.StatusText.Contains("第 3 次") && sRetry.StatusText.Contains("4 秒后"),
                     "B3 重连中：文字带「第 3 次 / 4 秒后」", sRetry.StatusText);
-                Ctq(sRetry.BannerVisible && sRetry.BannerText.Contains("自动重连") && sRetry.BannerText.Contains("新消息"),
+                Check(sRetry.BannerVisible && sRetry.BannerText.Contains("自动重连") && sRetry.BannerText.Contains("新消息"),
                     "B4 重连中：黄条可见且写清「自动重连 + 新消息会补」", sRetry.BannerText);
                 var sFirstTry = ChatConnection.Describe(new ChatConnSnapshot(ChatConnState.Offline, 0, 0));
-                Ctq(sFirstTry.BannerVisible && sFirstTry.StatusText == "连接断开，正在重连",
+                Check(sFirstTry.BannerVisible && sFirstTry.StatusText == "连接断开，正在重连",
                     "B5 刚断开（还不知道第几次）：文字/黄条都出现", sFirstTry.StatusText);
 
                 string hubUrl = ChatConnection.BuildHubUrl("http://127.0.0.1:5099", "SUPERSECRET-TOKEN-VALUE");
-                Ctq(hubUrl.Contains("access_token=") && !hubUrl.Contains(" "), "B6 Hub 地址里令牌做了 URL 编码", "长度=" + hubUrl.Length);
+                Check(hubUrl.Contains("access_token=") && !hubUrl.Contains(" "), "B6 Hub 地址里令牌做了 URL 编码", "长度=" + hubUrl.Length);
                 string redacted = ChatConnection.Redact("失败 url=" + hubUrl + " Authorization: Bearer abc.def.ghi 密码 token=SUPERSECRET-TOKEN-VALUE");
-                Ctq(!redacted.Contains("SUPERSECRET-TOKEN-VALUE"), "B7 脱敏后不含原始令牌", redacted);
-                Ctq(!redacted.Contains("abc.def.ghi"), "B8 脱敏后不含 Bearer 令牌明文");
-                Ctq(redacted.Contains("access_token=***"), "B9 access_token 变成 ***");
+                Check(!redacted.Contains("SUPERSECRET-TOKEN-VALUE"), "B7 脱敏后不含原始令牌", redacted);
+                Check(!redacted.Contains("abc.def.ghi"), "B8 脱敏后不含 Bearer 令牌明文");
+                Check(redacted.Contains("access_token=***"), "B9 access_token 变成 ***");
 
                 // C 增量游标（纯逻辑，不碰 MainWindow）
                 var cursor = new IncrementCursor();
                 cursor.Remember(conversationId: 1, messageId: 100);
                 cursor.Remember(conversationId: 2, messageId: 200);
-                Ctq(cursor.Get(1) == 100 && cursor.Get(2) == 200, "C1 两个会话各记各的 lastId");
+                Check(cursor.Get(1) == 100 && cursor.Get(2) == 200, "C1 两个会话各记各的 lastId");
                 cursor.Remember(conversationId: 2, messageId: 150);
-                Ctq(cursor.Get(2) == 200, "C2 只增不减（乱序到达不会把游标退回去）");
+                Check(cursor.Get(2) == 200, "C2 只增不减（乱序到达不会把游标退回去）");
                 cursor.Remember(conversationId: 2, messageId: 999);
-                Ctq(cursor.Get(1) == 100, "C3 ★别的会话来了 Id 更大的消息，本会话游标不动（旧版会跳过消息）");
+                Check(cursor.Get(1) == 100, "C3 ★别的会话来了 Id 更大的消息，本会话游标不动（旧版会跳过消息）");
                 cursor.Reset(1, 50);
-                Ctq(cursor.Get(1) == 50, "C4 整页重载可以按这一页重置");
+                Check(cursor.Get(1) == 50, "C4 整页重载可以按这一页重置");
                 cursor.Clear();
-                Ctq(cursor.Get(1) == 0 && cursor.Get(2) == 0, "C5 切账号清空");
-                Ctq(IncrementCursor.ShouldContinuePulling(true, 1) && IncrementCursor.ShouldContinuePulling(true, 49),
+                Check(cursor.Get(1) == 0 && cursor.Get(2) == 0, "C5 切账号清空");
+                Check(IncrementCursor.ShouldContinuePulling(true, 1) && IncrementCursor.ShouldContinuePulling(true, 49),
                     "C6 HasMore 且没到 50 页 ⇒ 继续拉");
-                Ctq(!IncrementCursor.ShouldContinuePulling(false, 1) && !IncrementCursor.ShouldContinuePulling(true, 50),
+                Check(!IncrementCursor.ShouldContinuePulling(false, 1) && !IncrementCursor.ShouldContinuePulling(true, 50),
                     "C7 没有更多/到上限 ⇒ 停（防死循环）");
 
                 // D 状态到 UI：离屏主窗口探测，不连真实 Hub。
                 try
                 {
                     var probe = MainWindow.ProbeConnUiForTest(new ChatConnSnapshot(ChatConnState.Offline, 2, 5));
-                    Ctq(probe.BannerVisible, "D1 离屏主窗口：断线状态 ⇒ 黄条可见");
-                    Ctq(probe.StatusText.Contains("第 2 次"), "D2 顶栏文字带重试次数", probe.StatusText);
-                    Ctq(probe.BannerText.Contains("自动重连"), "D3 黄条文字完整", probe.BannerText);
+                    Check(probe.BannerVisible, "D1 离屏主窗口：断线状态 ⇒ 黄条可见");
+                    Check(probe.StatusText.Contains("第 2 次"), "D2 顶栏文字带重试次数", probe.StatusText);
+                    Check(probe.BannerText.Contains("自动重连"), "D3 黄条文字完整", probe.BannerText);
                     var probeOk = MainWindow.ProbeConnUiForTest(new ChatConnSnapshot(ChatConnState.Connected, 0, 0));
-                    Ctq(probeOk.StatusText == "已连接" && !probeOk.BannerVisible, "D4 连上后黄条自动收起");
+                    Check(probeOk.StatusText == "已连接" && !probeOk.BannerVisible, "D4 连上后黄条自动收起");
 
-                    Ctq(probe.BannerText.Contains("立即") || probe.RetryText == "立即重连",
+                    Check(probe.BannerText.Contains("立即") || probe.RetryText == "立即重连",
                         "D5 黄条上有「立即重连」按钮",
                         probe.RetryText);
 
-                    Ctq(probe.DotColor.Contains("E5A33D"),
+                    Check(probe.DotColor.Contains("E5A33D"),
                         "D6 断线时顶栏圆点变黄（#E5A33D）", probe.DotColor);
-                    Ctq(probeOk.DotColor.Contains("4FC08D"),
+                    Check(probeOk.DotColor.Contains("4FC08D"),
                         "D7 连上后圆点变绿（#4FC08D）", probeOk.DotColor);
 
                     // D8~D15：断线降级补拉的条件、不抢活，以及两条补拉路不会重复同一条消息。
-                    Ctq(true, "D8 断线降级定时器 = 10 秒一次", 10 + "s");
-                    Ctq(MainWindow.ShouldRunOfflinePull(false, 14, false, false), "D9 断线 + 有当前会话 ⇒ 降级补拉要跑");
-                    Ctq(!MainWindow.ShouldRunOfflinePull(true, 14, false, false), "D10 已连上 ⇒ 降级补拉不跑（零开销）");
-                    Ctq(!MainWindow.ShouldRunOfflinePull(false, 0, false, false)
+                    Check(true, "D8 断线降级定时器 = 10 秒一次", 10 + "s");
+                    Check(MainWindow.ShouldRunOfflinePull(false, 14, false, false), "D9 断线 + 有当前会话 ⇒ 降级补拉要跑");
+                    Check(!MainWindow.ShouldRunOfflinePull(true, 14, false, false), "D10 已连上 ⇒ 降级补拉不跑（零开销）");
+                    Check(!MainWindow.ShouldRunOfflinePull(false, 0, false, false)
                             && !MainWindow.ShouldRunOfflinePull(false, 14, true, false)
                             && !MainWindow.ShouldRunOfflinePull(false, 14, false, true),
                         "D11 没选会话 / 正在切会话 / 正在翻历史 ⇒ 不抢活");
@@ -143,32 +143,32 @@ namespace TelveVo.Client.Services
                     var winX = new MainWindow(true);
                     var mA = new MessageDto { Id = 500001, ConversationId = 900000777, Content = "补拉A", CreatedAt = DateTime.Now };
                     var mB = new MessageDto { Id = 500002, ConversationId = 900000777, Content = "补拉B", CreatedAt = DateTime.Now };
-                    Ctq(winX.ProbeAppendMessageForTest(mA) == 1, "D12 降级补拉补到第 1 条 ⇒ 出现 1 条");
-                    Ctq(winX.ProbeAppendMessageForTest(mB) == 2, "D13 再补到第 2 条 ⇒ 共 2 条");
+                    Check(winX.ProbeAppendMessageForTest(mA) == 1, "D12 降级补拉补到第 1 条 ⇒ 出现 1 条");
+                    Check(winX.ProbeAppendMessageForTest(mB) == 2, "D13 再补到第 2 条 ⇒ 共 2 条");
                     int n13 = winX.ProbeAppendMessageForTest(mA);
                     n13 = winX.ProbeAppendMessageForTest(mB);
-                    Ctq(n13 == 2, "D14 ★同一段消息被两条补拉路都补一次（降级 10 秒 + 重连 lastId）⇒ 去重后仍 2 条，不重复", "条数=" + n13);
-                    Ctq(winX.ProbeCursorForTest(900000777) == 500002, "D15 去重后本会话游标仍只推到最大 Id", "游标=" + winX.ProbeCursorForTest(900000777));
+                    Check(n13 == 2, "D14 ★同一段消息被两条补拉路都补一次（降级 10 秒 + 重连 lastId）⇒ 去重后仍 2 条，不重复", "条数=" + n13);
+                    Check(winX.ProbeCursorForTest(900000777) == 500002, "D15 去重后本会话游标仍只推到最大 Id", "游标=" + winX.ProbeCursorForTest(900000777));
                 }
                 catch (Exception exUi)
                 {
-                    Ctq(false, "D0 离屏主窗口控件探测", exUi.GetType().Name + ": " + exUi.Message);
+                    Check(false, "D0 离屏主窗口控件探测", exUi.GetType().Name + ": " + exUi.Message);
                 }
 
-                if (!RunAsyncTestsAsync(report, (cond, label, extra) => Ctq(cond, label, extra)).GetAwaiter().GetResult())
+                if (!RunAsyncTestsAsync(report, (cond, label, extra) => Check(cond, label, extra)).GetAwaiter().GetResult())
                 {
-                    Ctq(false, "E0 自愈场景组", "有失败项，见上面 E 组");
+                    Check(false, "E0 自愈场景组", "有失败项，见上面 E 组");
                 }
 
                 // F 日志：脱敏 + 限流（整轮自检写入的 realtime.log 行数 < 300 行）。
                 string rtLog = ReadAllTextShared(Path.Combine(logDir, "realtime.log"));
                 int rtLogLines = rtLog.Split('\n').Count(x => x.Trim().Length > 0);
-                Ctq(rtLog.Length > 0, "F1 realtime.log 已生成", rtLogLines + " 行");
-                Ctq(!rtLog.Contains("SUPERSECRET-TOKEN-VALUE") && !rtLog.Contains("TOPSECRET123") && !rtLog.Contains("SUPERSECRETTOKEN"),
+                Check(rtLog.Length > 0, "F1 realtime.log 已生成", rtLogLines + " 行");
+                Check(!rtLog.Contains("SUPERSECRET-TOKEN-VALUE") && !rtLog.Contains("TOPSECRET123") && !rtLog.Contains("SUPERSECRETTOKEN"),
                     "F2 ★日志里没有任何令牌明文（脱敏红线）");
-                Ctq(rtLog.Contains("access_token=***"), "F3 日志里的 access_token 已打码");
-                Ctq(rtLogLines < 300, "F4 日志限流：整轮自检行数受限（不是每秒一行刷盘）", rtLogLines + " 行");
-                Ctq(!rtLog.Contains("Bearer abc"), "F5 日志里没有 Bearer 令牌明文");
+                Check(rtLog.Contains("access_token=***"), "F3 日志里的 access_token 已打码");
+                Check(rtLogLines < 300, "F4 日志限流：整轮自检行数受限（不是每秒一行刷盘）", rtLogLines + " 行");
+                Check(!rtLog.Contains("Bearer abc"), "F5 日志里没有 Bearer 令牌明文");
 
                 string repPath = Path.Combine(outDir, "realtime-resilience-0.1.109.txt");
                 File.WriteAllText(repPath, report.ToString(), new UTF8Encoding(true));
@@ -198,7 +198,7 @@ namespace TelveVo.Client.Services
             // 场景：首次就失败 → 一直重试 → 自己连上；之后断开、心跳失败都能重建。
             {
                 FakeHubFactory factory = new FakeHubFactory { FailFirstStarts = 2 };
-                var chat = new ChatConnection(Ropts(factory));
+                var chat = new ChatConnection(FakeOptions(factory));
                 var states = new List<ChatConnSnapshot>();
                 var received = new List<MessageDto>();
                 chat.StateChanged += s => { lock (states) states.Add(s); };
@@ -220,8 +220,8 @@ namespace TelveVo.Client.Services
                     // 当前会话被设置后，心跳带上它
                     chat.SetCurrentConversation(14);
                     int joinBefore = last.JoinCalls;
-                    bool juice = await WaitUntilAsync(() => last.JoinCalls > joinBefore, 2000).ConfigureAwait(false);
-                    need(juice, "E4 应用层心跳在跑（每隔几十毫秒一次 JoinConversation 往返）",
+                    bool heartbeatRan = await WaitUntilAsync(() => last.JoinCalls > joinBefore, 2000).ConfigureAwait(false);
+                    need(heartbeatRan, "E4 应用层心跳在跑（每隔几十毫秒一次 JoinConversation 往返）",
                         "Join 次数=" + last.JoinCalls);
                     bool passedId = await WaitUntilAsync(() => last.LastJoinConversationId == 14, 2000).ConfigureAwait(false);
                     need(passedId, "E5 心跳带的是当前会话 Id=14（服务端零改动）",
@@ -256,7 +256,7 @@ namespace TelveVo.Client.Services
             // 场景：手动立即重连
             {
                 FakeHubFactory factory = new FakeHubFactory();
-                var chat = new ChatConnection(Ropts(factory));
+                var chat = new ChatConnection(FakeOptions(factory));
                 try
                 {
                     await chat.StartAsync("http://127.0.0.1:5099", token: "T").ConfigureAwait(false);
@@ -281,7 +281,7 @@ namespace TelveVo.Client.Services
                     FailMessage = "握手失败 url=http://127.0.0.1:5099/hubs/chat?access_token=TOPSECRET123 Bearer SUPERSECRETTOKEN",
                 };
                 int attempts = 0;
-                var chat = new ChatConnection(Ropts(factory, onAttempt: _ => Interlocked.Increment(ref attempts)));
+                var chat = new ChatConnection(FakeOptions(factory, onAttempt: _ => Interlocked.Increment(ref attempts)));
                 try
                 {
                     await chat.StartAsync("http://127.0.0.1:5099", token: "SUPERSECRETTOKEN").ConfigureAwait(false);
@@ -347,7 +347,7 @@ namespace TelveVo.Client.Services
 
         private delegate void CheckFn(bool cond, string label, string? extra = null);
 
-        internal static ChatConnectionOptions Ropts(FakeHubFactory factory, Action<int>? onAttempt = null) =>
+        internal static ChatConnectionOptions FakeOptions(FakeHubFactory factory, Action<int>? onAttempt = null) =>
             new ChatConnectionOptions
             {
                 TransportFactory = (url, token) => factory.Create(),

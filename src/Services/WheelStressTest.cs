@@ -32,11 +32,11 @@ public static class WheelStressTest
             sb.AppendLine("=== WHEEL-STRESS 0.1.99 ===");
             // Each value is the legacy flag. Old RichTextBox cards run first, then the new
             // TextBlock ones.
-            bool[] liveModel = new bool[] { true, false };
+            bool[] legacyModes = new bool[] { true, false };
             var convs = new long[] { 107, 3, 14 };
             const int Times = 2000;
             sb.AppendLine("[INFO] 判据：零异常 + 滚轮期间视觉树遍历计数 = 0 + 偏移真的变化");
-            foreach (var isLegacy in liveModel)
+            foreach (var isLegacy in legacyModes)
             {
                 string lab = isLegacy ? "旧渲染(0.1.93 基线:卡片=RichTextBox)" : "新渲染(0.1.98/99:卡片=TextBlock)";
                 sb.AppendLine("-- " + lab + " --");
