@@ -347,12 +347,11 @@ public partial class MainWindow : Window
         var err = new TextBlock { Text = "", FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0), Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xC0, 0x39, 0x2B)) };
         panel.Children.Add(err);
         var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
-        // Despite its name, ok is the cancel button; it closes the dialog with DialogResult false.
-        var ok = new System.Windows.Controls.Button { Content = "取消", Width = 84, Height = 32, Style = (Style)FindResource("QuickBtn") };
-        System.Windows.Automation.AutomationProperties.SetAutomationId(ok, "BtnPwdCancel");
+        var cancel = new System.Windows.Controls.Button { Content = "取消", Width = 84, Height = 32, Style = (Style)FindResource("QuickBtn") };
+        System.Windows.Automation.AutomationProperties.SetAutomationId(cancel, "BtnPwdCancel");
         var save = new System.Windows.Controls.Button { Content = "确定", Width = 100, Height = 32, Margin = new Thickness(8, 0, 0, 0), Style = (Style)FindResource("MainBtn") };
         System.Windows.Automation.AutomationProperties.SetAutomationId(save, "BtnPwdOk");
-        ok.Click += (_, _) => dlg.DialogResult = false;
+        cancel.Click += (_, _) => dlg.DialogResult = false;
         save.Click += (_, _) =>
         {
             // The match check below compares only the last two boxes, so callers must put the new
@@ -365,16 +364,16 @@ public partial class MainWindow : Window
             { err.Text = "两次输入的新密码不一样，请重新输入。"; return; }
             dlg.DialogResult = true;
         };
-        buttons.Children.Add(ok); buttons.Children.Add(save);
+        buttons.Children.Add(cancel); buttons.Children.Add(save);
         panel.Children.Add(buttons);
         dlg.Content = panel;
         // With no labels, boxes[0] throws, and the catch lets the dialog open without focus.
         dlg.Loaded += (_, _) => { try { boxes[0].Focus(); } catch { } };
-        var ok2 = dlg.ShowDialog() == true;
+        var confirmed = dlg.ShowDialog() == true;
         // These values are filled only when 确定 was clicked. After a plain cancel every entry is
         // null, so callers read values only when this returns true.
         values = vals;
-        return ok2;
+        return confirmed;
     }
 
     /// <summary>顶栏"修改密码"：改我自己的。要验旧密码。</summary>

@@ -332,11 +332,11 @@ public partial class MainWindow : Window
             string local = Path.Combine(InternalCacheDir("图片"), thumbName);
             if (!File.Exists(local))
             {
-                var ev0 = await App.Api.DownloadAsync(thumbUrl, local);
+                var downloadError = await App.Api.DownloadAsync(thumbUrl, local);
                 // A non-null result from DownloadAsync is treated as failure: the partial file is
                 // deleted and local is cleared, so no thumbnail is shown and the original-image
                 // load still runs.
-                if (ev0 != null) { local = ""; try { File.Delete(Path.Combine(InternalCacheDir("图片"), thumbName)); } catch { } }
+                if (downloadError != null) { local = ""; try { File.Delete(Path.Combine(InternalCacheDir("图片"), thumbName)); } catch { } }
             }
             if (!string.IsNullOrEmpty(local) && File.Exists(local))
             {

@@ -55,13 +55,13 @@ public partial class MainWindow : Window
             var sizes=new (string s,string tag)[]{("客","1字"),("客服","2字"),("客服回","3字"),("客服回访","4字")
                 ,("客服回\n访组","5字(3+2)"),("客服回访\n组乐乐","6字(4+2)"),("客服回访\n上门搞钱","8字(4+4)")};
             var sizeRow=new List<string>();foreach(var it in sizes){sizeRow.Add(it.tag+"="+AvatarFontSizeFor(it.s,30,14).ToString("0.0"));}
-            double c1=AvatarFontSizeFor("客",46,17),cy=AvatarFontSizeFor("客服",46,17),cs=AvatarFontSizeFor("客服回",46,17),
+            double c1=AvatarFontSizeFor("客",46,17),c2=AvatarFontSizeFor("客服",46,17),c3=AvatarFontSizeFor("客服回",46,17),
                    c4=AvatarFontSizeFor("客服回访",46,17),c5=AvatarFontSizeFor("客服回\n访组",46,17),
-                   c24=AvatarFontSizeFor("客服回访\n组乐乐",46,17),c8=AvatarFontSizeFor("客服回访\n上门搞钱",46,17);
+                   c6=AvatarFontSizeFor("客服回访\n组乐乐",46,17),c8=AvatarFontSizeFor("客服回访\n上门搞钱",46,17);
             // Exact == on the 1 to 3 character sizes, so any drift off 17/14/12 fails. Two-line
             // forms must land between 6 and 10.1.
-            bool sizePass = c1==17d && cy==14d && cs==12d && c4>9 && c4<=12 && c5<=10.1 && c24<=10.1 && c8<=10.1
-                && c5>6 && c24>6 && c8>6;
+            bool sizePass = c1==17d && c2==14d && c3==12d && c4>9 && c4<=12 && c5<=10.1 && c6<=10.1 && c8<=10.1
+                && c5>6 && c6>6 && c8>6;
             // 输出 PNG 样张 + 逐字 ✓/✗
             var shotDir=Path.Combine(Path.GetTempPath(),"TelveVo","avatarlimit-0.1.89");
             Directory.CreateDirectory(shotDir);

@@ -16,7 +16,7 @@ namespace TelveVo.Client;
 public partial class MainWindow : Window
 {
     /// <summary>收到一条消息：上屏、标已读、按需响铃和托盘提醒，最后刷新会话列表。</summary>
-    private async Task HandleAtMentionAsync(MessageDto m)
+    private async Task HandleReceivedMessageAsync(MessageDto m)
     {
         bool mine = m.SenderUserId == App.Api.Me?.Id;
         AppendMessage(m);

@@ -625,7 +625,7 @@ public partial class MainWindow : Window
             if (m is not null) { m.Reactions = rx; break; }
         }
         if (m is not null && _rxHosts.TryGetValue(messageId, out var wp)) { FillReactionStrip(wp, m, rx); return; }
-        if (_rxHosts.TryGetValue(messageId, out var load)) load.Visibility = rx.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+        if (_rxHosts.TryGetValue(messageId, out var strip)) strip.Visibility = rx.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
     }
     private void OnReactionChanged(ReactionChangedDto d)
         => Dispatcher.Invoke(() => ApplyReactions(d.MessageId, d.Reactions));

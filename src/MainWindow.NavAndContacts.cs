@@ -44,7 +44,7 @@ public partial class MainWindow : Window
             try { ink = App.Ui.Theme == "ink"; } catch { }
             // The expected green depends on the theme. If the theme cannot be read, the light
             // value is used.
-            var brush = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(ink ? "#5FD08C" : "#0E9F5A");
+            var hitGreen = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(ink ? "#5FD08C" : "#0E9F5A");
             static System.Windows.Media.Imaging.BitmapSource RenderUi(System.Windows.UIElement ui, double w, double h)
             {
                 // A white card keeps transparent pixels from counting as near-black, and the
@@ -67,13 +67,13 @@ public partial class MainWindow : Window
                 FontSize = 13, FontWeight = FontWeights.SemiBold,
                 Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#46525F"))
             }, 220, 40);
-            int listHit = Cnt(listRow, brush, 70);
+            int listHit = Cnt(listRow, hitGreen, 70);
             int listMiss = Cnt(RenderUi(new PreviewText
             {
                 Segments = BuildHitSegs("摄影部导片群", "不存在"),
                 FontSize = 13, FontWeight = FontWeights.SemiBold,
                 Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#46525F"))
-            }, 220, 40), brush, 70);
+            }, 220, 40), hitGreen, 70);
             // ④ 正文气泡（对话里）：绿标 + 绿色淡底，只标关键词那一条
             _searchHitTerms = new[] { "宝妈" };
             // This must equal the Id of the bubble built next, because the wash is expected only

@@ -387,11 +387,11 @@ public partial class MainWindow
             string botName = (cbBot?.SelectedItem as ComboBoxItem)?.Tag as string
                              ?? (tbBot?.Text.Trim() ?? "");
             if (botName == "") { MessageBox.Show(dlg, "发给哪个机器人不能是空的 —— 填的是那个机器人的【登录名】(账号名),不是通讯录里显示的昵称（昵称 ≠ 账号名）。", "还没填完", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-            bool create = rbForm.IsChecked == true;   // 表单
+            bool isForm = rbForm.IsChecked == true;   // 表单
             // In form mode the phrase is sent as null even if something was typed. In plain mode
             // an empty phrase is not rejected here.
-            string? phrase = create ? null : tbPhrase.Text.Trim();   // 表单模板的话术留空 → 服务端代填
-            var (cmd, err) = await App.Api.CreateQuickCommandAsync(label, phrase, botName, form: create ? new FormDef { Title = label, Bot = botName } : null);
+            string? phrase = isForm ? null : tbPhrase.Text.Trim();   // 表单模板的话术留空 → 服务端代填
+            var (cmd, err) = await App.Api.CreateQuickCommandAsync(label, phrase, botName, form: isForm ? new FormDef { Title = label, Bot = botName } : null);
             // On failure the dialog stays open with the inputs kept, so the user can correct them
             // and retry.
             if (err != null) { MessageBox.Show(dlg, err, "没加上", MessageBoxButton.OK, MessageBoxImage.Warning); return; }

@@ -196,7 +196,7 @@ namespace TelveVo.Client
                 }
 
                 // 再走一遍收消息的提醒：别人发到当前会话的标已读、按设置响铃 / 托盘提醒，最后刷新会话列表
-                _ = HandleAtMentionAsync(m);
+                _ = HandleReceivedMessageAsync(m);
             });
         }
 
@@ -360,13 +360,13 @@ namespace TelveVo.Client
             _lastWheelAt = DateTime.UtcNow;
             App.NoteAction($"滚轮 delta={delta} 会话={_currentConvId}");
             _wheelResidue += delta / WheelPixelsPerNotch * WheelPixelsPerNotch;
-            var mouseWheelCount = Math.Truncate(_wheelResidue);
-            if (mouseWheelCount == 0) return;
+            var wholePixels = Math.Truncate(_wheelResidue);
+            if (wholePixels == 0) return;
             // Only the whole part is scrolled. The fraction left in _wheelResidue carries over to
             // the next wheel event.
-            _wheelResidue -= mouseWheelCount;
+            _wheelResidue -= wholePixels;
             // 负 Delta（往下滚）= offset 增大
-            var wheelOffset = MsgScroll.VerticalOffset - mouseWheelCount;
+            var wheelOffset = MsgScroll.VerticalOffset - wholePixels;
             // The offset is clamped to [0, ScrollableHeight]. For example, offset 50 moved up by
             // 120 gives -70, which is clamped to 0.
             if (wheelOffset < 0) wheelOffset = 0;
@@ -405,7 +405,7 @@ namespace TelveVo.Client
             double startOffset = probe.MsgScroll.VerticalOffset, maxScrollable = probe.MsgScroll.ScrollableHeight;
             int hits = 0;
             // 目标：消息面板里的第一个 Run
-            var lastRun = FirstRunIn(probe.MsgPanel);
+            var firstRun = FirstRunIn(probe.MsgPanel);
             try
             {
                 for (var i = 0; i < times; i++)
@@ -417,7 +417,7 @@ namespace TelveVo.Client
                       : ((i % 4) == 2) ? 240
                                          : -240;
                     // 每 OfflinePullIntervalSeconds 次走一次真实路由事件
-                    if (lastRun != null && (i % OfflinePullIntervalSeconds) == 0)
+                    if (firstRun != null && (i % OfflinePullIntervalSeconds) == 0)
                     {
                         // The static flag makes the tree helpers count their calls while the
                         // routed event is being handled.
@@ -426,7 +426,7 @@ namespace TelveVo.Client
                         {
                             // The bubbling MouseWheelEvent is raised from the Run, so it travels
                             // up through the bubble and the panel like a real wheel event.
-                            lastRun.RaiseEvent(new MouseWheelEventArgs(Mouse.PrimaryDevice,
+                            firstRun.RaiseEvent(new MouseWheelEventArgs(Mouse.PrimaryDevice,
                                 System.Environment.TickCount, dl)
                             { RoutedEvent = UIElement.MouseWheelEvent });
                             hits++;
@@ -546,9 +546,9 @@ namespace TelveVo.Client
         internal static Visual? NearestVisual(DependencyObject d)
         {
             if (_inWheelHandler) WheelTraversalHits++;
-            int identifyCount = 0;
+            int depth = 0;
             // After 64 steps the search stops and returns null, even if a match lies further up.
-            while (d is not null && identifyCount++ < 64) // 64 层=防环保险
+            while (d is not null && depth++ < 64) // 64 层=防环保险
             {
                 if (d is Visual v) return v;
                 d = ParentOf(d);
@@ -557,8 +557,8 @@ namespace TelveVo.Client
         }
         private static T? FindAncestorOfType<T>(DependencyObject d) where T : DependencyObject
         {
-            int identifyCount = 0;
-            while (d is not null && identifyCount++ < 64) // 64 层=防环保险
+            int depth = 0;
+            while (d is not null && depth++ < 64) // 64 层=防环保险
             {
                 if (d is T target) return target;
                 d = ParentOf(d);

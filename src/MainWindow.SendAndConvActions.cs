@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     {
         // Lays out one LstConv row for the item with the list's own template (a ContentPresenter,
         // so the template's triggers apply) and returns the row's first Border, the avatar frame.
-        Border? acj(SidebarItem item, out double width)
+        Border? LayOutAvatarFrame(SidebarItem item, out double width)
         {
             var cp = new ContentPresenter { Content = item, ContentTemplate = LstConv.ItemTemplate };
             cp.Measure(new Size(256, 90));
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             if (target < 0) return "AVATAR-RING-TEST => FAIL (找不到测试会话行)";
             var row = _rows[target];
 
-            var host = acj(row, out double width);
+            var host = LayOutAvatarFrame(row, out double width);
             double r1W = host?.BorderThickness.Left ?? -1;
             string c1 = (host?.BorderBrush as SolidColorBrush)?.Color.ToString() ?? "n/a";
 
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
             {
                 var nr = new ConvRow { Id = 9803, Title = "窄栏群", AvatarText = "窄" };
                 nr.Narrow = true;
-                var nb = acj(new SidebarItem { Kind = "conv", Conv = nr }, out double nw);
+                var nb = LayOutAvatarFrame(new SidebarItem { Kind = "conv", Conv = nr }, out double nw);
                 narrowDbg = "w2=" + nw + " t2=" + (nb?.BorderThickness.Left ?? -1) + " c2=" + ((nb?.BorderBrush as SolidColorBrush)?.Color.ToString() ?? "n/a");
                 // The narrow row must have a 1 px ring in exactly the same colour as the normal
                 // row.

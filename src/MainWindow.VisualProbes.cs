@@ -138,9 +138,8 @@ public partial class MainWindow : Window
             // Probes three columns beside the rectangle's left edge at x = 40. The check then
             // holds however the 4-wide stroke straddles that edge.
             bool rectEdge = IsRed(PixelAt(o2, 41, 150)) || IsRed(PixelAt(o2, 42, 150)) || IsRed(PixelAt(o2, 43, 150));
-            // Samples the ellipse's leftmost point, x = 200 and y = 120 + 60 / 2 = 150. The report
-            // labels this result as the ellipse check.
-            bool rectInsideUntouched = IsRed(PixelAt(o2, 200, 150)) || IsRed(PixelAt(o2, 201, 150)) || IsRed(PixelAt(o2, 202, 150));
+            // Samples the ellipse's leftmost point, x = 200 and y = 120 + 60 / 2 = 150.
+            bool ellipseEdge = IsRed(PixelAt(o2, 200, 150)) || IsRed(PixelAt(o2, 201, 150)) || IsRed(PixelAt(o2, 202, 150));
             SavePng(o2, Path.Combine(dir, "2-矩形+椭圆.png"));
 
             var txt = ed.AddText(new Point(40, 220), "测试：这里要改成下周三", red, 24);
@@ -221,7 +220,7 @@ public partial class MainWindow : Window
             bool finishes = fin.Action == ShotEditorAction.Complete && fin.Image != null
                             && fin2.Action == ShotEditorAction.SendNow && fin2.Image != null
                             && fin.Action != fin2.Action;
-            bool ok = penRed && arrowRed && rectEdge && rectInsideUntouched && ink > 20 &&
+            bool ok = penRed && arrowRed && rectEdge && ellipseEdge && ink > 20 &&
                       mosaic && undone && unmosaic && cleared &&
                       hitDefault && moved && resized && textChangedOk &&
                       fullImageSource && croppedExport &&
@@ -229,7 +228,7 @@ public partial class MainWindow : Window
                       bigger &&                              // 默认字号要大
                       finishes;                              // 两出口一个管完成一个管发送
             return "SCREENSHOT-EDITOR-TEST" +
-                   "  画笔=" + penRed + " 箭头=" + arrowRed + " 矩形=" + rectEdge + " 椭圆=" + rectInsideUntouched +
+                   "  画笔=" + penRed + " 箭头=" + arrowRed + " 矩形=" + rectEdge + " 椭圆=" + ellipseEdge +
                    " 文字墨点=" + ink + " 马赛克糊掉=" + mosaic + " 撤销=" + undone + " 撤销后条纹恢复=" + unmosaic +
                    " | 文字可再选中=" + hitDefault + " 可拖动=" + moved + " 可改字号=" + resized + " 可改字=" + textChangedOk +
                    " | 保留整屏=" + fullImageSource + " 导出按选区裁=" + croppedExport +
