@@ -169,19 +169,16 @@ public partial class MainWindow : Window
                 });
                 frame.Child = panel;
 
-                var imgCtrl = img;
-                var hintCtrl = hint;
-                var fileForImg = f;
                 // A file this client is still uploading is shown from its local copy with a
                 // sending hint. Everything else goes through the thumbnail loader.
                 if (_pendingLocalFiles.TryGetValue(f.FileId, out var localPath) && System.IO.File.Exists(localPath))
                 {
-                    hintCtrl.Text = "发送中…";
-                    LoadLocalImageIntoAsync(localPath, imgCtrl, hintCtrl);
+                    hint.Text = "发送中…";
+                    LoadLocalImageIntoAsync(localPath, img, hint);
                 }
                 else
                 {
-                    LoadImageWithThumbAsync(fileForImg, imgCtrl, hintCtrl);
+                    LoadImageWithThumbAsync(f, img, hint);
                 }
             }
         }

@@ -347,7 +347,7 @@ public partial class MainWindow : Window
                 bool flag = tag != null && !autoMode && !string.Equals(tag, "AUTO") && string.Equals(((SolidColorBrush)swatchButton.Background).Color.ToString(), chosenColor.ToString());
                 bool isAutoButton = tag != null && tag == "AUTO";
                 swatchButton.BorderBrush = ((isAutoButton && autoMode) || flag) ? (Brush)settings.window.FindResource("Accent") : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#C9C2B6"));
-                swatchButton.BorderThickness = new Thickness((double)((isAutoButton && autoMode) || flag ? 2 : 1));
+                swatchButton.BorderThickness = new Thickness((isAutoButton && autoMode) || flag ? 2 : 1);
             }
         }
 

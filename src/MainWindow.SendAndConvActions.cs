@@ -350,19 +350,19 @@ public partial class MainWindow : Window
             // whatever clearing does to the field.
             ClearPendingShot(false);
             _busy = true;
-            ((UIElement)BtnSend).IsEnabled = false;
+            BtnSend.IsEnabled = false;
             // The finally releases _busy even if sending the file throws; the text branch below
             // then sets it again for its own request.
             try { await SendFilesAsync(new[] { shotPath }); }
-            finally { _busy = false; ((UIElement)BtnSend).IsEnabled = true; }
+            finally { _busy = false; BtnSend.IsEnabled = true; }
             // 要是没有文字，到这里就发完了；有文字的话继续往下发文字
-            if ((TxtInput.Text ?? "").Trim().Length == 0) { ((UIElement)TxtInput).Focus(); return; }
+            if ((TxtInput.Text ?? "").Trim().Length == 0) { TxtInput.Focus(); return; }
         }
         var text = TxtInput.Text ?? "";
         if (text.Trim().Length == 0) return;
 
         _busy = true;
-        ((UIElement)BtnSend).IsEnabled = false;
+        BtnSend.IsEnabled = false;
         var token = Guid.NewGuid().ToString("N"); // 幂等键
         var convId = _currentConvId;              // 发送时的会话（await 之后 _currentConvId 可能已变）
         var mentions = _pendingMentions.Select(x => x.Item2).ToList(); // @ 了谁
@@ -400,8 +400,8 @@ public partial class MainWindow : Window
         finally
         {
             _busy = false;
-            ((UIElement)BtnSend).IsEnabled = true;
-            ((UIElement)TxtInput).Focus();
+            BtnSend.IsEnabled = true;
+            TxtInput.Focus();
         }
     }
 

@@ -119,7 +119,7 @@ public partial class MainWindow : Window
             var kit = new RenderTargetBitmap(W, H, 96, 96, PixelFormats.Pbgra32);
             kit.Render(vis);
             kit.Freeze();
-            var src = (BitmapSource)kit;
+            var src = kit;
 
             var red = Color.FromRgb(0xE5, 0x3E, 0x3E);
             var ed = new ScreenshotEditorCore(src, new Rect(0, 0, W, H));

@@ -48,14 +48,14 @@ void OpenBotDmRequests()
         {
             list.Children.Clear();
             var r = await App.Api.GetBotDmGrantsAsync();
-            if (!r.Success || r.Data == null) { list.Children.Add(new TextBlock { Text = r.Message ?? "拉名单失败", FontSize = 13, Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#B4232A")) }); return; }
-            if (r.Data.Count == 0) { list.Children.Add(new TextBlock { Text = "现在一条申请都没有。\n有人申请了，这里就会出现，你在这一行点「批准」就行。", FontSize = 13, TextWrapping = TextWrapping.Wrap, Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#8B97A5")) }); return; }
+            if (!r.Success || r.Data == null) { list.Children.Add(new TextBlock { Text = r.Message ?? "拉名单失败", FontSize = 13, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#B4232A")) }); return; }
+            if (r.Data.Count == 0) { list.Children.Add(new TextBlock { Text = "现在一条申请都没有。\n有人申请了，这里就会出现，你在这一行点「批准」就行。", FontSize = 13, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#8B97A5")) }); return; }
             foreach (var g in r.Data)
             {
-                var wrap = new Border { BorderBrush = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E1E7EE")), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 0, 0, 8) };
+                var wrap = new Border { BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E1E7EE")), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 0, 0, 8) };
                 var inner = new StackPanel();
-                inner.Children.Add(new TextBlock { Text = $"{g.UserDisplayName}（{g.Username}） → 「{g.BotName}」", FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1F2733")) });
-                inner.Children.Add(new TextBlock { Text = $"状态：{g.StatusText}　·　申请时间：{g.RequestedAt:yyyy-MM-dd HH:mm}" + (g.DecidedAt is null ? "" : $"　·　处理时间：{g.DecidedAt:yyyy-MM-dd HH:mm}") + (string.IsNullOrWhiteSpace(g.DecidedByName) ? "" : "　·　处理人：" + g.DecidedByName) + (string.IsNullOrWhiteSpace(g.Note) ? "" : "\n备注：" + g.Note), FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8), Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#6B7885")) });
+                inner.Children.Add(new TextBlock { Text = $"{g.UserDisplayName}（{g.Username}） → 「{g.BotName}」", FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1F2733")) });
+                inner.Children.Add(new TextBlock { Text = $"状态：{g.StatusText}　·　申请时间：{g.RequestedAt:yyyy-MM-dd HH:mm}" + (g.DecidedAt is null ? "" : $"　·　处理时间：{g.DecidedAt:yyyy-MM-dd HH:mm}") + (string.IsNullOrWhiteSpace(g.DecidedByName) ? "" : "　·　处理人：" + g.DecidedByName) + (string.IsNullOrWhiteSpace(g.Note) ? "" : "\n备注：" + g.Note), FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#6B7885")) });
                 var btns = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
 
                 // Each button captures this row's grant g. The reply is named r2 so it does not

@@ -179,12 +179,12 @@ void OpenSettings()
                 line.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
                 var nameBox = new StackPanel { MaxWidth = 1180 };
-                nameBox.Children.Add(new TextBlock { Text = b.Name, FontSize = 13, Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1F2733")) });
-                nameBox.Children.Add(new TextBlock { Text = b.Detail + (b.Clearable ? "" : "　（不能清理）"), FontSize = 10.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 12, 0), Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#9AA5B1")) });
+                nameBox.Children.Add(new TextBlock { Text = b.Name, FontSize = 13, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1F2733")) });
+                nameBox.Children.Add(new TextBlock { Text = b.Detail + (b.Clearable ? "" : "　（不能清理）"), FontSize = 10.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 12, 0), Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#9AA5B1")) });
                 Grid.SetColumn(nameBox, 0);
                 line.Children.Add(nameBox);
 
-                var size = new TextBlock { Text = SizeText(b.Bytes) + (b.Files > 0 ? $"\n{b.Files} 个文件" : ""), FontSize = 12.5, TextAlignment = TextAlignment.Right, TextWrapping = TextWrapping.Wrap, MinWidth = 110, VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(b.Clearable ? "#1A6B47" : "#9AA5B1")) };
+                var size = new TextBlock { Text = SizeText(b.Bytes) + (b.Files > 0 ? $"\n{b.Files} 个文件" : ""), FontSize = 12.5, TextAlignment = TextAlignment.Right, TextWrapping = TextWrapping.Wrap, MinWidth = 110, VerticalAlignment = VerticalAlignment.Center, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(b.Clearable ? "#1A6B47" : "#9AA5B1")) };
                 Grid.SetColumn(size, 1);
                 line.Children.Add(size);
 

@@ -204,7 +204,7 @@ public partial class TablesPage : UserControl
         for (int i = 0; i < _visibleFields.Count; i++) if (_visibleFields[i].key == key) return i;
         return -9;
     }
-    static string? CellOf(RowVm v, int fieldIdx) => fieldIdx >= 0 && fieldIdx < v.Cells.Count ? (string?)v.Cells[fieldIdx] : null;
+    static string? CellOf(RowVm v, int fieldIdx) => fieldIdx >= 0 && fieldIdx < v.Cells.Count ? v.Cells[fieldIdx] : null;
 
     RowVm ToRowVm(CollectRowDto row)
     {
@@ -1101,7 +1101,7 @@ public partial class TablesPage : UserControl
         BeginCellEdit(0, 2);
         await Task.Delay(450);
         if (!EditorOpen) return "UI自检失败：点格子后编辑框没出来";
-        var tb = FindChild<TextBox>((DependencyObject)_editorHost!.Child);
+        var tb = FindChild<TextBox>(_editorHost!.Child);
         if (tb == null) return "UI自检失败：编辑框里没有输入控件";
         var newText = "UI自检" + DateTime.Now.ToString("HHmmss");
         tb.Text = newText;

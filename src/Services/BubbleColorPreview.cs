@@ -168,7 +168,7 @@ public static class BubbleColorPreview
         var h = Math.Max(60, Math.Ceiling(host.DesiredSize.Height));
         host.Arrange(new Rect(0, 0, 760, h));
         host.UpdateLayout();
-        ((DispatcherObject)host).Dispatcher.Invoke(delegate { }, System.Windows.Threading.DispatcherPriority.Render);
+        host.Dispatcher.Invoke(delegate { }, System.Windows.Threading.DispatcherPriority.Render);
         // At 96 DPI one unit is one pixel, so the image is exactly 760 pixels wide.
         var rtb = new RenderTargetBitmap(760, (int)h, 96, 96, PixelFormats.Pbgra32);
         rtb.Render(host);

@@ -123,8 +123,8 @@ namespace TelveVo.Client.Services
                 f += Chk(probe, "碰过但没勾 ⇒ status=empty、source=human、值空", d2 == "empty" && s2 == "human" && v2 == "");
 
                 // 乱序勾选再核
-                ((ToggleButton)slot.Checks[2]).IsChecked = true;            // 运动风
-                ((ToggleButton)slot.Checks[0]).IsChecked = true;            // 小清新
+                slot.Checks[2].IsChecked = true;        // 运动风
+                slot.Checks[0].IsChecked = true;        // 小清新
                 // Boxes were ticked in reverse order. The expected value still follows option
                 // order, so this is 小清新、运动风 and not 运动风、小清新.
                 MainWindow.ComputeStatusForSlot(slot, out var d3, out var s3, out var v3);
