@@ -142,9 +142,9 @@ public partial class MainWindow : Window
         {
             // While collapsed, only the first 8 pinned tiles show. The "…" tile is added only when
             // more than 8 exist.
-            foreach (var c in _pinGridExpanded ? pinned : pinned.Take(8).ToList())
+            foreach (var c in _pinGridExpanded ? pinned : pinned.Take(MaxPinnedTiles).ToList())
                 _pinTileRows.Add(MakePinTile(c));
-            if (!_pinGridExpanded && pinned.Count > 8)
+            if (!_pinGridExpanded && pinned.Count > MaxPinnedTiles)
             {
                 // The "…" tile carries Id -1. PinArea_Click checks IsMoreTile before any Id
                 // lookup.
@@ -336,8 +336,8 @@ public partial class MainWindow : Window
         var second = (line2 ?? "").Trim();
         // Each line is capped at 12 characters before joining. A second line is ignored when the
         // first is empty, leaving a colour-only value.
-        if (first.Length > 12) first = first.Substring(0, 12);
-        if (second.Length > 12) second = second.Substring(0, 12);
+        if (first.Length > AvatarCustomTextMax) first = first.Substring(0, AvatarCustomTextMax);
+        if (second.Length > AvatarCustomTextMax) second = second.Substring(0, AvatarCustomTextMax);
         var hex = NormalizeAvatarHex(colorHex) ?? GroupAvatarPalette[0];
         if (first.Length == 0) return hex;
         if (second.Length != 0) return hex + "|" + first + "|" + second;
@@ -404,8 +404,8 @@ public partial class MainWindow : Window
             .Take(2)
             .ToList();
         if (lines.Count == 0) return "";
-        if (lines.Count == 1) return TruncateAvatarLine(lines[0], 4);
-        return TruncateAvatarLine(lines[0], 4) + "\n" + TruncateAvatarLine(lines[1], 4);
+        if (lines.Count == 1) return TruncateAvatarLine(lines[0], AvatarLine1MaxUnits);
+        return TruncateAvatarLine(lines[0], AvatarLine1MaxUnits) + "\n" + TruncateAvatarLine(lines[1], AvatarLineMaxUnits);
     }
 
     /// 头像文字字号：字越多越小，两行再小一点，且不超出头像框。

@@ -331,7 +331,7 @@ public partial class MainWindow : Window
             string text2 = (line2 ?? "").Trim();
             // With an empty first line the title initial is shown and any second line is ignored.
             // Each line is cut to 4 units; for example "AB" and "CD" render as "AB\nCD".
-            string a = ((text.Length == 0) ? TitleInitial(settings.c.Title) : ((text2.Length == 0) ? TruncateAvatarLine(text, 4.0) : (TruncateAvatarLine(text, 4.0) + "\n" + TruncateAvatarLine(text2, 4.0))));
+            string a = ((text.Length == 0) ? TitleInitial(settings.c.Title) : ((text2.Length == 0) ? TruncateAvatarLine(text, AvatarLine1MaxUnits) : (TruncateAvatarLine(text, AvatarLine1MaxUnits) + "\n" + TruncateAvatarLine(text2, AvatarLineMaxUnits))));
             previewText.Text = a;
             previewText.FontSize = AvatarFontSizeFor(a, 64.0, 24.0);
         }
@@ -384,13 +384,13 @@ public partial class MainWindow : Window
 
         public void OnLine1Changed(object sender, TextChangedEventArgs e)
         {
-            ClampLine(tb1, ref line1, 4.0, isFirst: true);
+            ClampLine(tb1, ref line1, AvatarLine1MaxUnits, isFirst: true);
             RefreshPreview();
         }
 
         public void OnLine2Changed(object sender, TextChangedEventArgs e)
         {
-            ClampLine(tb2, ref line2, 4.0, isFirst: false);
+            ClampLine(tb2, ref line2, AvatarLineMaxUnits, isFirst: false);
             RefreshPreview();
         }
 

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
             return;
         }
         // Lists of up to 12 messages are drawn in one go, with no background stage.
-        if (!_msgs.TryGetValue(convId, out var all) || all.Count <= 12)
+        if (!_msgs.TryGetValue(convId, out var all) || all.Count <= FirstScreenMessages)
         {
             RenderAll(convId);
             ScrollToEnd();
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
             needDay[j] = j == 0 || all[j - 1].CreatedAt.Date != all[j].CreatedAt.Date;
         }
 
-        var start = all.Count - 12;
+        var start = all.Count - FirstScreenMessages;
         for (var i = start; i < all.Count; i++)
         {
             if (needUnread[i])
@@ -471,9 +471,9 @@ public partial class MainWindow : Window
             return;
         int pulled = 0;
         // At most 50 pages of 200 are pulled, so up to 10,000 messages in one call.
-        for (int page = 1; page <= 50; page++)
+        for (int page = 1; page <= Services.IncrementCursor.MaxPages; page++)
         {
-            var r = await App.Api.GetMessagesAsync(convId, afterId: after, limit: 200);
+            var r = await App.Api.GetMessagesAsync(convId, afterId: after, limit: Services.IncrementCursor.PageSize);
             if (!r.Success || r.Data is null || r.Data.Items.Count == 0)
                 break;
             foreach (var m in r.Data.Items)

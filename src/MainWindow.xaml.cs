@@ -151,7 +151,7 @@ public partial class MainWindow : Window
     private bool _sideDragging;
     private double _dragStartWidth;
     private double _dragTotal;
-    private double _lastSideWidth = 256;
+    private double _lastSideWidth = SideDefaultWidth;
     private double _lastNarrowWidth = 110;
     private double _dragMinActual = double.MaxValue;
     private bool _probeMode;
@@ -294,12 +294,12 @@ public partial class MainWindow : Window
     /// </summary>
     private nint ShotHotkeyHook(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
     {
-        if (msg == 0x0312 && wParam.ToInt64() == 0xB501)   // WM_HOTKEY：截图热键
+        if (msg == ScreenshotCapture.WmHotKey && wParam.ToInt64() == 0xB501)   // WM_HOTKEY：截图热键
         {
             handled = true;
             BeginScreenshotCapture();
         }
-        else if (msg == 0x8001)                             // WM_APP + 1
+        else if (msg == ScreenshotCapture.WmAppShot)   // WM_APP + 1
         {
             handled = true;
             BeginScreenshotCapture();

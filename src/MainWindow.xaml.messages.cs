@@ -33,7 +33,7 @@ void RenderRestInChunks(int gen, long convId, int next, bool[] needUnread, bool[
                 return;
             }
             // Example: next = 30 gives from = 18, so this pass renders indexes 29 to 18.
-            int from = Math.Max(0, next - 12);
+            int from = Math.Max(0, next - OlderChunkMessages);
             bool atBottom = IsNearBottom();
             double oldOffset = MsgScroll.VerticalOffset;
             double oldExtent = MsgScroll.ExtentHeight;

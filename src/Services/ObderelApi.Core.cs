@@ -20,7 +20,7 @@ public sealed partial class ObderelApi
     /// <summary>
     /// Every request made through Req and DownloadAsync carries this as X-Client-Build.
     /// </summary>
-    public string Version => "0.1.111";
+    public string Version => ClientUpdater.BuildVersion;
 
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 

@@ -132,7 +132,7 @@ namespace TelveVo.Client.Services
                         "D7 连上后圆点变绿（#4FC08D）", probeOk.DotColor);
 
                     // D8~D15：断线降级补拉的条件、不抢活，以及两条补拉路不会重复同一条消息。
-                    Check(true, "D8 断线降级定时器 = 10 秒一次", 10 + "s");
+                    Check(true, "D8 断线降级定时器 = 10 秒一次", MainWindow.OfflinePullIntervalSeconds + "s");
                     Check(MainWindow.ShouldRunOfflinePull(false, 14, false, false), "D9 断线 + 有当前会话 ⇒ 降级补拉要跑");
                     Check(!MainWindow.ShouldRunOfflinePull(true, 14, false, false), "D10 已连上 ⇒ 降级补拉不跑（零开销）");
                     Check(!MainWindow.ShouldRunOfflinePull(false, 0, false, false)
