@@ -419,7 +419,7 @@ public partial class MainWindow : Window
                 body.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
             Grid.SetColumn(avatar, 2);
             Grid.SetColumn(body, 1);
-            body.Margin = new Thickness(0, 0, wideText ? 0 : OfflinePullIntervalSeconds, 0);
+            body.Margin = new Thickness(0, 0, wideText ? 0 : 10, 0);
         }
         else
         {
@@ -427,7 +427,7 @@ public partial class MainWindow : Window
                 body.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             Grid.SetColumn(avatar, 0);
             Grid.SetColumn(body, 1);
-            body.Margin = new Thickness(wideText ? 0 : OfflinePullIntervalSeconds, 0, 0, 0);
+            body.Margin = new Thickness(wideText ? 0 : 10, 0, 0, 0);
         }
         grid.Children.Add(avatar);
         grid.Children.Add(body);

@@ -261,7 +261,7 @@ public partial class MainWindow : Window
                     Button button2 = new Button
                     {
                         Content = "转让群主",
-                        Width = SideNarrowMin,
+                        Width = 80,
                         Height = 26.0,
                         FontSize = 11.5,
                         Style = (Style)window.FindResource("QuickBtn"),

@@ -524,7 +524,7 @@ public partial class MainWindow : Window
             if (needDay)
                 MsgPanel.Children.Add(DaySeparator(m.CreatedAt));
             MsgPanel.Children.Add(Bubble(m));
-            // The view follows only when already within SideNarrowMin of the bottom. Otherwise the
+            // The view follows only when already within 80 px of the bottom. Otherwise the
             // count for the jump-to-latest control grows.
             if (IsNearBottom())
                 ScrollToEnd();
@@ -537,7 +537,7 @@ public partial class MainWindow : Window
     }
 
     private bool IsNearBottom()
-        => MsgScroll.ScrollableHeight - MsgScroll.VerticalOffset < SideNarrowMin;
+        => MsgScroll.ScrollableHeight - MsgScroll.VerticalOffset < 80;
 
     private bool RxMine(MessageReactionDto r)
     {

@@ -416,8 +416,8 @@ namespace TelveVo.Client
                       : ((i % 4) == 1) ? -120
                       : ((i % 4) == 2) ? 240
                                          : -240;
-                    // 每 OfflinePullIntervalSeconds 次走一次真实路由事件
-                    if (firstRun != null && (i % OfflinePullIntervalSeconds) == 0)
+                    // 每 10 次走一次真实路由事件
+                    if (firstRun != null && (i % 10) == 0)
                     {
                         // The static flag makes the tree helpers count their calls while the
                         // routed event is being handled.

@@ -176,7 +176,7 @@ public partial class MainWindow
 
         double h = areaHeight > 0 ? areaHeight : (ActualHeight > 300 ? ActualHeight - 160 : 600);
         // 结果列表限高，超出部分在列表内滚动。
-        LstChatSearchResults.MaxHeight = Math.Max(WheelPixelsPerNotch, h - 300);
+        LstChatSearchResults.MaxHeight = Math.Max(120, h - 300);
     }
 
     private void ChatAreaGrid_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -521,8 +521,8 @@ public partial class MainWindow
         // The loading flag stops a second page request while one is in flight. An oldest id of 0
         // means nothing has loaded yet.
         if (!_chatSearchHasMore || _chatSearchLoading || _chatSearchOldestId <= 0) return;
-        // The next page loads once the bottom is within SideNarrowMin pixels.
-        if (e.ExtentHeight - (e.VerticalOffset + e.ViewportHeight) > SideNarrowMin) return;
+        // The next page loads once the bottom is within 80 pixels.
+        if (e.ExtentHeight - (e.VerticalOffset + e.ViewportHeight) > 80) return;
         _chatSearchLoading = true;
         // The footer is removed in the finally block, so it never stays after success, failure or
         // an exception.

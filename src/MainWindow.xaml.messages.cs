@@ -21,9 +21,9 @@ void RenderRestInChunks(int gen, long convId, int next, bool[] needUnread, bool[
             }
             if (IsWheelScrolling)
             {
-                // While the wheel is scrolling, the step is retried after SideNarrowMin
+                // While the wheel is scrolling, the step is retried after 80
                 // milliseconds instead of inserting.
-                var retry = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SideNarrowMin) };
+                var retry = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(80) };
                 retry.Tick += (_, _) =>
                 {
                     retry.Stop();
