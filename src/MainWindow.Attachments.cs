@@ -20,7 +20,7 @@ namespace TelveVo.Client;
 
 public partial class MainWindow : Window
 {
-    // ---------- 自测：群成员列表的头像壳（本轮新增）----------
+    // ---------- 自测：群成员列表的头像壳----------
     internal string MemberAvatarSelfTest()
     {
         bool ok = true;
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
 
     internal string PendingSendSelfTest()
     {
-        // 造一条带本地文件的假待发消息：确认「传到图片成功」那一步能显示预览图（图片 challenge）
+        // 造一条带本地文件的假待发消息：确认「传到图片成功」那一步能显示预览图
         string tmp = Path.Combine(Path.GetTempPath(), "obderel-pending-selftest.png");
         var vis = new System.Windows.Media.DrawingVisual();
         using (var dc = vis.RenderOpen())
@@ -261,7 +261,7 @@ public partial class MainWindow : Window
         catch { }
     }
 
-    // ---------- 发图片变文件气泡（问题 challenge 反馈）----------
+    // ---------- 发图片变文件气泡----------
 
     /// <summary>收端/发端共用的判定：图片种 + 文件名是图片扩展名 → 就该渲染成图片气泡。</summary>
     internal static bool RenderAsImage(MessageKind kind, string fileName)
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
         return false;
     }
 
-    // ---------- 发送端客户端压缩缩略图（6I-thumb）----------
+    // ---------- 发送端客户端压缩缩略图----------
     // 大图（>150KB 且长边>480）才缩：长边压到 480，JPEG quality=80，小图直接返回 null。
     // 全程 WPF 原生编解码（BitmapImage/JpegBitmapEncoder）——发送端就能免装 GDI+。
     internal static string? TryMakeThumbJpeg(string srcPath)

@@ -42,7 +42,7 @@ public partial class MainWindow
         }
         public bool IsCombo = false;
         public TextBlock? AutoMark = null;
-        /// <summary>字段来源（§D T14 红线）："auto"=系统预填（提交时 source 照原填）/"human"=留空待人填（改后标 human）。</summary>
+        /// <summary>字段来源："auto"=系统预填（提交时 source 照原填）/"human"=留空待人填（改后标 human）。</summary>
         public string Source = "auto";
         /// <summary>最多选几项（multiselect 用；0=不限）。</summary>
         public int MaxSelected = 0;
@@ -138,7 +138,7 @@ public partial class MainWindow
                     if (locked) BlockSubmitButton(submitBtn, lockSubmitter);
                     else if (!string.IsNullOrWhiteSpace(onBehalfLabel))
                     {
-                        // 这张卡是分给团队里别的同事填的（§D）：店管理员可代交——显式标"代 <名> 提交"。
+                        // 这张卡是分给团队里别的同事填的：店管理员可代交——显式标"代 <名> 提交"。
                         body.Children.Add(MdSel("这张卡指定给 " + onBehalfLabel + "，你是店管理员，可以代交",
                             12, (Color)ColorConverter.ConvertFromString("#B45309")!, null, 0, 2));
                         // The relabel happens only when the card is unlocked and assigned to
@@ -176,7 +176,7 @@ public partial class MainWindow
         return wrap;
     }
 
-    /// <summary>表格 block：header 行 + 数据行；widths 非空则 Star 比例列（§E）。</summary>
+    /// <summary>表格 block：header 行 + 数据行；widths 非空则 Star 比例列。</summary>
     private UIElement BuildCardTable(CardElement el, Color accent, Color accentLight)
     {
         // Column count comes from the header, else from the first row. Longer rows are cut to that
@@ -241,7 +241,7 @@ public partial class MainWindow
     };
     private static string ReadFill(FillSlot s) => ReadFillControl(s.Ctrl);
 
-    /// <summary>空状态（§D T17）：由控件文本 + Touched + 来源推导 (status, source, value)。
+    /// <summary>空状态：由控件文本 + Touched + 来源推导 (status, source, value)。
     /// 单选默认"（请选择）"读成空值（防误判已填）。
     /// source：Touched→"human"；否则槽原 Source（auto/human）。
     /// status：value 去首尾空白后空 → empty（已 Touched）/ missing（未碰）；

@@ -10,7 +10,7 @@ namespace TelveVo.Client;
 
 public partial class MainWindow
 {
-    /// <summary>分组管理（Phase D）——列分组 → 指派会话 → SetPrefs("GroupTag", name) 一次</summary>
+    /// <summary>分组管理——列分组 → 指派会话 → SetPrefs("GroupTag", name) 一次</summary>
     private async void BtnManageGroups_Click(object sender, RoutedEventArgs e)
     {
         var env = await App.Api.GetGroupsAsync();

@@ -15,7 +15,7 @@ namespace TelveVo.Client.Services;
 /// <summary>
 /// 0.1.103 卡片折叠自检。拿"昨天 / 历史"卡片消息实建气泡，
 /// 断言折叠态控件数 = 0、有折叠头、今天的卡默认展开、展开收起可切换，
-/// 并跑 50/100 张卡切会话计时（8.2）与 50 张内存对比。全 PASS 则 exit 0。
+/// 并跑 50/100 张卡切会话计时与 50 张内存对比。全 PASS 则 exit 0。
 /// 用法：TelveVo.Client.exe --cardfold-preview --out <目录>
 /// </summary>
 public static class CardFoldPreview
@@ -243,7 +243,7 @@ public static class CardFoldPreview
                 !MainWindow.IsCardExpanded(todayMsg.ConversationId, todayMsg.Id, todayMsg.CreatedAt, false));
             App.Ui.CardFoldOverrides.Clear();
 
-            // ④ 8.2 计时：50 / 100 张卡会话制作（折叠 / 展开 两种模式对照）
+            // ④ 计时：50 / 100 张卡会话制作（折叠 / 展开 两种模式对照）
             var s50 = MakeSession(50, todayCount: 3);
             var s100 = MakeSession(100, todayCount: 5);
             var r50f = Measure(sb, "折叠-50张", s50, fold: true);
@@ -265,7 +265,7 @@ public static class CardFoldPreview
                 r100f.TotalMs < 1000 || r100Hist.TotalMs < 1000);
             sb.AppendLine($"[INFO] 首屏 12 张（真实切过去第一眼，后台再补其余）={r12.TotalMs}ms");
 
-            // ⑤ 8.2 内存：50 张卡折叠态渲染后增量应 < 8MB（对照：展开态）
+            // ⑤ 内存：50 张卡折叠态渲染后增量应 < 8MB（对照：展开态）
             MainWindow.CardFoldAllExpandedForTest = false;
             // Empty-list baseline. Both increments subtract it so only the cost of the bubbles is
             // compared.
