@@ -144,7 +144,7 @@ public partial class MainWindow : Window
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
                 Margin = new Thickness(0.0, 10.0, 0.0, 0.0)
             };
-            Button button = new Button
+            Button cancelBtn = new Button
             {
                 Content = "取消",
                 Width = 76.0,
@@ -152,22 +152,22 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0.0, 0.0, 8.0, 0.0),
                 Style = (Style)window.FindResource("QuickBtn")
             };
-            Button button2 = new Button
+            Button confirmBtn = new Button
             {
                 Content = "加进去",
                 Width = 90.0,
                 Height = 30.0,
                 Style = (Style)window.FindResource("MainBtn")
             };
-            stackPanel.Children.Add(button);
-            stackPanel.Children.Add(button2);
+            stackPanel.Children.Add(cancelBtn);
+            stackPanel.Children.Add(confirmBtn);
             // The button row is docked and added before the list. As the last child, the list
             // fills the remaining space.
             DockPanel.SetDock(stackPanel, Dock.Bottom);
             dockPanel.Children.Add(stackPanel);
             dockPanel.Children.Add(listBox);
-            button.Click += picker.OnCancelClick;
-            button2.Click += picker.OnConfirmClick;
+            cancelBtn.Click += picker.OnCancelClick;
+            confirmBtn.Click += picker.OnConfirmClick;
             picker.pick.Content = dockPanel;
             // Blocks until the picker closes; the picker handlers reach back through
             // picker.settings.
@@ -202,18 +202,18 @@ public partial class MainWindow : Window
                 // Out-of-store members get a red badge with a tooltip; everyone else gets a grey
                 // one.
                 bool isOutOfStore = IsOutOfStore(mem.UserId, App.Api.Me, window._rosterById);
-                StackPanel stackPanel2 = new StackPanel
+                StackPanel nameCol = new StackPanel
                 {
                     Width = 180.0,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center
                 };
-                stackPanel2.Children.Add(new TextBlock
+                nameCol.Children.Add(new TextBlock
                 {
                     Text = (mem.IsBot ? "🤖 " : "") + mem.DisplayName,
                     FontSize = 13.0,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 });
-                stackPanel2.Children.Add(new TextBlock
+                nameCol.Children.Add(new TextBlock
                 {
                     Text = window.StoreBadgeOfUserId(mem.UserId, App.Api.Me, window._rosterById),
                     FontSize = 10.5,
@@ -222,13 +222,13 @@ public partial class MainWindow : Window
                     Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(isOutOfStore ? "#B4232A" : "#8B97A5")),
                     ToolTip = (isOutOfStore ? OutOfStoreTip : null)
                 });
-                stackPanel.Children.Add(stackPanel2);
+                stackPanel.Children.Add(nameCol);
                 // Owner and admin win over the bot flag. Any other role string shows as a plain
                 // member.
-                string text = ((mem.Role == "owner") ? "群主" : ((mem.Role == "admin") ? "管理员" : (mem.IsBot ? "机器人" : "成员")));
+                string roleText = ((mem.Role == "owner") ? "群主" : ((mem.Role == "admin") ? "管理员" : (mem.IsBot ? "机器人" : "成员")));
                 stackPanel.Children.Add(new TextBlock
                 {
-                    Text = text,
+                    Text = roleText,
                     FontSize = 11.5,
                     Width = 52.0,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
                     // right person.
                     SetAdminScope adminScope = new SetAdminScope();
                     adminScope.settings = this;
-                    Button button = new Button
+                    Button adminBtn = new Button
                     {
                         Content = ((mem.Role == "admin") ? "取消管理员" : "设为管理员"),
                         Width = 92.0,
@@ -251,14 +251,14 @@ public partial class MainWindow : Window
                         Margin = new Thickness(0.0, 0.0, 6.0, 0.0)
                     };
                     adminScope.member = mem;
-                    button.Click += adminScope.OnSetAdminClick;
-                    stackPanel.Children.Add(button);
+                    adminBtn.Click += adminScope.OnSetAdminClick;
+                    stackPanel.Children.Add(adminBtn);
                 }
                 if (c.MyRole == "owner" && !mem.IsBot && mem.Role != "owner")
                 {
                     TransferOwnerScope transferScope = new TransferOwnerScope();
                     transferScope.settings = this;
-                    Button button2 = new Button
+                    Button transferBtn = new Button
                     {
                         Content = "转让群主",
                         Width = 80,
@@ -268,8 +268,8 @@ public partial class MainWindow : Window
                         Margin = new Thickness(0.0, 0.0, 6.0, 0.0)
                     };
                     transferScope.member = mem;
-                    button2.Click += transferScope.OnTransferClick;
-                    stackPanel.Children.Add(button2);
+                    transferBtn.Click += transferScope.OnTransferClick;
+                    stackPanel.Children.Add(transferBtn);
                 }
                 // Removal follows the server's CanRemove flag, but the owner row never gets a
                 // button. On the current user's own row the button reads as leaving the group.
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
                 {
                     RemoveMemberScope removeScope = new RemoveMemberScope();
                     removeScope.settings = this;
-                    Button button3 = new Button
+                    Button removeBtn = new Button
                     {
                         Content = (mem.IsBot ? "移除机器人" : ((mem.UserId == App.Api.Me?.Id) ? "退出" : "移除")),
                         Width = (mem.IsBot ? 84.0 : 56.0),
@@ -286,8 +286,8 @@ public partial class MainWindow : Window
                         Style = (Style)window.FindResource("QuickBtn")
                     };
                     removeScope.member = mem;
-                    button3.Click += removeScope.OnRemoveClick;
-                    stackPanel.Children.Add(button3);
+                    removeBtn.Click += removeScope.OnRemoveClick;
+                    stackPanel.Children.Add(removeBtn);
                 }
                 memberBox.Children.Add(stackPanel);
             }
@@ -327,13 +327,13 @@ public partial class MainWindow : Window
         {
             // Auto mode derives the colour from the group title, so a rename changes the preview.
             preview.Background = (autoMode ? GroupDefaultAvatarBrush(settings.c.Title) : new SolidColorBrush(chosenColor));
-            string text = (line1 ?? "").Trim();
-            string text2 = (line2 ?? "").Trim();
+            string first = (line1 ?? "").Trim();
+            string second = (line2 ?? "").Trim();
             // With an empty first line the title initial is shown and any second line is ignored.
             // Each line is cut to 4 units; for example "AB" and "CD" render as "AB\nCD".
-            string a = ((text.Length == 0) ? TitleInitial(settings.c.Title) : ((text2.Length == 0) ? TruncateAvatarLine(text, AvatarLine1MaxUnits) : (TruncateAvatarLine(text, AvatarLine1MaxUnits) + "\n" + TruncateAvatarLine(text2, AvatarLineMaxUnits))));
-            previewText.Text = a;
-            previewText.FontSize = AvatarFontSizeFor(a, 64.0, 24.0);
+            string avatarText = ((first.Length == 0) ? TitleInitial(settings.c.Title) : ((second.Length == 0) ? TruncateAvatarLine(first, AvatarLine1MaxUnits) : (TruncateAvatarLine(first, AvatarLine1MaxUnits) + "\n" + TruncateAvatarLine(second, AvatarLineMaxUnits))));
+            previewText.Text = avatarText;
+            previewText.FontSize = AvatarFontSizeFor(avatarText, 64.0, 24.0);
         }
 
         /// <summary>色块高亮：最后选着了哪个就格色描边（「自动判断」按钮也算上）。</summary>
@@ -344,10 +344,10 @@ public partial class MainWindow : Window
                 string? tag = swatchButton.Tag as string;
                 // Only non-AUTO swatches whose colour string equals chosenColor light up, and none
                 // do in auto mode. Buttons without a tag are never highlighted.
-                bool flag = tag != null && !autoMode && !string.Equals(tag, "AUTO") && string.Equals(((SolidColorBrush)swatchButton.Background).Color.ToString(), chosenColor.ToString());
+                bool isChosen = tag != null && !autoMode && !string.Equals(tag, "AUTO") && string.Equals(((SolidColorBrush)swatchButton.Background).Color.ToString(), chosenColor.ToString());
                 bool isAutoButton = tag != null && tag == "AUTO";
-                swatchButton.BorderBrush = ((isAutoButton && autoMode) || flag) ? (Brush)settings.window.FindResource("Accent") : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#C9C2B6"));
-                swatchButton.BorderThickness = new Thickness((isAutoButton && autoMode) || flag ? 2 : 1);
+                swatchButton.BorderBrush = ((isAutoButton && autoMode) || isChosen) ? (Brush)settings.window.FindResource("Accent") : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#C9C2B6"));
+                swatchButton.BorderThickness = new Thickness((isAutoButton && autoMode) || isChosen ? 2 : 1);
             }
         }
 
