@@ -59,10 +59,10 @@ public partial class MainWindow
     {
         // An empty roster means user 777 is unknown. An unknown user must still be badged and
         // counted as cross-store.
-        var role = new Dictionary<int, UserDto>();
+        var roster = new Dictionary<int, UserDto>();
         var me = new UserDto { Id = 48, DisplayName = "李华", StoreId = 2 };
-        var stranger = StoreBadgeOfUserId(777, me, role);
-        var outside = IsOutOfStore(777, me, role);
+        var stranger = StoreBadgeOfUserId(777, me, roster);
+        var outside = IsOutOfStore(777, me, roster);
         var ok = stranger == "跨店成员" && outside;
         return $"陌生人徽标='{stranger}'(want 跨店成员) 算跨店={outside} {(ok ? "PASS" : "FAIL")} => {(ok ? "PASS" : "FAIL")}";
     }
@@ -184,7 +184,7 @@ public partial class MainWindow
             foreach (var m in members)
             {
                 var oos = IsOutOfStore(m.UserId, App.Api.Me, _rosterById);
-                var numTag = StoreBadgeOfUserId(m.UserId, App.Api.Me, _rosterById);
+                var storeBadge = StoreBadgeOfUserId(m.UserId, App.Api.Me, _rosterById);
                 // 一排：头像 | 名字 + 身份标签（跨店红色）
                 var row = new Grid();
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -192,20 +192,20 @@ public partial class MainWindow
                 var av = MemberAvatarCell(m.UserId, m.Avatar, m.DisplayName, m.IsBot);
                 Grid.SetColumn(av, 0);
                 row.Children.Add(av);
-                var textBox = new StackPanel { Margin = new Thickness(0, 1, 0, 1), VerticalAlignment = VerticalAlignment.Center };
-                textBox.Children.Add(new TextBlock
+                var textCol = new StackPanel { Margin = new Thickness(0, 1, 0, 1), VerticalAlignment = VerticalAlignment.Center };
+                textCol.Children.Add(new TextBlock
                 {
                     Text = (m.IsBot ? "🤖 " : "") + m.DisplayName, FontSize = 13.5
                 });
-                textBox.Children.Add(new TextBlock
+                textCol.Children.Add(new TextBlock
                 {
-                    Text = numTag, FontSize = 10.5, Margin = new Thickness(0, 1, 0, 0),
+                    Text = storeBadge, FontSize = 10.5, Margin = new Thickness(0, 1, 0, 0),
                     Foreground = new System.Windows.Media.SolidColorBrush(
                         (System.Windows.Media.Color)ColorConverter.ConvertFromString(oos ? "#B4232A" : "#8B97A5")),
                     ToolTip = oos ? OutOfStoreTip : null
                 });
-                Grid.SetColumn(textBox, 1);
-                row.Children.Add(textBox);
+                Grid.SetColumn(textCol, 1);
+                row.Children.Add(textCol);
                 lb.Items.Add(row);
             }
         }
